@@ -41,7 +41,7 @@ public class SimulationManager : MonoBehaviour
     /// <summary>
     /// Leaves every field unchanged when folderPath is unset or info.json is missing.
     /// </summary>
-    private void LoadSimulationData()
+    public void LoadSimulationData()
     {
         if (string.IsNullOrEmpty(folderPath))
             return;

@@ -1,0 +1,79 @@
+// Stand-in for UnityEngine.Video (VideoPlayer without decoding: prepare/frame events only): see README.md.
+using System.IO;
+
+namespace UnityEngine.Video
+{
+    public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture, MaterialOverride, APIOnly }
+    public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
+    public enum VideoSource { VideoClip, Url }
+
+    public sealed class VideoClip : Object { }
+
+    /// <summary>No decoding: Prepare() succeeds on a later frame when the url names an existing file (or a clip is set);
+    /// while playing with sendFrameReadyEvents, frameReady is raised once a frame.</summary>
+    public sealed class VideoPlayer : MonoBehaviour
+    {
+        public delegate void EventHandler(VideoPlayer source);
+        public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
+        public event EventHandler prepareCompleted;
+        public event FrameReadyEventHandler frameReady;
+
+        string address;
+        VideoClip videoClip;
+        int preparingSince = -1, playingSince = -1;
+        long frameIndex;
+
+        public VideoSource source { get; set; }
+        public string url { get => address; set { address = value; source = VideoSource.Url; } }
+        public VideoClip clip { get => videoClip; set { videoClip = value; source = VideoSource.VideoClip; } }
+        public bool playOnAwake { get; set; } = true;
+        public bool isLooping { get; set; }
+        public bool skipOnDrop { get; set; } = true;
+        public bool sendFrameReadyEvents { get; set; }
+        public VideoRenderMode renderMode { get; set; }
+        public VideoAudioOutputMode audioOutputMode { get; set; }
+        public RenderTexture targetTexture { get; set; }
+        public bool isPrepared { get; private set; }
+        public bool isPlaying { get; private set; }
+
+        bool SourceExists()
+        {
+            if (source == VideoSource.VideoClip) return videoClip != null;
+            if (string.IsNullOrEmpty(address)) return false;
+            string path = address.StartsWith("file://") ? address.Substring(7) : address;
+            return File.Exists(path);
+        }
+
+        public void Prepare()
+        {
+            if (!isPrepared && preparingSince < 0 && SourceExists()) preparingSince = Time.frameCount;
+        }
+
+        public void Play()
+        {
+            if (isPlaying) return;
+            if (!isPrepared) { Prepare(); if (preparingSince < 0) return; }
+            isPlaying = true;
+            playingSince = Time.frameCount;
+        }
+
+        public void Pause() => isPlaying = false;
+
+        public void Stop() { isPlaying = false; isPrepared = false; preparingSince = -1; frameIndex = 0; }
+
+        void Update()
+        {
+            if (preparingSince >= 0 && Time.frameCount > preparingSince)
+            {
+                preparingSince = -1;
+                isPrepared = true;
+                prepareCompleted?.Invoke(this);
+            }
+            if (isPlaying && isPrepared && Time.frameCount > playingSince)
+            {
+                long idx = frameIndex++;
+                if (sendFrameReadyEvents) frameReady?.Invoke(this, idx);
+            }
+        }
+    }
+}
