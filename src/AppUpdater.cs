@@ -21,6 +21,8 @@ public class AppUpdater : MonoBehaviour
     public event Action OnDownloadComplete;
     public event Action<string> OnDownloadFailed;
 
+    [SerializeField] private string serverUrl = "https://content-server.example";
+
     private string downloadUrl;
     private string fileName;
 
@@ -36,7 +38,7 @@ public class AppUpdater : MonoBehaviour
 
     private IEnumerator VersionCheckRoutine()
     {
-        string url = "https://content-server.example/check/pc";
+        string url = $"{serverUrl}/check/pc";
 
         using var request = UnityWebRequest.Get(url);
         request.timeout = 15;
@@ -51,7 +53,7 @@ public class AppUpdater : MonoBehaviour
         var response = JsonUtility.FromJson<VersionCheckResponse>(request.downloadHandler.text);
         downloadUrl = response.download;
         fileName = response.file;
-        OnVersionChecked?.Invoke(true, response.version);
+        OnVersionChecked?.Invoke(response.version != Application.version, response.version);
     }
 
     private IEnumerator DownloadRoutine()

@@ -21,6 +21,7 @@ public class Dashboard : MonoBehaviour
 {
     [SerializeField] private string reactSiteUrl = "https://portal.example";
     [SerializeField] private string helpUrl = "https://help.example";
+    [SerializeField] private string sessionsUrl = "https://sessions.example";
 
     [SerializeField] private TMP_Text usernameText;
     [SerializeField] private Button startVRSessionButton;
@@ -50,7 +51,7 @@ public class Dashboard : MonoBehaviour
 
 
     /// <summary>
-    /// The start-session buttons are not wired here, so they must be hooked up in the Inspector.
+    /// Wires every button of the dashboard, the start-session ones included.
     /// </summary>
     void Start()
     {
@@ -59,6 +60,8 @@ public class Dashboard : MonoBehaviour
 
         startSessionPanel.SetActive(false);
         studentSessionPanel.SetActive(false);
+        startVRSessionButton.onClick.AddListener(OnStartVRSessionClicked);
+        startSessionButton.onClick.AddListener(OnStartSession);
         closeStartSessionButton?.onClick.AddListener(OnCloseStartSessionClicked);
 
         endSessionButton.onClick.AddListener(OnEndSession);
@@ -94,7 +97,7 @@ public class Dashboard : MonoBehaviour
         // re-enabled whether the request succeeds or fails.
         managementButton.interactable = false;
 
-        using (UnityWebRequest www = new UnityWebRequest($"https://sessions.example/auth/web-token", "POST"))
+        using (UnityWebRequest www = new UnityWebRequest($"{sessionsUrl}/auth/web-token", "POST"))
         {
             
             www.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes("{}"));
@@ -152,7 +155,7 @@ public class Dashboard : MonoBehaviour
     {
         // Converts the HTTP base URL into its WebSocket scheme form: https becomes wss and http
         // becomes ws.
-        string wsUrl = "https://sessions.example".Replace("https://", "wss://").Replace("http://", "ws://");
+        string wsUrl = sessionsUrl.Replace("https://", "wss://").Replace("http://", "ws://");
         ws = new WebSocketConnection(wsUrl);
 
         // OnOpen runs on the socket's context, not through MainThread; it both sets UI text and
@@ -414,6 +417,8 @@ public class Dashboard : MonoBehaviour
 
     void OnDestroy()
     {
+        startVRSessionButton.onClick.RemoveListener(OnStartVRSessionClicked);
+        startSessionButton.onClick.RemoveListener(OnStartSession);
         closeStartSessionButton?.onClick.RemoveListener(OnCloseStartSessionClicked);
 
         endSessionButton.onClick.RemoveListener(OnEndSession);

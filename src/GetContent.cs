@@ -12,6 +12,8 @@ public class GetContent : MonoBehaviour
     public bool IsLoaded { get; private set; }
     public bool IsFetching { get; private set; }
 
+    [SerializeField] private string serverUrl = "https://content-server.example";
+
     public event Action OnContentUpdated;
     public event Action<string> OnContentFailed;
 
@@ -53,7 +55,7 @@ public class GetContent : MonoBehaviour
 
     private IEnumerator FetchSimulations(string token)
     {
-        using var www = UnityWebRequest.Get($"https://content-server.example/contents");
+        using var www = UnityWebRequest.Get($"{serverUrl}/contents");
         www.timeout = 15;
         if (!string.IsNullOrEmpty(token))
             www.SetRequestHeader("Authorization", $"Bearer {token}");
@@ -75,7 +77,7 @@ public class GetContent : MonoBehaviour
     {
         string suffix = string.IsNullOrEmpty(token) ? "/modules" : "/modules/all";
 
-        using var www = UnityWebRequest.Get("https://content-server.example" + suffix);
+        using var www = UnityWebRequest.Get(serverUrl + suffix);
         www.timeout = 15;
         if (!string.IsNullOrEmpty(token))
             www.SetRequestHeader("Authorization", $"Bearer {token}");

@@ -63,6 +63,8 @@ public class SessionManager : MonoBehaviour
 {
     public static SessionManager Instance { get; private set; }
 
+    [SerializeField] private string apiUrl = "https://api-server.example";
+
     public string Token { get; private set; }
     public string RefreshToken { get; private set; }
     public UserData User { get; private set; }
@@ -110,7 +112,7 @@ public class SessionManager : MonoBehaviour
 
     private IEnumerator StudentLoginCoroutine(string identifier, string password)
     {
-        string url = "https://api-server.example/auth/student-login";
+        string url = $"{apiUrl}/auth/student-login";
 
         // A null password is sent as "" so student IDs without a password still post a value.
         string json = JsonUtility.ToJson(new StudentLoginRequest { identifier = identifier, password = password ?? "" });
@@ -152,7 +154,7 @@ public class SessionManager : MonoBehaviour
 
     private IEnumerator LoginCoroutine(string email, string password)
     {
-        string url = "https://api-server.example/auth/login";
+        string url = $"{apiUrl}/auth/login";
 
         string json = JsonUtility.ToJson(new LoginRequest { email = email, password = password });
 
@@ -249,7 +251,7 @@ public class SessionManager : MonoBehaviour
 
     private IEnumerator RefreshTokenCoroutine()
     {
-        string url = "https://api-server.example/auth/refresh";
+        string url = $"{apiUrl}/auth/refresh";
 
         string json = JsonUtility.ToJson(new RefreshRequest { refreshToken = RefreshToken });
 
@@ -291,7 +293,7 @@ public class SessionManager : MonoBehaviour
 
         if (!string.IsNullOrEmpty(RefreshToken))
         {
-            string url = "https://api-server.example/auth/logout";
+            string url = $"{apiUrl}/auth/logout";
             string json = JsonUtility.ToJson(new RefreshRequest { refreshToken = RefreshToken });
 
             using (UnityWebRequest www = new UnityWebRequest(url, "POST"))

@@ -49,6 +49,7 @@ public class UploadResult
 /// </summary>
 public class UploadManager : MonoBehaviour
 {
+    [SerializeField] private string uploadUrl = "https://upload-server.example";
     [SerializeField] private Button uploadButton;
     [SerializeField] private GameObject progressBarObject;
     [SerializeField] private Image progressBarFill;
@@ -211,7 +212,7 @@ public class UploadManager : MonoBehaviour
         string json = JsonUtility.ToJson(requestData);
         byte[] bodyRaw = System.Text.Encoding.UTF8.GetBytes(json);
 
-        using (UnityWebRequest www = new UnityWebRequest("https://upload-server.example/upload/init", "POST"))
+        using (UnityWebRequest www = new UnityWebRequest($"{uploadUrl}/upload/init", "POST"))
         {
             www.uploadHandler = new UploadHandlerRaw(bodyRaw);
             www.downloadHandler = new DownloadHandlerBuffer();
@@ -247,7 +248,7 @@ public class UploadManager : MonoBehaviour
     IEnumerator StreamZipFile(string zipPath, string token, Action<UploadResult> callback)
     {
         using (UnityWebRequest www = new UnityWebRequest(
-            "https://upload-server.example/upload/package?token=" + token, "POST"))
+            $"{uploadUrl}/upload/package?token=" + token, "POST"))
         {
             www.uploadHandler = new UploadHandlerFile(zipPath);
             www.uploadHandler.contentType = "application/zip";
