@@ -117,7 +117,7 @@ public class Import360Content : MonoBehaviour
         SimulationManager.Instance.scenes[sceneIdx].content = list.ToArray();
 
         // Saved only after the new entry is in the array, so the JSON includes it.
-        SaveToJson();
+        SimulationManager.Instance.SaveToJson();
         
         if (LoadMedia360.Instance != null)
         {
