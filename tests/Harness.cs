@@ -80,7 +80,7 @@ public sealed class PlayerProcess : IDisposable
     {
         int from = Output.Length;
         Send(commands.Append("wait 0").ToArray());
-        int end = WaitFor("> wait 0", from, seconds);
+        int end = WaitFor("> wait 0\n", from, seconds);
         return Output[from..end];
     }
 

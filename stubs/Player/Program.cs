@@ -47,6 +47,8 @@ static class Program
         Register(2, "Simulation", Scene2.Build);
         Register(3, "Module", Scene3.Build);
         EngineHost.Boot();
+        // As in Unity, the first frame (Start) runs before any input can reach the scene.
+        EngineHost.RunFrame();
 
         var lines = new BlockingCollection<string>();
         var reader = new Thread(() =>
