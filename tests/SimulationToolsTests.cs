@@ -1,0 +1,195 @@
+using System.IO.Compression;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+
+namespace Tests;
+
+public class SimulationToolsTests
+{
+    const string Note = "UploadManager.notificationPanel";
+
+    static JsonNode Read(string path) => JsonNode.Parse(File.ReadAllText(path));
+    static JsonNode Info(string folder) => Read(Path.Combine(folder, "info.json"));
+    static JsonNode Forest(string folder) => Info(folder)["scenes"][0]["hotspots"][0];
+
+    static async Task<JsonArray> Contents(Servers servers)
+    {
+        using var http = new HttpClient();
+        return (JsonArray)JsonNode.Parse(await http.GetStringAsync(servers.Url + "/contents"));
+    }
+
+    /// <summary>Writes the simulation "Field Trip" (scenes Beach, Forest) with an empty icons.json as the app
+    /// creates one, lets prepare change it, starts the Player, signs in and opens it from the library.</summary>
+    static PlayerProcess Open(Servers servers, out string folder, Action<string, JsonNode> prepare = null,
+        string email = "teacher@school.example", string password = "password")
+    {
+        string data = PlayerProcess.TempDir();
+        folder = Fixtures.Simulation(data, "Trip_1", "Field Trip", "Beach", "Forest");
+        File.WriteAllText(Path.Combine(folder, "icons.json"), "{\"icons\":[]}");
+        if (prepare != null)
+        {
+            var info = Info(folder);
+            prepare(folder, info);
+            File.WriteAllText(Path.Combine(folder, "info.json"), info.ToJsonString());
+        }
+        var player = new PlayerProcess(servers.Url, data).SignIn(email, password);
+        Assert.DoesNotContain("timeout", player.Run("click SimulationPrefab[0]", "until RenameSimulationName.simulationNameTMP Field Trip 30"));
+        return player;
+    }
+
+    [Fact]
+    public async Task MoveAndRestyleDots()
+    {
+        await using var servers = await Servers.Start();
+        using var player = Open(servers, out string folder, (f, _) =>
+        {
+            Fixtures.Png(Path.Combine(f, "icons"), "a.png", 32, 32);
+            Fixtures.Png(Path.Combine(f, "icons"), "b.png", 32, 32);
+        });
+        // Turn to the Forest hotspot (57 degrees right), then drag it 200 px up in editor mode.
+        player.Run("look 286 0", "wait 1", "key space", "drag Forest 960 740");
+        var moved = Forest(folder)["location"].AsArray().Select(v => (float)v).ToArray();
+        Assert.True(moved[1] > 0.2f, string.Join(",", moved));
+        Assert.Equal(1f, MathF.Sqrt(moved.Sum(v => v * v)), 2);
+
+        string shown = player.Run("tap Forest", "show Hotspots");
+        Assert.Contains("sprite=32x32", shown);
+        var second = Read(Path.Combine(folder, "icons.json"))["icons"][1]["fileName"].ToString();
+        Assert.Equal(second, Forest(folder)["icon"].ToString());
+    }
+
+    [Fact]
+    public async Task UploadIcons()
+    {
+        await using var servers = await Servers.Start();
+        using var player = Open(servers, out string folder);
+        string dir = PlayerProcess.TempDir();
+        File.WriteAllText(Path.Combine(dir, "notes.txt"), "not an icon");
+        player.Run("key space", "key i", $"file {Fixtures.Png(dir, "leaf.png")} {Fixtures.Png(dir, "rock.png")} {dir}/notes.txt",
+            "click UploadIcons.importButton");
+        Assert.Equal(new[] { "leaf.png", "rock.png" }, Directory.GetFiles(Path.Combine(folder, "icons")).Select(Path.GetFileName).Order());
+        var listed = Read(Path.Combine(folder, "icons.json"))["icons"].AsArray().Select(i => i["fileName"].ToString()).Order();
+        Assert.Equal(new[] { "leaf.png", "rock.png" }, listed);
+    }
+
+    [Fact]
+    public async Task RenameTheSimulation()
+    {
+        await using var servers = await Servers.Start();
+        using var player = Open(servers, out string folder);
+        Assert.Contains("SimulationNameInput input=\"Field Trip\"", player.Run("click RenameSimulationName.simulationNameButton", "show MainCanvas"));
+        string shown = player.Run("type RenameSimulationName.simulationNameInput Volcano Walk",
+            "submit RenameSimulationName.simulationNameInput", "show MainCanvas");
+        Assert.Contains("\"Volcano Walk\"", shown);
+        Assert.DoesNotContain("SimulationNameInput", shown);
+        Assert.Equal("Volcano Walk", Info(folder)["name"].ToString());
+    }
+
+    [Fact]
+    public async Task Upload()
+    {
+        await using var servers = await Servers.Start();
+        using var player = Open(servers, out string folder);
+        Assert.DoesNotContain("timeout", player.Run("click UploadManager.uploadButton", $"until {Note} Upload successfully 60"));
+
+        var sim = Assert.Single(await Contents(servers));
+        var info = Info(folder);
+        Assert.Equal("Field Trip", sim["metadata"]["name"].ToString());
+        Assert.Equal(sim["metadata"]["key"].ToString(), info["key"].ToString());
+        Assert.Equal("1", info["version"].ToString());
+        Assert.StartsWith("data:image/jpeg;base64,", sim["thumbnail"].ToString());
+        Assert.Equal("thumbnail.jpg", info["thumbnail"].ToString());
+        Assert.True(File.Exists(Path.Combine(folder, "thumbnail.jpg")));
+        using var zip = ZipFile.OpenRead(Path.Combine(servers.DataDir, "files", sim["name"].ToString()));
+        Assert.Contains(zip.Entries, e => e.FullName.Replace('\\', '/') == "scene_2/Forest.png");
+    }
+
+    [Fact]
+    public async Task DefaultPngIsTheUploadThumbnailOverAScreenshot()
+    {
+        await using var servers = await Servers.Start();
+        using var player = Open(servers, out string folder, (f, _) => Fixtures.Png(f, "default.png"));
+        Assert.DoesNotContain("timeout", player.Run("click UploadManager.uploadButton", $"until {Note} Upload successfully 60"));
+        Assert.StartsWith("data:image/jpeg;base64,", Assert.Single(await Contents(servers))["thumbnail"].ToString());
+        Assert.False(File.Exists(Path.Combine(folder, "thumbnail.jpg")));
+        Assert.Equal("", Info(folder)["thumbnail"].ToString());
+    }
+
+    [Fact]
+    public async Task StudentCannotUploadAnotherOwnersSimulation()
+    {
+        await using var servers = await Servers.Start();
+        using var player = Open(servers, out string folder, email: "7_1", password: "");
+        Assert.DoesNotContain("timeout", player.Run("click UploadManager.uploadButton", $"until {Note} You can only upload your own simulations"));
+        Assert.Empty(await Contents(servers));
+        Assert.Equal("", Info(folder)["key"].ToString());
+    }
+
+    [Fact]
+    public async Task RefusedUploadInitFailsTheUpload()
+    {
+        await using var servers = await Servers.Start();
+        // The teacher has uploaded a simulation; a student's copy without an owner carries its key, so the
+        // app lets the upload start and the server refuses the init (403).
+        using var http = new HttpClient { BaseAddress = new Uri(servers.Url) };
+        var login = await (await http.PostAsJsonAsync("/auth/login", new { email = "teacher@school.example", password = "password" })).Content.ReadFromJsonAsync<JsonNode>();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login["token"].ToString());
+        var init = await (await http.PostAsJsonAsync("/upload/init", new { contentName = "Trip_1", name = "Field Trip", owner = "user:1" })).Content.ReadFromJsonAsync<JsonNode>();
+        var stream = new MemoryStream();
+        using (new ZipArchive(stream, ZipArchiveMode.Create, true)) { }
+        var package = await (await http.PostAsync("/upload/package?token=" + init["token"], new ByteArrayContent(stream.ToArray()))).Content.ReadFromJsonAsync<JsonNode>();
+        string key = package["key"].ToString();
+
+        using var player = Open(servers, out string folder, (_, info) => { info["owner"] = ""; info["key"] = key; }, "7_1", "");
+        Assert.DoesNotContain("timeout", player.Run("click UploadManager.uploadButton", $"until {Note} Upload init failed! 60"));
+        Assert.Equal("1", Assert.Single(await Contents(servers))["metadata"]["version"].ToString());
+        Assert.Equal("", Info(folder)["version"].ToString());
+    }
+
+    [Fact]
+    public async Task EscapeMenu()
+    {
+        await using var servers = await Servers.Start();
+        using var player = Open(servers, out _);
+        Assert.Contains("BackToMenuButton", player.Run("key escape", "wait 1", "show"));
+        Assert.DoesNotContain("BackToMenuButton", player.Run("key escape", "wait 1", "show"));
+        string menu = player.Run("key escape", "wait 1", "click EscapeMenu.backToMenuButton", "until Dashboard.usernameText Welcome 30", "show Dashboard.usernameText");
+        Assert.DoesNotContain("timeout", menu);
+        Assert.Contains("scene: 1", menu);
+
+        player.Run("click SimulationPrefab[0]", "until RenameSimulationName.simulationNameTMP Field Trip 30", "key escape", "wait 1");
+        int from = player.Output.Length;
+        Assert.NotNull(Record.Exception(() => player.Run(30, "click EscapeMenu.quitButton")));
+        Assert.DoesNotContain("> wait 0", player.Output[from..]);
+    }
+
+    [Fact]
+    public async Task BackToMenuLeavesInputUnblocked()
+    {
+        await using var servers = await Servers.Start();
+        using var player = Open(servers, out _);
+        Assert.Contains("ImportMenuPanel", player.Run("key space", "key i", "show MainCanvas"));
+        player.Run("key escape", "wait 1", "click EscapeMenu.backToMenuButton", "until Dashboard.usernameText Welcome 30",
+            "click SimulationPrefab[0]", "until RenameSimulationName.simulationNameTMP Field Trip 30");
+        Assert.Contains("ImportMenuPanel", player.Run("key space", "key i", "show MainCanvas"));
+    }
+
+    [Fact]
+    public async Task OpenAModule()
+    {
+        await using var servers = await Servers.Start();
+        using var player = new PlayerProcess(servers.Url).SignIn();
+        Assert.Contains("\"Volcano\"", player.Show("GetModule.listParent/#0"));
+        string shown = player.Run("click GetModule.listParent/#0", "until ModuleLoadingUI.progressText 100% 60", "show").Replace("\r", "");
+        Assert.DoesNotContain("timeout", shown);
+        Assert.Contains("\nVolcano\n", shown);
+        Assert.Contains("scene: 3  skybox: 4x4", shown);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(servers.DataDir, "files", "volcano.bundle")),
+            File.ReadAllBytes(Path.Combine(player.DataDir, "Modules", "volcano.bundle")));
+
+        string back = player.Run("key escape", "wait 1", "click EscapeMenu.backToMenuButton", "until Dashboard.usernameText Welcome 30", "show Dashboard.usernameText");
+        Assert.DoesNotContain("timeout", back);
+        Assert.Contains("scene: 1", back);
+    }
+}
