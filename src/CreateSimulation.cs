@@ -127,6 +127,8 @@ public class CreateSimulation : MonoBehaviour
         SimulationManager.Instance.simulationName = data.name;
         SimulationManager.Instance.subject = data.subject;
         SimulationManager.Instance.year = data.year;
+        SimulationManager.Instance.key = data.key;
+        SimulationManager.Instance.version = data.version;
         SimulationManager.Instance.owner = data.owner;
         SimulationManager.Instance.topics = data.topics;
         SimulationManager.Instance.scenes = data.scenes;
