@@ -3,6 +3,7 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Networking;
+using UnityEngine.EventSystems;
 
 /// <summary>
 /// Plays one scene audio clip at a time, showing its state on whichever button image and seek
@@ -84,6 +85,14 @@ public class AudioContentPlayer : MonoBehaviour
             // slider was wired on an earlier click.
             currentAudioSlider.onValueChanged.RemoveAllListeners();
             currentAudioSlider.onValueChanged.AddListener(OnSliderValueChanged);
+
+            // The dot prefab cannot reference this scene object, so the slider's pointer events
+            // are wired here as well, one entry each.
+            EventTrigger trigger = currentAudioSlider.GetComponent<EventTrigger>();
+            if (trigger == null) trigger = currentAudioSlider.gameObject.AddComponent<EventTrigger>();
+            trigger.triggers.Clear();
+            AddPointerEntry(trigger, EventTriggerType.PointerDown, OnSliderPointerDown);
+            AddPointerEntry(trigger, EventTriggerType.PointerUp, OnSliderPointerUp);
         }
 
         PlayAudio(audioFileName, sceneIndex);
@@ -194,9 +203,16 @@ public class AudioContentPlayer : MonoBehaviour
         currentAudioName = "";
     }
 
+    private void AddPointerEntry(EventTrigger trigger, EventTriggerType type, UnityEngine.Events.UnityAction action)
+    {
+        EventTrigger.Entry entry = new EventTrigger.Entry { eventID = type };
+        entry.callback.AddListener(_ => action());
+        trigger.triggers.Add(entry);
+    }
+
     /// <summary>
-    /// Meant for the slider's pointer events. While the slider is held, Update stops driving it and
-    /// value changes seek instead.
+    /// Called by the slider's pointer events, wired in OnAudioClick. While the slider is held,
+    /// Update stops driving it and value changes seek instead.
     /// </summary>
     public void OnSliderPointerDown()
     {

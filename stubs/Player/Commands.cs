@@ -101,7 +101,13 @@ class Commands
             case "type": Get<TMP_InputField>(Arg(1)).HostType(Rest(line, t, 2)); return null;
             case "submit": Get<TMP_InputField>(Arg(1)).HostSubmit(); return null;
             case "select": Get<TMP_Dropdown>(Arg(1)).value = (int)Num(Arg(2)); return null;
-            case "slide": Get<Slider>(Arg(1)).value = Num(Arg(2)); return null;
+            case "slide":
+                // A drag of the handle: pointer down on the slider, the value, pointer up on the next frame.
+                var slider = Get<Slider>(Arg(1));
+                float v = Num(Arg(2));
+                UIHost.Press(slider.gameObject, true);
+                slider.value = v;
+                return Then(() => UIHost.Press(slider.gameObject, false));
             case "key":
                 string key = Arg(1).ToLowerInvariant();
                 InputHost.SetKey(key, true);
@@ -384,6 +390,7 @@ class Commands
             {
                 if (img.sprite != null) sb.Append(" sprite=" + (img.sprite.name != "" ? img.sprite.name : $"{img.sprite.texture?.width}x{img.sprite.texture?.height}"));
                 if (img.fillAmount < 1) sb.Append($" fill={img.fillAmount.ToString("0.##", Inv)}");
+                if (!img.enabled) sb.Append(" disabled");
             }
             if (c is Graphic gr && gr.color.a < 1) sb.Append($" alpha={gr.color.a.ToString("0.##", Inv)}");
             if (c is MonoBehaviour && c.GetType().Assembly == typeof(Preload).Assembly) sb.Append($" <{c.GetType().Name}>");

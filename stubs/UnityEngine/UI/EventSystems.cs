@@ -21,6 +21,35 @@ namespace UnityEngine.EventSystems
 
     public interface IEventSystemHandler { }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
+    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+
+    public enum EventTriggerType { PointerDown = 2, PointerUp = 3 }
+
+    /// <summary>Passes the pointer events it receives to the callbacks of its entries with that eventID.</summary>
+    public class EventTrigger : MonoBehaviour, IPointerDownHandler, IPointerUpHandler
+    {
+        [Serializable] public class TriggerEvent : UnityEvent<BaseEventData> { }
+
+        [Serializable]
+        public class Entry
+        {
+            public EventTriggerType eventID = EventTriggerType.PointerDown;
+            public TriggerEvent callback = new TriggerEvent();
+        }
+
+        [SerializeField] List<Entry> m_Delegates;
+        public List<Entry> triggers { get => m_Delegates ??= new List<Entry>(); set => m_Delegates = value; }
+
+        void Execute(EventTriggerType id, BaseEventData data)
+        {
+            foreach (var e in triggers.ToArray())
+                if (e.eventID == id) e.callback?.Invoke(data);
+        }
+
+        public virtual void OnPointerDown(PointerEventData eventData) => Execute(EventTriggerType.PointerDown, eventData);
+        public virtual void OnPointerUp(PointerEventData eventData) => Execute(EventTriggerType.PointerUp, eventData);
+    }
 
     public class BaseEventData
     {
@@ -118,6 +147,27 @@ namespace UnityEngine.EventSystems
                 foreach (var h in handlers)
                 {
                     try { h.OnPointerClick(data); }
+                    catch (Exception e) { Debug.LogException(e); }
+                }
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>Sends a pointer down (or up) to every enabled IPointerDownHandler (IPointerUpHandler) on the
+        /// nearest object from <paramref name="go"/> upward that has one, when go is active.</summary>
+        public static bool Press(GameObject go, bool down)
+        {
+            if (go == null || !go.activeInHierarchy) return false;
+            for (var t = go.transform; t != null; t = t.parent)
+            {
+                var handlers = t.GetComponents<IEventSystemHandler>()
+                    .Where(h => (down ? h is IPointerDownHandler : h is IPointerUpHandler) && (!(h is Behaviour b) || b.isActiveAndEnabled)).ToArray();
+                if (handlers.Length == 0) continue;
+                var data = new PointerEventData(EventSystem.current) { position = Centre(go) };
+                foreach (var h in handlers)
+                {
+                    try { if (down) ((IPointerDownHandler)h).OnPointerDown(data); else ((IPointerUpHandler)h).OnPointerUp(data); }
                     catch (Exception e) { Debug.LogException(e); }
                 }
                 return true;

@@ -1,0 +1,298 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+
+namespace Tests;
+
+/// <summary>Jobs 25-29: image, audio, model and quiz content in the simulation scene, and the quiz maker.</summary>
+public class ContentViewerTests
+{
+    const string Quiz = """
+        {"introduction":{"title":"Solar system","body":"Three questions","image":""},"questions":[
+        {"questionNumber":1,"type":"Single","question":"Largest planet?","options":["Mars","Jupiter","Venus"],"answers":["Jupiter"],"point":2},
+        {"questionNumber":2,"type":"Multiple","question":"Gas giants?","options":["Jupiter","Mars","Saturn"],"answers":["Jupiter","Saturn"],"point":3},
+        {"questionNumber":3,"type":"Multiple","question":"Rocky planets?","options":["Mars","Venus","Saturn"],"answers":["Mars","Venus"],"point":1}],
+        "closure":{"message":"Thanks for playing","image":""}}
+        """;
+
+    /// <summary>A simulation "Trip" whose scene 1 holds these entries, each at its own direction; returns scene_1.</summary>
+    static string Trip(out string dir, Action<string> files, params (string name, string type, string desc, float x, float y)[] items)
+    {
+        string root = Fixtures.Simulation(dir = PlayerProcess.TempDir(), "Trip_1", "Trip", "Beach", "Forest");
+        string infoPath = Path.Combine(root, "info.json");
+        var info = JsonNode.Parse(File.ReadAllText(infoPath));
+        info["scenes"][0]["content"] = new JsonArray(items.Select(i => (JsonNode)new JsonObject
+        {
+            ["name"] = i.name, ["icon"] = "", ["type"] = i.type, ["description"] = i.desc,
+            ["location"] = new JsonArray(i.x, i.y, 1f), ["rotations"] = new JsonArray(0f, 0f, 0f), ["scale"] = 1f,
+        }).ToArray());
+        File.WriteAllText(infoPath, info.ToJsonString());
+        files(root = Path.Combine(root, "scene_1"));
+        return root;
+    }
+
+    /// <summary>Signs in, runs the menu commands, opens the simulation, waits for its name and the dot.</summary>
+    static PlayerProcess Open(Servers servers, string dataDir, string dot, params string[] menu)
+    {
+        var player = new PlayerProcess(servers.Url, dataDir).SignIn();
+        var steps = menu.Append("click SimulationPrefab[0]").Append("until RenameSimulationName.simulationNameTMP Trip 40");
+        if (dot != null) steps = steps.Append($"until {dot}/Label {Path.GetFileNameWithoutExtension(dot)} 20");
+        Assert.DoesNotContain("timeout", player.Run(steps.ToArray()));
+        return player;
+    }
+
+    /// <summary>Runs the command until what it prints satisfies ok.</summary>
+    static string Poll(PlayerProcess p, string cmd, Func<string, bool> ok, int seconds = 30)
+    {
+        var clock = Stopwatch.StartNew();
+        string s;
+        while (!ok(s = p.Run(cmd)))
+            if (clock.Elapsed.TotalSeconds > seconds) throw new Xunit.Sdk.XunitException($"'{cmd}' never matched:\n{s}");
+        return s;
+    }
+
+    static float Value(string shown) => Regex.Match(shown, @"Slider value=([\d.]+)") is { Success: true } m
+        ? float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : throw new Xunit.Sdk.XunitException(shown);
+
+    static readonly Func<string, bool> ImageOpen = s => s.Contains("ContentDisplayerPanel") && !s.Contains("ContentDisplayerPanel scale");
+    static readonly Func<string, bool> ImageClosed = s => !s.Contains("ContentDisplayerPanel");
+    const string ShowImage = "show ContentDisplayerCanvas";
+
+    [Fact]
+    public async Task ViewImage()
+    {
+        await using var servers = await Servers.Start();
+        Trip(out string dir, s => Fixtures.Jpg(s, "cat.jpg", 160, 90), ("cat.jpg", "Media", "A sleepy cat", 0, 0));
+        using var player = Open(servers, dir, "cat.jpg");
+
+        Assert.DoesNotContain("timeout", player.Run("tap cat.jpg", "until MediaContentDisplayer.descriptionText sleepy 15"));
+        string shown = Poll(player, ShowImage, ImageOpen);
+        Assert.Contains("DisplayImage sprite=160x90", shown);
+        Assert.Contains("DescriptionText \"A sleepy cat\"", shown);
+        player.Run("click MediaContentDisplayer.closeButton");
+        Poll(player, ShowImage, ImageClosed);
+
+        player.Run("tap cat.jpg");
+        Poll(player, ShowImage, ImageOpen);
+        player.Run("key escape");
+        Poll(player, ShowImage, ImageClosed);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task ImageClosesWhenTurnedAwayOnlyWithAutoClose(bool autoClose)
+    {
+        await using var servers = await Servers.Start();
+        Trip(out string dir, s => Fixtures.Png(s, "cat.png"), ("cat.png", "Media", "A cat", 0, 0));
+        using var player = Open(servers, dir, "cat.png",
+            autoClose ? new string[0] : new[] { "click MenuManager.tabs[3].button", "click AutoCloseToggle", "click MenuManager.tabs[0].button" });
+        player.Run("tap cat.png");
+        Poll(player, ShowImage, ImageOpen);
+
+        // A drag that starts left of the centred panel turns the view 60 degrees.
+        player.Run("mouse 100 540", "press", "mouse 250 540", "mouse 400 540", "release");
+        if (autoClose) Poll(player, ShowImage, ImageClosed);
+        else Assert.True(ImageOpen(player.Run("wait 1", ShowImage)));
+    }
+
+    [Fact]
+    public async Task PlayAudio()
+    {
+        await using var servers = await Servers.Start();
+        Trip(out string dir, s => Fixtures.Wav(s, "song.wav", 8), ("song.wav", "Audio", "", 0.4f, 0));
+        using var player = Open(servers, dir, "song.wav");
+
+        player.Run("tap song.wav");
+        Poll(player, "show song.wav", s => s.Contains("PlayImage sprite=pauseSprite") && Value(s) > 0);
+        player.Run("slide song.wav/Slider 0.8");
+        Assert.InRange(Value(player.Show("song.wav")), 0.8f, 1f);
+        string end = Poll(player, "show song.wav", s => s.Contains("sprite=playSprite"));
+        Assert.Equal(0, Value(end));
+    }
+
+    [Fact]
+    public async Task AudioPausesAndResumes()
+    {
+        await using var servers = await Servers.Start();
+        Trip(out string dir, s => Fixtures.Wav(s, "song.wav", 20), ("song.wav", "Audio", "", -0.4f, 0.2f));
+        using var player = Open(servers, dir, "song.wav");
+
+        player.Run("tap song.wav");
+        Poll(player, "show song.wav", s => s.Contains("sprite=pauseSprite") && Value(s) > 0);
+        string paused = player.Run("tap song.wav", "show song.wav");
+        Assert.Contains("PlayImage sprite=playSprite", paused);
+        // Paused, the position stays while time passes.
+        Assert.Equal(Value(paused), Value(player.Run("wait 1", "show song.wav")));
+        player.Run("tap song.wav");
+        Poll(player, "show song.wav", s => s.Contains("sprite=pauseSprite") && Value(s) > Value(paused));
+    }
+
+    [Fact]
+    public async Task ViewModel()
+    {
+        await using var servers = await Servers.Start();
+        string scene = Trip(out string dir, s => Fixtures.Glb(s, "ship.glb", "Hull", "Mast"), ("ship.glb", "Model", "", -0.4f, 0));
+        using var player = Open(servers, dir, "ship.glb");
+
+        player.Run("tap ship.glb");
+        string shown = Poll(player, "show ModelDisplayerCanvas", s => s.Contains("Mast"));
+        Assert.Matches(@"ModelContainer\n\s+LoadedModel\n\s+Hull\n\s+Mast", shown);
+        Assert.DoesNotContain("ScaleInput", shown);
+
+        player.Run("key space");
+        Poll(player, "show ModelDisplayerCanvas", s => s.Contains("ScaleInput input=\"1.00\""));
+        shown = player.Run("type ModelContentDisplayer.scaleInput 2.5", "submit ModelContentDisplayer.scaleInput",
+            "click ModelContentDisplayer.backgroundToggle", "show ModelDisplayerCanvas");
+        Assert.Contains("LoadedModel scale=(2.5,2.5,2.5)", shown);
+        Assert.Contains("Background disabled", shown);
+        Assert.Equal(2.5, Scale(Path.GetDirectoryName(scene), "ship.glb"));
+
+        // Reopened in view mode, the stored scale applies and the backdrop is back.
+        player.Run("click ModelContentDisplayer.closeButton", "key space");
+        Poll(player, "show", s => !s.Contains("ModelDisplayerCanvas"));
+        player.Run("tap ship.glb");
+        shown = Poll(player, "show ModelDisplayerCanvas", s => s.Contains("LoadedModel scale=(2.5,2.5,2.5)"));
+        Assert.Contains("Mast", shown);
+        Assert.DoesNotContain("disabled", shown);
+    }
+
+    static double Scale(string root, string name) => JsonDocument.Parse(File.ReadAllText(Path.Combine(root, "ModelScale.json")))
+        .RootElement.GetProperty("entries").EnumerateArray().Single(e => e.GetProperty("name").GetString() == name).GetProperty("scale").GetDouble();
+
+    [Fact]
+    public async Task ModelScaleIsClamped()
+    {
+        await using var servers = await Servers.Start();
+        string scene = Trip(out string dir, s => Fixtures.Glb(s, "ship.glb", "Hull"), ("ship.glb", "Model", "", 0.3f, -0.2f));
+        using var player = Open(servers, dir, "ship.glb");
+        player.Run("tap ship.glb");
+        Poll(player, "show ModelDisplayerCanvas", s => s.Contains("Hull"));
+        player.Run("key space");
+        foreach (var (typed, shown, stored) in new[] { ("25", "10.00", 10.0), ("0.01", "0.10", 0.1), ("3", "3.00", 3.0) })
+        {
+            Assert.Contains($"ScaleInput input=\"{shown}\"", player.Run($"type ModelContentDisplayer.scaleInput {typed}",
+                "submit ModelContentDisplayer.scaleInput", "show ModelDisplayerCanvas"));
+            Assert.Equal(stored, Scale(Path.GetDirectoryName(scene), "ship.glb"), 3);
+        }
+    }
+
+    static string Answer(PlayerProcess p, string header, params int[] options) =>
+        p.Run(options.Select(i => $"click QuizDisplayer.bodyGameObject/#{i}").Append("click QuizDisplayer.nextButton")
+            .Prepend($"until QuizDisplayer.headerText {header} 10").Append("show QuizDisplayCanvas").ToArray());
+
+    static PlayerProcess OpenQuiz(Servers servers)
+    {
+        Trip(out string dir, s => { Directory.CreateDirectory(Path.Combine(s, "Solar")); File.WriteAllText(Path.Combine(s, "Solar", "data.json"), Quiz); },
+            ("Solar", "Quiz", "Three questions", 0, -0.3f));
+        var player = Open(servers, dir, "Solar");
+        string intro = player.Run("tap Solar", "until QuizDisplayer.headerText Solar 15", "show QuizDisplayCanvas");
+        Assert.DoesNotContain("timeout", intro);
+        Assert.Contains("BodyText \"Three questions\"", intro);
+        player.Run("click QuizDisplayer.nextButton");
+        return player;
+    }
+
+    [Fact]
+    public async Task TakeQuiz()
+    {
+        await using var servers = await Servers.Start();
+        using var player = OpenQuiz(servers);
+        Answer(player, "Largest", 1);
+        Answer(player, "Gas", 0, 2);
+        string closing = Answer(player, "Rocky", 0, 1);
+        Assert.Contains("HeaderText \"6/6\"", closing);
+        Assert.Contains("BodyText \"Thanks for playing\"", closing);
+    }
+
+    [Fact]
+    public async Task QuizScoresExactSetsOncePerQuestion()
+    {
+        await using var servers = await Servers.Start();
+        using var player = OpenQuiz(servers);
+        Answer(player, "Largest", 1);
+        player.Run("click QuizDisplayer.previousButton");
+        Answer(player, "Largest", 1);
+        string subset = Answer(player, "Gas", 0);
+        Assert.Contains("CorrectAnswerText \"Correct Answer: Jupiter, Saturn\"", subset);
+        Assert.Contains("MultiOption(Clone) [on] interactable=false", subset);
+        player.Run("click QuizDisplayer.nextButton");
+        string superset = Answer(player, "Rocky", 0, 1, 2);
+        Assert.Contains("Correct Answer: Mars, Venus", superset);
+        string closing = player.Run("click QuizDisplayer.nextButton", "until QuizDisplayer.headerText / 10", "show QuizDisplayCanvas");
+        Assert.Contains("HeaderText \"2/6\"", closing);
+    }
+
+    /// <summary>Double-clicks the option row and types its text.</summary>
+    static string[] Option(int i, string text)
+    {
+        string row = $"QuizMaker.optionsContainer/#{i}";
+        return new[] { $"click {row}", $"click {row}", $"type {row}/InputField {text}", $"submit {row}/InputField" };
+    }
+
+    static string[] OpenMaker() => new[] { "key space", "key i", "click ImportManager.quizMakerButton" };
+
+    [Fact]
+    public async Task MakeQuiz()
+    {
+        await using var servers = await Servers.Start();
+        string scene = Trip(out string dir, _ => { });
+        using var player = Open(servers, dir, null);
+        player.Run(OpenMaker().Concat(new[] {
+            "type QuizMaker.titleInput Planets", "type QuizMaker.introductionBodyInput All about planets",
+            "click QuizMaker.nextButton", "type QuizMaker.titleInput Gas giants?" })
+            .Concat(Option(0, "Jupiter")).Concat(Option(1, "Saturn")).Concat(Option(2, "Mars")).ToArray());
+        string multi = player.Run("click QuizMaker.multiChoiceButton", "click QuizMaker.optionsContainer/#0",
+            "click QuizMaker.optionsContainer/#1", "click QuizMaker.optionsContainer/#2", "type QuizMaker.pointInput 3", "show QuizMaker.optionsContainer");
+        Assert.Equal(3, Regex.Matches(multi, "MultiMakerOption").Count);
+        player.Run("click QuizMaker.finalizeButton", "type QuizMaker.closureBodyInput Well done", "click QuizMaker.saveButton");
+        Poll(player, "show ContentDots", s => s.Contains("Label \"Planets\""));
+
+        var quiz = JsonNode.Parse(File.ReadAllText(Path.Combine(scene, "Planets", "data.json")));
+        Assert.Equal("All about planets", (string)quiz["introduction"]["body"]);
+        Assert.Equal("Well done", (string)quiz["closure"]["message"]);
+        var q = Assert.Single(quiz["questions"].AsArray());
+        Assert.Equal("{\"questionNumber\":1,\"type\":\"Multiple\",\"question\":\"Gas giants?\",\"options\":[\"Jupiter\",\"Saturn\",\"Mars\"],\"answers\":[\"Jupiter\",\"Saturn\"],\"point\":3}",
+            q.ToJsonString());
+        var content = JsonNode.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(scene), "info.json")))["scenes"][0]["content"];
+        Assert.Equal("Quiz", (string)Assert.Single(content.AsArray())["type"]);
+    }
+
+    [Fact]
+    public async Task QuizMakerSavesOnlyTitledQuizzesWithoutBlankQuestions()
+    {
+        await using var servers = await Servers.Start();
+        string scene = Trip(out string dir, s => Fixtures.Png(s, "cat.png"), ("cat.png", "Media", "A cat", 0.5f, 0));
+        using var player = Open(servers, dir, "cat.png");
+
+        // No title: save writes nothing.
+        player.Run(OpenMaker().Append("click QuizMaker.finalizeButton").Append("click QuizMaker.saveButton").ToArray());
+        Assert.Empty(Directory.GetDirectories(scene));
+
+        // While the maker is open, the dots and the import key do nothing.
+        string blocked = player.Run("tap cat.png", "key i", "click QuizMaker.previousButton", "type QuizMaker.titleInput Moons",
+            "click QuizMaker.nextButton", "click QuizMaker.nextButton", "type QuizMaker.titleInput Moons of Mars?", "show");
+        Assert.DoesNotContain("ContentDisplayerPanel", blocked);
+        Assert.DoesNotContain("Import360SceneButton", blocked);
+        player.Run(Option(0, "Phobos").Concat(Option(1, "Deimos")).Concat(Option(2, "Titan")).ToArray());
+        player.Run("click QuizMaker.multiChoiceButton", "click QuizMaker.optionsContainer/#1");
+        Assert.Equal(2, Regex.Matches(player.Show("QuizMaker.optionsContainer"), @"\[on\]").Count);
+        string single = player.Run("click QuizMaker.singleChoiceButton", "show QuizMaker.optionsContainer");
+        Assert.Single(Regex.Matches(single, @"\[on\]"));
+        player.Run("click QuizMaker.nextButton", "click QuizMaker.finalizeButton", "click QuizMaker.saveButton");
+
+        var questions = JsonNode.Parse(File.ReadAllText(Path.Combine(scene, "Moons", "data.json")))["questions"].AsArray();
+        var q = Assert.Single(questions);
+        Assert.Equal(1, (int)q["questionNumber"]);
+        Assert.Equal("Moons of Mars?", (string)q["question"]);
+        Assert.Equal("Single", (string)q["type"]);
+        Assert.Single(q["answers"].AsArray());
+
+        player.Run("click QuizMaker.closeButton");
+        Poll(player, "show", s => !s.Contains("QuizMakerPanel"));
+        player.Run("key space", "tap cat.png");
+        Poll(player, ShowImage, ImageOpen);
+    }
+}
