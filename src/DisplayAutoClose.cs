@@ -22,7 +22,12 @@ public class DisplayAutoClose : MonoBehaviour
 		}
 		else
 		{
-			Destroy(gameObject);
+			// A later scene's copy takes over with the current setting, so that the scene's toggle,
+			// wired to this copy, reaches the instance in use.
+			autoCloseEnabled = Instance.autoCloseEnabled;
+			Destroy(Instance.gameObject);
+			Instance = this;
+			DontDestroyOnLoad(gameObject);
 		}
 	}
 

@@ -16,6 +16,8 @@ static class Scene0
         Kit.Comp<ModelScale>("ModelScale");
         Kit.Comp<ModuleLoader>("ModuleLoader");
         Kit.Comp<DeviceIdentifier>("DeviceIdentifier");
+        // Its Start fades the screen back in when this scene is loaded from another (the menu's log-out); no buttons here.
+        Kit.Comp<SceneTransition>("SceneTransition");
 
         var canvas = Kit.Canvas("Canvas").transform;
 

@@ -107,9 +107,14 @@ namespace TMPro
 
         [SerializeField] private List<OptionData> m_Options = new List<OptionData>();
         [SerializeField] private int m_Value;
+        [SerializeField] private TMP_Text m_CaptionText;
         public UnityEvent<int> onValueChanged = new UnityEvent<int>();
 
         public List<OptionData> options { get => m_Options; set => m_Options = value ?? new List<OptionData>(); }
+
+        /// <summary>The text that shows the selected option; kept up to date as the value or the options change.</summary>
+        public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
+        public void RefreshShownValue() { if (m_CaptionText != null) m_CaptionText.text = m_Value < m_Options.Count ? m_Options[m_Value].text : ""; }
 
         /// <summary>The selected option's index, clamped to the options; onValueChanged is raised when it changes.</summary>
         public int value { get => m_Value; set => Set(value, true); }
@@ -120,10 +125,11 @@ namespace TMPro
             v = Math.Clamp(v, 0, Math.Max(0, m_Options.Count - 1));
             if (m_Value == v) return;
             m_Value = v;
+            RefreshShownValue();
             if (notify) onValueChanged.Invoke(v);
         }
 
-        public void ClearOptions() { m_Options.Clear(); m_Value = 0; }
-        public void AddOptions(List<string> options) { foreach (var o in options) m_Options.Add(new OptionData(o)); }
+        public void ClearOptions() { m_Options.Clear(); m_Value = 0; RefreshShownValue(); }
+        public void AddOptions(List<string> options) { foreach (var o in options) m_Options.Add(new OptionData(o)); RefreshShownValue(); }
     }
 }
