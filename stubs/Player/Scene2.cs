@@ -141,10 +141,10 @@ static class Scene2
         var shot = Kit.Comp<ScreenshotManager>("ScreenshotManager");
         var rightMenu = Kit.Comp<RightClickMenu>("RightClickMenu");
         var escape = Kit.Comp<EscapeMenu>("EscapeMenu");
-        var editor = Kit.Comp<EditorManager>("EditorManager");
+        // No EditorManager here: the one made before scene 0 loads (kept across loads) is EditorManager.Instance.
         Kit.Comp<ScenePreloader>("ScenePreloader");
 
-        // Main canvas: simulation name, upload and its progress, mode banner, scene list (left), content list (right).
+        // Main canvas: simulation name, upload and its progress, scene list (left), content list (right).
         var ui = Kit.Canvas("MainCanvas").transform;
         var nameButton = Btn("SimulationNameButton", ui, "", 0, 490, 500, 70);
         Kit.Set(rename, "simulationNameButton", nameButton);
@@ -158,10 +158,6 @@ static class Scene2
         Kit.Set(upload, "progressBarFill", fill);
         Kit.Set(upload, "progressText", Kit.Label(bar.transform, ""));
         Kit.SetServer(upload, "uploadUrl");
-        var banner = At(Kit.Image("EditorModeObject", ui), 0, 410, 400, 70);
-        Kit.Set(editor, "modeText", Kit.Label(banner.transform, "VIEW MODE"));
-        banner.gameObject.SetActive(false);
-        Kit.Set(editor, "editorModeObject", banner.gameObject);
 
         var scenePanel = At(Kit.Image("ScenePanel", ui), -790, 0, 340, 880).transform;
         var contentPanel = At(Kit.Image("ContentPanel", ui), 790, 0, 340, 880).transform;
