@@ -1,6 +1,4 @@
-using System.Diagnostics;
 using System.Globalization;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -22,7 +20,7 @@ public class ContentViewerTests
     {
         string root = Fixtures.Simulation(dir = PlayerProcess.TempDir(), "Trip_1", "Trip", "Beach", "Forest");
         string infoPath = Path.Combine(root, "info.json");
-        var info = JsonNode.Parse(File.ReadAllText(infoPath));
+        var info = Fixtures.Info(root);
         info["scenes"][0]["content"] = new JsonArray(items.Select(i => (JsonNode)new JsonObject
         {
             ["name"] = i.name, ["icon"] = "", ["type"] = i.type, ["description"] = i.desc,
@@ -43,16 +41,6 @@ public class ContentViewerTests
         return player;
     }
 
-    /// <summary>Runs the command until what it prints satisfies ok.</summary>
-    static string Poll(PlayerProcess p, string cmd, Func<string, bool> ok, int seconds = 30)
-    {
-        var clock = Stopwatch.StartNew();
-        string s;
-        while (!ok(s = p.Run(cmd)))
-            if (clock.Elapsed.TotalSeconds > seconds) throw new Xunit.Sdk.XunitException($"'{cmd}' never matched:\n{s}");
-        return s;
-    }
-
     static float Value(string shown) => Regex.Match(shown, @"Slider value=([\d.]+)") is { Success: true } m
         ? float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : throw new Xunit.Sdk.XunitException(shown);
 
@@ -68,16 +56,16 @@ public class ContentViewerTests
         using var player = Open(servers, dir, "cat.jpg");
 
         Assert.DoesNotContain("timeout", player.Run("tap cat.jpg", "until MediaContentDisplayer.descriptionText sleepy 15"));
-        string shown = Poll(player, ShowImage, ImageOpen);
+        string shown = player.RunUntil(ImageOpen, 30, ShowImage);
         Assert.Contains("DisplayImage sprite=160x90", shown);
         Assert.Contains("DescriptionText \"A sleepy cat\"", shown);
         player.Run("click MediaContentDisplayer.closeButton");
-        Poll(player, ShowImage, ImageClosed);
+        player.RunUntil(ImageClosed, 30, ShowImage);
 
         player.Run("tap cat.jpg");
-        Poll(player, ShowImage, ImageOpen);
+        player.RunUntil(ImageOpen, 30, ShowImage);
         player.Run("key escape");
-        Poll(player, ShowImage, ImageClosed);
+        player.RunUntil(ImageClosed, 30, ShowImage);
     }
 
     [Theory]
@@ -90,11 +78,11 @@ public class ContentViewerTests
         using var player = Open(servers, dir, "cat.png",
             autoClose ? new string[0] : new[] { "click MenuManager.tabs[3].button", "click AutoCloseToggle", "click MenuManager.tabs[0].button" });
         player.Run("tap cat.png");
-        Poll(player, ShowImage, ImageOpen);
+        player.RunUntil(ImageOpen, 30, ShowImage);
 
         // A drag that starts left of the centred panel turns the view 60 degrees.
         player.Run("mouse 100 540", "press", "mouse 250 540", "mouse 400 540", "release");
-        if (autoClose) Poll(player, ShowImage, ImageClosed);
+        if (autoClose) player.RunUntil(ImageClosed, 30, ShowImage);
         else Assert.True(ImageOpen(player.Run("wait 1", ShowImage)));
     }
 
@@ -106,10 +94,10 @@ public class ContentViewerTests
         using var player = Open(servers, dir, "song.wav");
 
         player.Run("tap song.wav");
-        Poll(player, "show song.wav", s => s.Contains("PlayImage sprite=pauseSprite") && Value(s) > 0);
+        player.RunUntil(s => s.Contains("PlayImage sprite=pauseSprite") && Value(s) > 0, 30, "show song.wav");
         player.Run("slide song.wav/Slider 0.8");
         Assert.InRange(Value(player.Show("song.wav")), 0.8f, 1f);
-        string end = Poll(player, "show song.wav", s => s.Contains("sprite=playSprite"));
+        string end = player.RunUntil(s => s.Contains("sprite=playSprite"), 30, "show song.wav");
         Assert.Equal(0, Value(end));
     }
 
@@ -121,13 +109,13 @@ public class ContentViewerTests
         using var player = Open(servers, dir, "song.wav");
 
         player.Run("tap song.wav");
-        Poll(player, "show song.wav", s => s.Contains("sprite=pauseSprite") && Value(s) > 0);
+        player.RunUntil(s => s.Contains("sprite=pauseSprite") && Value(s) > 0, 30, "show song.wav");
         string paused = player.Run("tap song.wav", "show song.wav");
         Assert.Contains("PlayImage sprite=playSprite", paused);
         // Paused, the position stays while time passes.
         Assert.Equal(Value(paused), Value(player.Run("wait 1", "show song.wav")));
         player.Run("tap song.wav");
-        Poll(player, "show song.wav", s => s.Contains("sprite=pauseSprite") && Value(s) > Value(paused));
+        player.RunUntil(s => s.Contains("sprite=pauseSprite") && Value(s) > Value(paused), 30, "show song.wav");
     }
 
     [Fact]
@@ -138,12 +126,12 @@ public class ContentViewerTests
         using var player = Open(servers, dir, "ship.glb");
 
         player.Run("tap ship.glb");
-        string shown = Poll(player, "show ModelDisplayerCanvas", s => s.Contains("Mast"));
+        string shown = player.RunUntil(s => s.Contains("Mast"), 30, "show ModelDisplayerCanvas");
         Assert.Matches(@"ModelContainer\n\s+LoadedModel\n\s+Hull\n\s+Mast", shown);
         Assert.DoesNotContain("ScaleInput", shown);
 
         player.Run("key space");
-        Poll(player, "show ModelDisplayerCanvas", s => s.Contains("ScaleInput input=\"1.00\""));
+        player.RunUntil(s => s.Contains("ScaleInput input=\"1.00\""), 30, "show ModelDisplayerCanvas");
         shown = player.Run("type ModelContentDisplayer.scaleInput 2.5", "submit ModelContentDisplayer.scaleInput",
             "click ModelContentDisplayer.backgroundToggle", "show ModelDisplayerCanvas");
         Assert.Contains("LoadedModel scale=(2.5,2.5,2.5)", shown);
@@ -152,15 +140,15 @@ public class ContentViewerTests
 
         // Reopened in view mode, the stored scale applies and the backdrop is back.
         player.Run("click ModelContentDisplayer.closeButton", "key space");
-        Poll(player, "show", s => !s.Contains("ModelDisplayerCanvas"));
+        player.RunUntil(s => !s.Contains("ModelDisplayerCanvas"), 30, "show");
         player.Run("tap ship.glb");
-        shown = Poll(player, "show ModelDisplayerCanvas", s => s.Contains("LoadedModel scale=(2.5,2.5,2.5)"));
+        shown = player.RunUntil(s => s.Contains("LoadedModel scale=(2.5,2.5,2.5)"), 30, "show ModelDisplayerCanvas");
         Assert.Contains("Mast", shown);
         Assert.DoesNotContain("disabled", shown);
     }
 
-    static double Scale(string root, string name) => JsonDocument.Parse(File.ReadAllText(Path.Combine(root, "ModelScale.json")))
-        .RootElement.GetProperty("entries").EnumerateArray().Single(e => e.GetProperty("name").GetString() == name).GetProperty("scale").GetDouble();
+    static double Scale(string root, string name) => (double)Fixtures.Json(Path.Combine(root, "ModelScale.json"))["entries"].AsArray()
+        .Single(e => (string)e["name"] == name)["scale"];
 
     [Fact]
     public async Task ModelScaleIsClamped()
@@ -169,7 +157,7 @@ public class ContentViewerTests
         string scene = Trip(out string dir, s => Fixtures.Glb(s, "ship.glb", "Hull"), ("ship.glb", "Model", "", 0.3f, -0.2f));
         using var player = Open(servers, dir, "ship.glb");
         player.Run("tap ship.glb");
-        Poll(player, "show ModelDisplayerCanvas", s => s.Contains("Hull"));
+        player.RunUntil(s => s.Contains("Hull"), 30, "show ModelDisplayerCanvas");
         player.Run("key space");
         foreach (var (typed, shown, stored) in new[] { ("25", "10.00", 10.0), ("0.01", "0.10", 0.1), ("3", "3.00", 3.0) })
         {
@@ -248,15 +236,15 @@ public class ContentViewerTests
             "click QuizMaker.optionsContainer/#1", "click QuizMaker.optionsContainer/#2", "type QuizMaker.pointInput 3", "show QuizMaker.optionsContainer");
         Assert.Equal(3, Regex.Matches(multi, "MultiMakerOption").Count);
         player.Run("click QuizMaker.finalizeButton", "type QuizMaker.closureBodyInput Well done", "click QuizMaker.saveButton");
-        Poll(player, "show ContentDots", s => s.Contains("Label \"Planets\""));
+        player.RunUntil(s => s.Contains("Label \"Planets\""), 30, "show ContentDots");
 
-        var quiz = JsonNode.Parse(File.ReadAllText(Path.Combine(scene, "Planets", "data.json")));
+        var quiz = Fixtures.Json(Path.Combine(scene, "Planets", "data.json"));
         Assert.Equal("All about planets", (string)quiz["introduction"]["body"]);
         Assert.Equal("Well done", (string)quiz["closure"]["message"]);
         var q = Assert.Single(quiz["questions"].AsArray());
         Assert.Equal("{\"questionNumber\":1,\"type\":\"Multiple\",\"question\":\"Gas giants?\",\"options\":[\"Jupiter\",\"Saturn\",\"Mars\"],\"answers\":[\"Jupiter\",\"Saturn\"],\"point\":3}",
             q.ToJsonString());
-        var content = JsonNode.Parse(File.ReadAllText(Path.Combine(Path.GetDirectoryName(scene), "info.json")))["scenes"][0]["content"];
+        var content = Fixtures.Info(Path.GetDirectoryName(scene))["scenes"][0]["content"];
         Assert.Equal("Quiz", (string)Assert.Single(content.AsArray())["type"]);
     }
 
@@ -283,7 +271,7 @@ public class ContentViewerTests
         Assert.Single(Regex.Matches(single, @"\[on\]"));
         player.Run("click QuizMaker.nextButton", "click QuizMaker.finalizeButton", "click QuizMaker.saveButton");
 
-        var questions = JsonNode.Parse(File.ReadAllText(Path.Combine(scene, "Moons", "data.json")))["questions"].AsArray();
+        var questions = Fixtures.Json(Path.Combine(scene, "Moons", "data.json"))["questions"].AsArray();
         var q = Assert.Single(questions);
         Assert.Equal(1, (int)q["questionNumber"]);
         Assert.Equal("Moons of Mars?", (string)q["question"]);
@@ -291,8 +279,8 @@ public class ContentViewerTests
         Assert.Single(q["answers"].AsArray());
 
         player.Run("click QuizMaker.closeButton");
-        Poll(player, "show", s => !s.Contains("QuizMakerPanel"));
+        player.RunUntil(s => !s.Contains("QuizMakerPanel"), 30, "show");
         player.Run("key space", "tap cat.png");
-        Poll(player, ShowImage, ImageOpen);
+        player.RunUntil(ImageOpen, 30, ShowImage);
     }
 }

@@ -1,5 +1,6 @@
 using System.Numerics;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using SharpGLTF.Schema2;
 using StbImageWriteSharp;
 
@@ -53,6 +54,12 @@ public static class Fixtures
         model.SaveGLB(path);
         return path;
     }
+
+    /// <summary>Reads a JSON file.</summary>
+    public static JsonNode Json(string path) => JsonNode.Parse(File.ReadAllText(path));
+
+    /// <summary>Reads the info.json of a simulation folder.</summary>
+    public static JsonNode Info(string folder) => Json(Path.Combine(folder, "info.json"));
 
     /// <summary>
     /// Writes persistentDataPath/Content/&lt;folder&gt; as the app saves a simulation: scene_N folders

@@ -86,6 +86,20 @@ public sealed class PlayerProcess : IDisposable
 
     public string Run(params string[] commands) => Run(120, commands);
 
+    /// <summary>
+    /// Repeats the commands until what they print satisfies ok and returns that output; fails with the
+    /// last output once `seconds` have passed.
+    /// </summary>
+    public string RunUntil(Func<string, bool> ok, int seconds, params string[] commands)
+    {
+        var clock = Stopwatch.StartNew();
+        string printed;
+        while (!ok(printed = Run(commands)))
+            if (clock.Elapsed.TotalSeconds > seconds)
+                throw new Xunit.Sdk.XunitException($"'{string.Join("', '", commands)}' never matched in {seconds} s:\n{printed}");
+        return printed;
+    }
+
     /// <summary>Sends `show` and returns what it printed.</summary>
     public string Show(string target = "") => Run(("show " + target).Trim());
 

@@ -24,13 +24,11 @@ public class LibraryTests
 
     static async Task<JsonNode> Json(HttpResponseMessage r) => JsonNode.Parse(await r.EnsureSuccessStatusCode().Content.ReadAsStringAsync());
 
-    static JsonNode Info(string folder) => JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "info.json")));
-
     /// <summary>A local simulation (scenes Beach, Forest) with the given key and version.</summary>
     static string Local(string dataDir, string folder, string name, string key = "", string version = "", Action<JsonNode, string> edit = null)
     {
         string root = Fixtures.Simulation(dataDir, folder, name, "Beach", "Forest");
-        var info = Info(root);
+        var info = Fixtures.Info(root);
         info["key"] = key;
         info["version"] = version;
         edit?.Invoke(info, root);
@@ -93,8 +91,8 @@ public class LibraryTests
         Assert.DoesNotContain("timeout", printed);
         Assert.DoesNotContain("DownloadIcon", Item(printed, "Ocean"));
         string folder = Path.Combine(player.DataDir, "Content", "Ocean_1");
-        Assert.Equal(key, (string)Info(folder)["key"]);
-        Assert.Equal("1", (string)Info(folder)["version"]);
+        Assert.Equal(key, (string)Fixtures.Info(folder)["key"]);
+        Assert.Equal("1", (string)Fixtures.Info(folder)["version"]);
         Assert.True(File.Exists(Path.Combine(folder, "scene_2", "Cave.png")));
     }
 
@@ -113,8 +111,8 @@ public class LibraryTests
         Assert.DoesNotContain("timeout", printed);
         Assert.Contains("UpdateButton", Item(printed, "Sea"));
         Assert.DoesNotContain("UpdateButton", Item(printed[printed.LastIndexOf("> show")..], "Ocean"));
-        Assert.Equal(key, (string)Info(folder)["key"]);
-        Assert.Equal("2", (string)Info(folder)["version"]);
+        Assert.Equal(key, (string)Fixtures.Info(folder)["key"]);
+        Assert.Equal("2", (string)Fixtures.Info(folder)["version"]);
         Assert.True(File.Exists(Path.Combine(folder, "scene_1", "Reef.png")));
         Assert.False(File.Exists(Path.Combine(folder, "scene_1", "Beach.png")));
     }
@@ -174,7 +172,7 @@ public class LibraryTests
 
         string folder = Assert.Single(Directory.GetDirectories(Path.Combine(player.DataDir, "Content")));
         Assert.Matches(@"Rocks_\d{8}_\d{6}$", folder);
-        var info = Info(folder);
+        var info = Fixtures.Info(folder);
         Assert.Equal(("Rocks", "Science", 10, "default.jpg", ""), ((string)info["name"], (string)info["subject"], (int)info["year"], (string)info["thumbnail"], (string)info["key"]));
         Assert.Equal("Science, Systems & Nature", (string)info["topics"].AsArray().Single());
         Assert.Equal(File.ReadAllBytes(pic), File.ReadAllBytes(Path.Combine(folder, "default.jpg")));
@@ -222,13 +220,13 @@ public class LibraryTests
 
         string folder = Directory.GetDirectories(Path.Combine(player.DataDir, "Content"), "Rocks_*").Single();
         string thumb = Path.Combine(folder, "thumbnail.jpg");
-        Eventually(() => (string)Info(folder)["thumbnail"] == "thumbnail.jpg" && File.Exists(thumb), "screenshot thumbnail");
+        Eventually(() => (string)Fixtures.Info(folder)["thumbnail"] == "thumbnail.jpg" && File.Exists(thumb), "screenshot thumbnail");
         Assert.Equal(new byte[] { 0xFF, 0xD8 }, File.ReadAllBytes(thumb)[..2]);
         Assert.Empty(Directory.GetFiles(folder, "default.*"));
-        Assert.Equal("", (string)Info(folder)["key"] ?? "");
+        Assert.Equal("", (string)Fixtures.Info(folder)["key"] ?? "");
 
         player.Run("click RenameSimulationName.simulationNameButton", "type RenameSimulationName.simulationNameInput Rocks2",
             "submit RenameSimulationName.simulationNameInput");
-        Assert.Equal("", (string)Info(folder)["key"] ?? "");
+        Assert.Equal("", (string)Fixtures.Info(folder)["key"] ?? "");
     }
 }

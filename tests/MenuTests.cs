@@ -11,17 +11,6 @@ public class MenuTests
 {
     const string Report = "{\"type\":\"message\",\"data\":{\"type\":\"content_downloaded\"}}";
 
-    /// <summary>Repeats the commands until their output satisfies ok; returns that output.</summary>
-    static string Poll(PlayerProcess p, Func<string, bool> ok, int seconds, params string[] commands)
-    {
-        for (var sw = Stopwatch.StartNew(); ; )
-        {
-            string o = p.Run(commands);
-            if (ok(o)) return o;
-            if (sw.Elapsed.TotalSeconds > seconds) throw new Xunit.Sdk.XunitException("condition not met:\n" + o);
-        }
-    }
-
     static PlayerProcess Menu(Servers s, string dir = null) => new PlayerProcess(s.Url, dir).SignIn();
 
     [Fact]
@@ -70,7 +59,7 @@ public class MenuTests
         Assert.Contains("\"action\":\"start\"", await ben.WaitFor("\"start\""));
 
         await ben.DisposeAsync();
-        Poll(player, o => o.Contains("Text (TMP) \"Ben\""), 30, "show Dashboard.studentContent");
+        player.RunUntil(o => o.Contains("Text (TMP) \"Ben\""), 30, "show Dashboard.studentContent");
 
         string ended = player.Run("click Dashboard.endSessionButton", "show MenuManager.tabs[2].content");
         await ada.WaitFor("session_ended");
@@ -174,7 +163,7 @@ public class MenuTests
         string dir = PlayerProcess.TempDir();
         string sim = Fixtures.Simulation(dir, "Trip", "Trip", "Sky");
         Fixtures.Png(Path.Combine(sim, "scene_1"), "pic.png", 32, 32);
-        var info = JsonNode.Parse(File.ReadAllText(Path.Combine(sim, "info.json")));
+        var info = Fixtures.Info(sim);
         info["scenes"][0]["content"] = JsonNode.Parse("[{\"name\":\"pic.png\",\"icon\":\"\",\"type\":\"Media\",\"description\":\"A picture\",\"location\":[0,0,1],\"rotations\":[0,0,0],\"scale\":1}]");
         File.WriteAllText(Path.Combine(sim, "info.json"), info.ToJsonString());
         string[] open = { "click MenuManager.tabs[0].button", "until GetSimulation.listParent Trip 20", "click SimulationPrefab",
@@ -186,7 +175,7 @@ public class MenuTests
         using (var player = Menu(servers, dir))
         {
             Assert.DoesNotContain("timeout", player.Run(open));
-            Poll(player, o => !o.Contains("ContentDisplayerPanel"), 10, "show MediaContentDisplayer.canvas");
+            player.RunUntil(o => !o.Contains("ContentDisplayerPanel"), 10, "show MediaContentDisplayer.canvas");
 
             // Second visit of the menu: its toggle still reaches the setting in use.
             string off = player.Run(back.Concat(new[] { "click AutoCloseToggle", "select WindowModeDropdown 1", "show SettingsContent" })
@@ -214,7 +203,7 @@ public class MenuTests
         string leaving = player.Run("click SceneTransition.sceneButtons[0].button", "show FadeCanvas");
         Assert.Contains("scene: 1", leaving);
         Assert.Matches(@"FadeImage( alpha=0\.\d+)?\r?\n", leaving);
-        string arrived = Poll(player, o => o.Contains("LoginPanel") && o.Contains("FadeImage alpha=0\n"), 30, "show");
+        string arrived = player.RunUntil(o => o.Contains("LoginPanel") && o.Contains("FadeImage alpha=0\n"), 30, "show");
         Assert.Contains("scene: 0", arrived);
         Assert.DoesNotContain("MenuCanvas", arrived);
     }

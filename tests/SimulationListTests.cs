@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Tests;
@@ -11,11 +9,11 @@ public class SimulationListTests
     static PlayerProcess Open(Servers servers, params string[] scenes)
     {
         string data = PlayerProcess.TempDir();
-        string info = Path.Combine(Fixtures.Simulation(data, "Trip_1", "Trip", scenes), "info.json");
-        var json = JsonNode.Parse(File.ReadAllText(info));
+        string folder = Fixtures.Simulation(data, "Trip_1", "Trip", scenes);
+        var json = Fixtures.Info(folder);
         json["key"] = "k-1";
         json["version"] = "3";
-        File.WriteAllText(info, json.ToJsonString());
+        File.WriteAllText(Path.Combine(folder, "info.json"), json.ToJsonString());
         var player = new PlayerProcess(servers.Url, data);
         try
         {
@@ -39,24 +37,14 @@ public class SimulationListTests
     }
 
     static string Sim(PlayerProcess p, string sub = "") => Path.Combine(p.DataDir, "Content", "Trip_1", sub);
-    static JsonElement Info(PlayerProcess p) => JsonDocument.Parse(File.ReadAllText(Sim(p, "info.json"))).RootElement;
-    static JsonElement Scene(PlayerProcess p, int i) => Info(p).GetProperty("scenes")[i];
-    static string[] Hotspots(JsonElement scene) => scene.GetProperty("hotspots").EnumerateArray()
-        .Select(h => $"{h.GetProperty("name").GetString()}>{h.GetProperty("targetSceneIndex").GetInt32()}").ToArray();
-    static string[] Content(JsonElement scene) => scene.GetProperty("content").EnumerateArray()
-        .Select(c => $"{c.GetProperty("name").GetString()}:{c.GetProperty("type").GetString()}").ToArray();
+    static JsonNode Info(PlayerProcess p) => Fixtures.Info(Sim(p));
+    static JsonNode Scene(PlayerProcess p, int i) => Info(p)["scenes"][i];
+    static string[] Hotspots(JsonNode scene) => scene["hotspots"].AsArray()
+        .Select(h => $"{(string)h["name"]}>{(int)h["targetSceneIndex"]}").ToArray();
+    static string[] Content(JsonNode scene) => scene["content"].AsArray()
+        .Select(c => $"{(string)c["name"]}:{(string)c["type"]}").ToArray();
     static string[] Files(PlayerProcess p, int n) =>
         Directory.GetFiles(Sim(p, $"scene_{n}")).Select(Path.GetFileName).Order(StringComparer.Ordinal).ToArray();
-
-    /// <summary>Repeats `show target` until it satisfies ok (or fails after the timeout).</summary>
-    static string ShowUntil(PlayerProcess p, string target, Func<string, bool> ok, int seconds = 20)
-    {
-        var clock = Stopwatch.StartNew();
-        string shown;
-        while (!ok(shown = p.Show(target)))
-            if (clock.Elapsed.TotalSeconds > seconds) throw new Xunit.Sdk.XunitException($"show {target}:\n{shown}");
-        return shown;
-    }
 
     static string Titles(string shown) => string.Join(",", shown.Split('\n')
         .Select(l => l.Trim()).Where(l => l.StartsWith("Title \"")).Select(l => l[7..^1]));
@@ -73,24 +61,24 @@ public class SimulationListTests
             $"file {Fixtures.Wav(media, "bird.wav")}", "click Import360Content.importButton",
             $"file {Fixtures.Glb(media, "rock.glb", "Rock")}", "click Import360Content.importButton"));
 
-        string dots = ShowUntil(player, "ContentDots", s => s.Contains("rock.glb"));
+        string dots = player.RunUntil(s => s.Contains("rock.glb"), 20, "show ContentDots");
         Assert.Matches("tree.png\\s+Icon.*\\s+Label \"tree\"[\\s\\S]*bird.wav[\\s\\S]*Label \"bird\"[\\s\\S]*Label \"rock\"", dots);
-        Assert.Equal("tree,bird,rock", Titles(ShowUntil(player, "ContentPanel", s => s.Contains("\"rock\""))));
+        Assert.Equal("tree,bird,rock", Titles(player.RunUntil(s => s.Contains("\"rock\""), 20, "show ContentPanel")));
         Assert.Equal(new[] { "bird.wav", "forest.png", "rock.glb", "tree.png" }, Files(player, 1));
 
         var info = Info(player);
-        var scene = info.GetProperty("scenes")[0];
+        var scene = info["scenes"][0];
         Assert.Equal(new[] { "tree.png:Media", "bird.wav:Audio", "rock.glb:Model" }, Content(scene));
-        var at = scene.GetProperty("content").EnumerateArray()
-            .Select(c => c.GetProperty("location").EnumerateArray().Select(v => v.GetSingle()).ToArray()).ToArray();
+        var at = scene["content"].AsArray()
+            .Select(c => c["location"].AsArray().Select(v => (float)v).ToArray()).ToArray();
         Assert.All(at, l => Assert.Equal(at[0], l));
         Assert.Equal(1f, MathF.Sqrt(at[0].Sum(v => v * v)), 3);
         Assert.True(MathF.Abs(at[0][0]) > 0.1f, "the view turned, so the content is not straight ahead");
-        Assert.Equal("k-1", info.GetProperty("key").GetString());
-        Assert.Equal("3", info.GetProperty("version").GetString());
-        Assert.Equal("user:1", info.GetProperty("owner").GetString());
-        Assert.Equal(new[] { "Earth" }, info.GetProperty("topics").EnumerateArray().Select(t => t.GetString()));
-        Assert.Equal("Science", info.GetProperty("subject").GetString());
+        Assert.Equal("k-1", (string)info["key"]);
+        Assert.Equal("3", (string)info["version"]);
+        Assert.Equal("user:1", (string)info["owner"]);
+        Assert.Equal(new[] { "Earth" }, info["topics"].AsArray().Select(t => (string)t));
+        Assert.Equal("Science", (string)info["subject"]);
     }
 
     [Fact]
@@ -105,7 +93,7 @@ public class SimulationListTests
         foreach (string file in new[] { tree, tree, tree, Path.Combine(media, "tree.mp3"), Fixtures.Png(media, "forest.png") })
             Ok(player.Run($"file {file}", "click Import360Content.importButton"));
 
-        string list = ShowUntil(player, "ContentPanel", s => s.Contains("forest_2"));
+        string list = player.RunUntil(s => s.Contains("forest_2"), 20, "show ContentPanel");
         Assert.Equal("tree,tree_2,tree_3,tree_4,forest_2", Titles(list));
         Assert.Equal(new[] { "forest.png", "forest_2.png", "tree.png", "tree_2.png", "tree_3.png", "tree_4.mp3" },
             Files(player, 1));
@@ -124,7 +112,7 @@ public class SimulationListTests
             "until LoadSimulationData.notificationPanel \"You need to upload the first scene before doing this\" 10"));
         Assert.DoesNotContain("dialog:", printed);
         Assert.False(Directory.Exists(Sim(player, "scene_1")));
-        Assert.Equal(0, Info(player).GetProperty("scenes").GetArrayLength());
+        Assert.Empty(Info(player)["scenes"].AsArray());
     }
 
     [Fact]
@@ -134,31 +122,31 @@ public class SimulationListTests
         using var player = Open(servers, "forest", "river", "cave", "lake");
 
         Ok(player.Run("click SceneItemPrefab[1].itemButton"));
-        ShowUntil(player, "Hotspots", s => s.Contains("Label \"forest\"") && !s.Contains("Label \"river\""));
+        player.RunUntil(s => s.Contains("Label \"forest\"") && !s.Contains("Label \"river\""), 20, "show Hotspots");
 
         Ok(player.Run("click SceneItemPrefab[2].renameButton", "type SceneItemPrefab[2].titleInput canyon",
             "submit SceneItemPrefab[2].titleInput"));
         Assert.Equal("forest,river,canyon,lake", Titles(player.Show("ScenePanel")));
         Assert.Contains("Label \"canyon\"", player.Show("Hotspots"));
-        Assert.Equal("canyon", Scene(player, 2).GetProperty("sceneName").GetString());
+        Assert.Equal("canyon", (string)Scene(player, 2)["sceneName"]);
         foreach (int i in new[] { 0, 1, 3 }) Assert.Contains("canyon>2", Hotspots(Scene(player, i)));
 
         Ok(player.Run($"file {Fixtures.Jpg(PlayerProcess.TempDir(), "dune.jpg")}", "click SceneItemPrefab[3].replaceButton"));
         Assert.Equal(new[] { "dune.jpg" }, Files(player, 4));
-        Assert.Equal("dune.jpg", Scene(player, 3).GetProperty("skybox").GetString());
+        Assert.Equal("dune.jpg", (string)Scene(player, 3)["skybox"]);
         Assert.Contains("sprite=64x32", player.Show("SceneItemPrefab[3]"));
 
         Ok(player.Run("click SceneItemPrefab[0].hotspotButton"));
         Assert.Contains("sprite=unlinkedSprite", player.Show("SceneItemPrefab[0].hotspotButton"));
         Assert.Equal(new[] { "canyon>2", "lake>3" }, Hotspots(Scene(player, 1)));
-        ShowUntil(player, "Hotspots", s => !s.Contains("forest"));
+        player.RunUntil(s => !s.Contains("forest"), 20, "show Hotspots");
         Ok(player.Run("click SceneItemPrefab[0].hotspotButton"));
         Assert.Contains("sprite=linkedSprite", player.Show("SceneItemPrefab[0].hotspotButton"));
         Assert.Equal(new[] { "canyon>2", "lake>3", "forest>0" }, Hotspots(Scene(player, 1)));
-        ShowUntil(player, "Hotspots", s => s.Contains("Label \"forest\""));
+        player.RunUntil(s => s.Contains("Label \"forest\""), 20, "show Hotspots");
 
         Ok(player.Run("click SceneItemPrefab[0].deleteButton"));
-        ShowUntil(player, "ScenePanel", s => Titles(s) == "river,canyon,lake");
+        player.RunUntil(s => Titles(s) == "river,canyon,lake", 20, "show ScenePanel");
         Assert.Equal(new[] { "river.png" }, Files(player, 1));
         Assert.Equal(new[] { "cave.png" }, Files(player, 2));
         Assert.Equal(new[] { "dune.jpg" }, Files(player, 3));
@@ -189,18 +177,18 @@ public class SimulationListTests
         Ok(player.Run("click ContentItemPrefab[0].renameButton", "type ContentItemPrefab[0].titleInput b",
             "submit ContentItemPrefab[0].titleInput",
             "until LoadSimulationData.notificationPanel \"Name 'b' already exists. Reverted to 'cat'\" 10"));
-        Assert.Equal("cat,b", Titles(ShowUntil(player, "ContentPanel", s => Titles(s) == "cat,b")));
+        Assert.Equal("cat,b", Titles(player.RunUntil(s => Titles(s) == "cat,b", 20, "show ContentPanel")));
         Assert.Equal(new[] { "b.wav", "cat.png", "forest.png" }, Files(player, 1));
         Assert.Equal(new[] { "cat.png:Media", "b.wav:Audio" }, Content(Scene(player, 0)));
 
         Ok(player.Run($"file {Fixtures.Jpg(media, "photo.jpg")}", "click ContentItemPrefab[0].replaceButton"));
-        ShowUntil(player, "ContentDots", s => s.Contains("cat.jpg"));
+        player.RunUntil(s => s.Contains("cat.jpg"), 20, "show ContentDots");
         Assert.Equal(new[] { "b.wav", "cat.jpg", "forest.png" }, Files(player, 1));
         Assert.Equal(new[] { "cat.jpg:Media", "b.wav:Audio" }, Content(Scene(player, 0)));
 
         Ok(player.Run("click ContentItemPrefab[1].deleteButton"));
-        Assert.Equal("cat", Titles(ShowUntil(player, "ContentPanel", s => !s.Contains("\"b\""))));
-        ShowUntil(player, "ContentDots", s => !s.Contains("b.wav"));
+        Assert.Equal("cat", Titles(player.RunUntil(s => !s.Contains("\"b\""), 20, "show ContentPanel")));
+        player.RunUntil(s => !s.Contains("b.wav"), 20, "show ContentDots");
         Assert.Equal(new[] { "cat.jpg", "forest.png" }, Files(player, 1));
         Assert.Equal(new[] { "cat.jpg:Media" }, Content(Scene(player, 0)));
     }
@@ -224,7 +212,7 @@ public class SimulationListTests
         Ok(player.Run($"file {Fixtures.Jpg(media, "photo.jpg")}", "rightclick ContentItemPrefab[0]", "click RightClickMenu.replaceButton"));
         Assert.Equal(new[] { "forest.png", "leaf.jpg" }, Files(player, 1));
         Ok(player.Run("rightclick ContentItemPrefab[0]", "click RightClickMenu.deleteButton"));
-        ShowUntil(player, "ContentPanel", s => Titles(s) == "");
+        player.RunUntil(s => Titles(s) == "", 20, "show ContentPanel");
         Assert.Equal(new[] { "forest.png" }, Files(player, 1));
         Assert.Empty(Content(Scene(player, 0)));
 

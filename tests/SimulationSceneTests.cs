@@ -17,7 +17,7 @@ public class SimulationSceneTests
     {
         string data = PlayerProcess.TempDir();
         root = Fixtures.Simulation(data, "Trip", "Field trip", scenes);
-        var info = JsonNode.Parse(File.ReadAllText(Path.Combine(root, "info.json")));
+        var info = Fixtures.Info(root);
         var dots = new[] { ("Map.png", "Media"), ("Song.wav", "Audio") };
         for (int i = 0; i < scenes.Length; i++)
         {
@@ -37,18 +37,6 @@ public class SimulationSceneTests
         return player;
     }
 
-    static string Show(PlayerProcess player, string target, string pattern)
-    {
-        for (var end = DateTime.Now.AddSeconds(30); DateTime.Now < end; player.Run("wait 0.2"))
-        {
-            string shown = player.Show(target);
-            if (Regex.IsMatch(shown, pattern)) return shown;
-        }
-        throw new Xunit.Sdk.XunitException($"'{pattern}' not shown:\n{player.Output}");
-    }
-
-    static JsonNode Info(string root) => JsonNode.Parse(File.ReadAllText(Path.Combine(root, "info.json")));
-
     static string Hotspots(JsonNode scene) =>
         string.Join(",", scene["hotspots"].AsArray().Select(h => $"{h["name"]}>{h["targetSceneIndex"]}"));
 
@@ -60,7 +48,7 @@ public class SimulationSceneTests
         await using var servers = await Servers.Start();
         using var player = Trip(servers, out _, "Forest", "River");
         Assert.Matches(@"FadeImage\n", opened);
-        Show(player, "FadeCanvas", @"FadeImage alpha=0\n");
+        player.RunUntil(s => Regex.IsMatch(s, @"FadeImage alpha=0\n"), 30, "show FadeCanvas", "wait 0.2");
         string shown = player.Show();
         Assert.Contains("skybox: 128x64", shown);
         Assert.Contains("Label \"River\"", player.Show("Hotspots"));
@@ -109,7 +97,7 @@ public class SimulationSceneTests
         Assert.Contains("Title \"Lake\"", shown);
 
         Assert.True(File.Exists(Path.Combine(root, "scene_3", "Lake.png")));
-        var scenes = Info(root)["scenes"].AsArray();
+        var scenes = Fixtures.Info(root)["scenes"].AsArray();
         Assert.Equal(3, scenes.Count);
         Assert.Equal("Lake.png", (string)scenes[2]["skybox"]);
         Assert.Equal("River>1,Lake>2", Hotspots(scenes[0]));
@@ -131,7 +119,7 @@ public class SimulationSceneTests
             Assert.DoesNotContain("timeout", shown);
         }
         Assert.False(Directory.Exists(Path.Combine(root, "scene_3")));
-        Assert.Equal(2, Info(root)["scenes"].AsArray().Count);
+        Assert.Equal(2, Fixtures.Info(root)["scenes"].AsArray().Count);
     }
 
     [Fact]
@@ -147,10 +135,10 @@ public class SimulationSceneTests
         Assert.DoesNotContain("timeout", created);
 
         string root = Directory.GetDirectories(Path.Combine(player.DataDir, "Content"), "Ocean_*").Single();
-        string shown = Show(player, "", "  video: ");
+        string shown = player.RunUntil(s => Regex.IsMatch(s, "  video: "), 30, "show", "wait 0.2");
         Assert.Contains($"skybox: 4096x2048  video: {Path.Combine(root, "scene_1", "Clip.mp4")}", shown);
         Assert.Contains("Title \"Clip\"", shown);
-        var scene = Info(root)["scenes"].AsArray().Single();
+        var scene = Fixtures.Info(root)["scenes"].AsArray().Single();
         Assert.Equal("Clip.mp4", (string)scene["skybox"]);
         Assert.Empty(scene["hotspots"].AsArray());
     }

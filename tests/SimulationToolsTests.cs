@@ -9,9 +9,7 @@ public class SimulationToolsTests
 {
     const string Note = "UploadManager.notificationPanel";
 
-    static JsonNode Read(string path) => JsonNode.Parse(File.ReadAllText(path));
-    static JsonNode Info(string folder) => Read(Path.Combine(folder, "info.json"));
-    static JsonNode Forest(string folder) => Info(folder)["scenes"][0]["hotspots"][0];
+    static JsonNode Forest(string folder) => Fixtures.Info(folder)["scenes"][0]["hotspots"][0];
 
     static async Task<JsonArray> Contents(Servers servers)
     {
@@ -29,7 +27,7 @@ public class SimulationToolsTests
         File.WriteAllText(Path.Combine(folder, "icons.json"), "{\"icons\":[]}");
         if (prepare != null)
         {
-            var info = Info(folder);
+            var info = Fixtures.Info(folder);
             prepare(folder, info);
             File.WriteAllText(Path.Combine(folder, "info.json"), info.ToJsonString());
         }
@@ -55,7 +53,7 @@ public class SimulationToolsTests
 
         string shown = player.Run("tap Forest", "show Hotspots");
         Assert.Contains("sprite=32x32", shown);
-        var second = Read(Path.Combine(folder, "icons.json"))["icons"][1]["fileName"].ToString();
+        var second = Fixtures.Json(Path.Combine(folder, "icons.json"))["icons"][1]["fileName"].ToString();
         Assert.Equal(second, Forest(folder)["icon"].ToString());
     }
 
@@ -69,7 +67,7 @@ public class SimulationToolsTests
         player.Run("key space", "key i", $"file {Fixtures.Png(dir, "leaf.png")} {Fixtures.Png(dir, "rock.png")} {dir}/notes.txt",
             "click UploadIcons.importButton");
         Assert.Equal(new[] { "leaf.png", "rock.png" }, Directory.GetFiles(Path.Combine(folder, "icons")).Select(Path.GetFileName).Order());
-        var listed = Read(Path.Combine(folder, "icons.json"))["icons"].AsArray().Select(i => i["fileName"].ToString()).Order();
+        var listed = Fixtures.Json(Path.Combine(folder, "icons.json"))["icons"].AsArray().Select(i => i["fileName"].ToString()).Order();
         Assert.Equal(new[] { "leaf.png", "rock.png" }, listed);
     }
 
@@ -83,7 +81,7 @@ public class SimulationToolsTests
             "submit RenameSimulationName.simulationNameInput", "show MainCanvas");
         Assert.Contains("\"Volcano Walk\"", shown);
         Assert.DoesNotContain("SimulationNameInput", shown);
-        Assert.Equal("Volcano Walk", Info(folder)["name"].ToString());
+        Assert.Equal("Volcano Walk", Fixtures.Info(folder)["name"].ToString());
     }
 
     [Fact]
@@ -94,7 +92,7 @@ public class SimulationToolsTests
         Assert.DoesNotContain("timeout", player.Run("click UploadManager.uploadButton", $"until {Note} Upload successfully 60"));
 
         var sim = Assert.Single(await Contents(servers));
-        var info = Info(folder);
+        var info = Fixtures.Info(folder);
         Assert.Equal("Field Trip", sim["metadata"]["name"].ToString());
         Assert.Equal(sim["metadata"]["key"].ToString(), info["key"].ToString());
         Assert.Equal("1", info["version"].ToString());
@@ -113,7 +111,7 @@ public class SimulationToolsTests
         Assert.DoesNotContain("timeout", player.Run("click UploadManager.uploadButton", $"until {Note} Upload successfully 60"));
         Assert.StartsWith("data:image/jpeg;base64,", Assert.Single(await Contents(servers))["thumbnail"].ToString());
         Assert.False(File.Exists(Path.Combine(folder, "thumbnail.jpg")));
-        Assert.Equal("", Info(folder)["thumbnail"].ToString());
+        Assert.Equal("", Fixtures.Info(folder)["thumbnail"].ToString());
     }
 
     [Fact]
@@ -123,7 +121,7 @@ public class SimulationToolsTests
         using var player = Open(servers, out string folder, email: "7_1", password: "");
         Assert.DoesNotContain("timeout", player.Run("click UploadManager.uploadButton", $"until {Note} You can only upload your own simulations"));
         Assert.Empty(await Contents(servers));
-        Assert.Equal("", Info(folder)["key"].ToString());
+        Assert.Equal("", Fixtures.Info(folder)["key"].ToString());
     }
 
     [Fact]
@@ -144,7 +142,7 @@ public class SimulationToolsTests
         using var player = Open(servers, out string folder, (_, info) => { info["owner"] = ""; info["key"] = key; }, "7_1", "");
         Assert.DoesNotContain("timeout", player.Run("click UploadManager.uploadButton", $"until {Note} Upload init failed! 60"));
         Assert.Equal("1", Assert.Single(await Contents(servers))["metadata"]["version"].ToString());
-        Assert.Equal("", Info(folder)["version"].ToString());
+        Assert.Equal("", Fixtures.Info(folder)["version"].ToString());
     }
 
     [Fact]

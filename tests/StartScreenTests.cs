@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
@@ -41,22 +40,17 @@ public class StartScreenTests
     }
 
     /// <summary>What `call TARGET METHOD` printed as its result.</summary>
-    static string Value(PlayerProcess p, string target, string method)
+    static string Value(PlayerProcess p, string target, string method) => Result(p.Run($"call {target} {method}"), p);
+
+    static string Result(string printed, PlayerProcess p)
     {
-        var m = Regex.Match(p.Run($"call {target} {method}"), @"^= (.*)$", RegexOptions.Multiline);
+        var m = Regex.Match(printed, @"^= (.*)$", RegexOptions.Multiline);
         Assert.True(m.Success, p.Output);
         return m.Groups[1].Value.Trim();
     }
 
-    static string NextRefreshToken(PlayerProcess p, string old)
-    {
-        for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 90; p.Run("wait .25"))
-        {
-            string now = Value(p, "SessionManager", "get_RefreshToken");
-            if (now != old) return now;
-        }
-        throw new Xunit.Sdk.XunitException("no refresh:\n" + p.Output);
-    }
+    static string NextRefreshToken(PlayerProcess p, string old) =>
+        Result(p.RunUntil(s => Result(s, p) != old, 90, "call SessionManager get_RefreshToken", "wait .25"), p);
 
     static async Task<HttpStatusCode> Post(string url, object body, string bearer = null)
     {
