@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (serialization rules, Instantiate, JsonUtility): see README.md.
+// Stand-in for UnityEngine (serialization rules, Instantiate, JsonUtility): see the README.md at the repository root.
 #pragma warning disable SYSLIB0050 // TypeAttributes.Serializable / IsNotSerialized: Unity's [Serializable] and [NonSerialized]
 using System;
 using System.Collections;
@@ -209,19 +209,18 @@ namespace UnityEngine
             Read(Parse(json), obj);
             return obj;
         }
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json) || objectToOverwrite == null) return;
-            Read(Parse(json), objectToOverwrite);
-        }
 
         static JObject Parse(string json)
         {
             JToken tok;
-            try { tok = JToken.Parse(json); }
+            try { tok = Load(json); }
             catch (JsonException e) { throw new ArgumentException("JSON parse error: " + e.Message); }
             return tok as JObject ?? throw new ArgumentException("JSON must represent an object type.");
         }
+
+        /// <summary>Strings stay as written: date-like text is not turned into dates.</summary>
+        internal static JToken Load(string json) =>
+            JToken.ReadFrom(new JsonTextReader(new System.IO.StringReader(json)) { DateParseHandling = DateParseHandling.None });
 
         static void Read(JObject jo, object target)
         {

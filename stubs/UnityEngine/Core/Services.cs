@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (time, application, scenes and other services): see README.md.
+// Stand-in for UnityEngine (time, application, scenes and other services): see the README.md at the repository root.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,19 +14,15 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
-        public static float unscaledTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
     }
 
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, Android = 11, LinuxPlayer = 13, LinuxEditor = 16 }
 
     public static class Application
     {
         public static string persistentDataPath { get; internal set; } = Path.GetFullPath("PlayerData");
         public static string version { get; internal set; } = "1.0.0";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static bool isEditor => false;
         public static void Quit() => EngineHost.QuitRequested = true;
         public static void OpenURL(string url) => EngineHost.Print("OpenURL: " + url);
     }
@@ -49,7 +45,7 @@ namespace UnityEngine
             get
             {
                 if (data != null) return data;
-                try { data = System.IO.File.Exists(File) ? JObject.Parse(System.IO.File.ReadAllText(File)) : new JObject(); }
+                try { data = System.IO.File.Exists(File) ? (JObject)JsonUtility.Load(System.IO.File.ReadAllText(File)) : new JObject(); }
                 catch (Exception) { data = new JObject(); }
                 return data;
             }
@@ -76,7 +72,6 @@ namespace UnityEngine
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-        public static bool fullScreen { get => fullScreenMode != FullScreenMode.Windowed; set => fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
     }
 
     public static class SystemInfo
