@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (player loop, lifecycle, scenes): see README.md.
+// Stand-in for UnityEngine (player loop, lifecycle, scenes): see the README.md at the repository root.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -72,8 +72,6 @@ namespace UnityEngine
             else Refresh(c);
         }
         internal static void AdoptScene(Transform t, SceneData s) { foreach (var d in t.DepthFirst(true)) d.gameObject.scene = s; }
-        internal static int RootIndex(Transform t) =>
-            objects.Where(g => g.transform.parent == null && g.scene == t.gameObject.scene).ToList().IndexOf(t.gameObject);
         internal static void DontDestroyOnLoad(Object target)
         {
             var g = target as GameObject ?? (target as Component)?.gameObject;
@@ -253,7 +251,7 @@ namespace UnityEngine
             float real = Math.Min((float)(now - lastFrame), 1f / 3f); // Unity caps a frame at Time.maximumDeltaTime
             lastFrame = now;
             Time.frameCount++;
-            Time.unscaledDeltaTime = real; Time.unscaledTime += real;
+            Time.unscaledDeltaTime = real;
             Time.deltaTime = real * Time.timeScale; Time.time += Time.deltaTime;
 
             UnityEngine.InputSystem.InputHost.OnFrameStart();

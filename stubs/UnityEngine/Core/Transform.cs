@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (transforms, canvases): see README.md.
+// Stand-in for UnityEngine (transforms, canvases): see the README.md at the repository root.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -93,14 +93,12 @@ namespace UnityEngine
             return cur;
         }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
-        public int GetSiblingIndex() => parentT == null ? Engine.RootIndex(this) : parentT.children.IndexOf(this);
         public void SetSiblingIndex(int i)
         {
             if (parentT == null) return;
             parentT.children.RemoveAll(x => ReferenceEquals(x, this));
             parentT.children.Insert(Mathf.Clamp(i, 0, parentT.children.Count), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         internal IEnumerable<Transform> DepthFirst(bool includeInactive)
         {
