@@ -51,7 +51,7 @@ public class Dashboard : MonoBehaviour
 
 
     /// <summary>
-    /// Wires every button of the dashboard, the start-session ones included.
+    /// Wires the dashboard's buttons.
     /// </summary>
     void Start()
     {

@@ -42,7 +42,9 @@ public sealed class PlayerProcess : IDisposable
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
             UseShellExecute = false,
         };
-        info.ArgumentList.Add(Path.Combine(Root, "stubs/Player/bin/Debug/net10.0/Player.dll"));
+        // Built in the tests' own configuration (bin/<configuration>/net10.0).
+        string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
+        info.ArgumentList.Add(Path.Combine(Root, "stubs/Player/bin", configuration, "net10.0/Player.dll"));
         foreach (var a in new[] { "--server", server, "--data", DataDir }.Concat(args)) info.ArgumentList.Add(a);
         process = Process.Start(info);
         process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };

@@ -1,4 +1,4 @@
-// Host stand-in (plays Unity's player): the typed commands, as a user's mouse and keyboard; see README.md.
+// Host stand-in (plays Unity's player): the typed commands, as a user's mouse and keyboard; see the README.md at the repository root.
 using System;
 using System.Collections;
 using System.Collections.Generic;

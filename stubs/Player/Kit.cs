@@ -1,4 +1,4 @@
-// Host stand-in (plays Unity's player): helpers the scene builders use to lay out objects as a scene file would; see README.md.
+// Host stand-in (plays Unity's player): helpers the scene builders use to lay out objects as a scene file would; see the README.md at the repository root.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

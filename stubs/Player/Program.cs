@@ -1,4 +1,4 @@
-// Host stand-in (plays Unity's player): options, the build scenes and the frame loop; see README.md.
+// Host stand-in (plays Unity's player): options, the build scenes and the frame loop; see the README.md at the repository root.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Host stand-in (scene 1 as Unity would load it): see README.md.
+// Host stand-in (scene 1 as Unity would load it): see the README.md at the repository root.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;

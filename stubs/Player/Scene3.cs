@@ -1,4 +1,4 @@
-// Host stand-in (plays Unity's player): build scene 3, the module scene, as its scene file would; see README.md.
+// Host stand-in (plays Unity's player): build scene 3, the module scene, as its scene file would; see the README.md at the repository root.
 using UnityEngine;
 
 static class Scene3

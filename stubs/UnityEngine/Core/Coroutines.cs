@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (coroutines and yield instructions): see README.md.
+// Stand-in for UnityEngine (coroutines and yield instructions): see the README.md at the repository root.
 using System;
 using System.Collections;
 using System.Collections.Generic;

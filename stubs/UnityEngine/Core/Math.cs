@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (value types and maths): see README.md.
+// Stand-in for UnityEngine (value types and maths): see the README.md at the repository root.
 using System;
 
 namespace UnityEngine

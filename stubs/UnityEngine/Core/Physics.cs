@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (camera and physics queries): see README.md.
+// Stand-in for UnityEngine (camera and physics queries): see the README.md at the repository root.
 using System.Linq;
 
 namespace UnityEngine

@@ -1,4 +1,4 @@
-// Stand-in for glTFast's GltfImport (reads .glb with SharpGLTF; builds a GameObject per node, no meshes): see README.md.
+// Stand-in for glTFast's GltfImport (reads .glb with SharpGLTF; builds a GameObject per node, no meshes): see the README.md at the repository root.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's AssetBundle (a stand-in bundle is a zip file) and for Animation/Animator (no motion): see README.md.
+// Stand-in for Unity's AssetBundle (a stand-in bundle is a zip file) and for Animation/Animator (no motion): see the README.md at the repository root.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's audio (AudioSource keeps time without sound; AudioClip length decoded from the file): see README.md.
+// Stand-in for Unity's audio (AudioSource keeps time without sound; AudioClip length decoded from the file): see the README.md at the repository root.
 using System;
 using System.IO;
 using System.Text;

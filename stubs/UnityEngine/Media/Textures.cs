@@ -1,4 +1,4 @@
-// Stand-in for Unity's textures, sprites, materials and sky (pixels kept in memory, no GPU): see README.md.
+// Stand-in for Unity's textures, sprites, materials and sky (pixels kept in memory, no GPU): see the README.md at the repository root.
 using System;
 using System.Collections.Generic;
 using System.IO;

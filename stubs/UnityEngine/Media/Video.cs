@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Video (VideoPlayer without decoding: prepare/frame events only): see README.md.
+// Stand-in for UnityEngine.Video (VideoPlayer without decoding: prepare/frame events only): see the README.md at the repository root.
 using System.IO;
 
 namespace UnityEngine.Video

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Networking (UnityWebRequest on HttpClient): see README.md.
+// Stand-in for UnityEngine.Networking (UnityWebRequest on HttpClient): see the README.md at the repository root.
 using System;
 using System.Collections.Generic;
 using System.IO;

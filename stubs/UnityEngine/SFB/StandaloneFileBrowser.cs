@@ -1,4 +1,4 @@
-// Stand-in for StandaloneFileBrowser (no OS dialog: answers with the paths the host queued): see README.md.
+// Stand-in for StandaloneFileBrowser (no OS dialog: answers with the paths the host queued): see the README.md at the repository root.
 using System.Collections.Generic;
 using UnityEngine;
 

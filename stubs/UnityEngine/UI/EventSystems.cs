@@ -1,4 +1,4 @@
-// Stand-in for Unity's uGUI event system (UnityEngine.EventSystems): see README.md.
+// Stand-in for Unity's uGUI event system (UnityEngine.EventSystems): see the README.md at the repository root.
 using System;
 using System.Collections.Generic;
 using System.Linq;

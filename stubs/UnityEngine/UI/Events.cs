@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Events (UnityEvent, UnityAction): see README.md.
+// Stand-in for Unity's UnityEngine.Events (UnityEvent, UnityAction): see the README.md at the repository root.
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input System package (UnityEngine.InputSystem): see README.md.
+// Stand-in for Unity's Input System package (UnityEngine.InputSystem): see the README.md at the repository root.
 using System;
 using UnityEngine.InputSystem.Controls;
 

@@ -1,4 +1,4 @@
-// Stand-in for TextMeshPro's UI components (TMPro): see README.md.
+// Stand-in for TextMeshPro's UI components (TMPro): see the README.md at the repository root.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

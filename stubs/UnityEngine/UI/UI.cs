@@ -1,4 +1,4 @@
-// Stand-in for Unity's uGUI (UnityEngine.UI): see README.md.
+// Stand-in for Unity's uGUI (UnityEngine.UI): see the README.md at the repository root.
 using System.Collections.Generic;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
