@@ -114,7 +114,9 @@ public class MenuTests
         using var player = Menu(servers);
         foreach (int i in new[] { 0, 3, 1, 2, 0 })
         {
-            string shown = player.Run($"click MenuManager.tabs[{i}].button", "wait 0.4", "show MenuCanvas",
+            // The marks animate; read them until the clicked tab's mark has grown to its full width.
+            player.Run($"click MenuManager.tabs[{i}].button");
+            string shown = player.RunUntil(o => Values(o).FirstOrDefault()?.Contains("width:6.00,") == true, 10, "show MenuCanvas",
                 $"call MenuManager.tabs[{i}].mark get_rect", $"call MenuManager.tabs[{(i + 1) % 4}].mark get_rect");
             var lines = shown.Split('\n').Select(l => l.Trim()).ToList();
             for (int j = 0; j < 4; j++)

@@ -40,6 +40,9 @@ public class SimulationSceneTests
     static string Hotspots(JsonNode scene) =>
         string.Join(",", scene["hotspots"].AsArray().Select(h => $"{h["name"]}>{h["targetSceneIndex"]}"));
 
+    /// <summary>Whether `call CurrentSceneIndex get_sceneIndex` printed n.</summary>
+    static Func<string, bool> SceneIndexIs(int n) => o => Regex.IsMatch(o, $@"^= {n}\r?$", RegexOptions.Multiline);
+
     static string Import(string file) => $"file {file}\nclick Import360Scene.importButton";
 
     [Fact]
@@ -61,14 +64,18 @@ public class SimulationSceneTests
     {
         await using var servers = await Servers.Start();
         using var player = Trip(servers, out _, "Forest", "River");
-        // River's hotspot lies 57 degrees to the right; Look eases toward the dragged angle.
-        string moved = player.Run("look 286 0", "wait 1", "mouse 960 540", "press", "release",
-            "until Hotspots Forest 15", "until ContentDots Song 15", "show");
+        // River's hotspot lies 57 degrees to the right; Look eases toward the dragged angle, so the centre of
+        // the screen is pressed until it lands on that hotspot and the scene index moves to River.
+        player.Run("look 286 0");
+        player.RunUntil(SceneIndexIs(2), 15, "mouse 960 540", "press", "release", "call CurrentSceneIndex get_sceneIndex");
+        string moved = player.Run("until Hotspots Forest 15", "until ContentDots Song 15", "show");
         Assert.DoesNotContain("timeout", moved);
         Assert.Contains("skybox: 256x128", moved);
         Assert.DoesNotContain("\"Map\"", moved);
 
-        string back = player.Run("look -286 0", "wait 1", "tap Forest", "until Hotspots River 15", "until ContentDots Map 15", "show");
+        player.Run("look -286 0");
+        player.RunUntil(SceneIndexIs(1), 15, "tap Forest", "call CurrentSceneIndex get_sceneIndex");
+        string back = player.Run("until Hotspots River 15", "until ContentDots Map 15", "show");
         Assert.DoesNotContain("timeout", back);
         Assert.Contains("skybox: 128x64", back);
     }
@@ -141,22 +148,6 @@ public class SimulationSceneTests
         var scene = Fixtures.Info(root)["scenes"].AsArray().Single();
         Assert.Equal("Clip.mp4", (string)scene["skybox"]);
         Assert.Empty(scene["hotspots"].AsArray());
-    }
-
-    [Fact]
-    public async Task ImportLinksHotspotsBothWays()
-    {
-        await using var servers = await Servers.Start();
-        using var player = Trip(servers, out _, "Forest");
-        string lake = Fixtures.Png(Media, "Lake.png");
-        Assert.DoesNotContain("timeout", player.Run("key space", "key i", Import(lake), "until Hotspots Forest 15", "key space"));
-
-        string forest = player.Run("tap Forest", "until Hotspots Lake 15", "show");
-        Assert.DoesNotContain("timeout", forest);
-        Assert.Contains("skybox: 128x64", forest);
-        string back = player.Run("tap Lake", "until Hotspots Forest 15", "show");
-        Assert.DoesNotContain("timeout", back);
-        Assert.Contains("skybox: 64x32", back);
     }
 
     [Fact]

@@ -45,8 +45,11 @@ public class SimulationToolsTests
             Fixtures.Png(Path.Combine(f, "icons"), "a.png", 32, 32);
             Fixtures.Png(Path.Combine(f, "icons"), "b.png", 32, 32);
         });
-        // Turn to the Forest hotspot (57 degrees right), then drag it 200 px up in editor mode.
-        player.Run("look 286 0", "wait 1", "key space", "drag Forest 960 740");
+        // Turn to the Forest hotspot (57 degrees right); Look eases toward the dragged angle, so wait until the
+        // view faces it (286 px x 0.2 = 57.2 degrees of yaw), then drag it 200 px up in editor mode.
+        player.Run("look 286 0");
+        player.RunUntil(o => o.Contains(", 57.20, "), 15, "call Look get_eulerAngles");
+        player.Run("key space", "drag Forest 960 740");
         var moved = Forest(folder)["location"].AsArray().Select(v => (float)v).ToArray();
         Assert.True(moved[1] > 0.2f, string.Join(",", moved));
         Assert.Equal(1f, MathF.Sqrt(moved.Sum(v => v * v)), 2);
@@ -150,13 +153,19 @@ public class SimulationToolsTests
     {
         await using var servers = await Servers.Start();
         using var player = Open(servers, out _);
-        Assert.Contains("BackToMenuButton", player.Run("key escape", "wait 1", "show"));
-        Assert.DoesNotContain("BackToMenuButton", player.Run("key escape", "wait 1", "show"));
-        string menu = player.Run("key escape", "wait 1", "click EscapeMenu.backToMenuButton", "until Dashboard.usernameText Welcome 30", "show Dashboard.usernameText");
+        // Escape is ignored while the panel animates, so the menu is closed only once it has fully opened
+        // (the panel shown without a scale).
+        player.Run("key escape");
+        Assert.Contains("BackToMenuButton", player.RunUntil(o => o.Replace("\r", "").Contains("\nEscapeMenuCanvas\n  EscapeMenuPanel\n"), 10, "show"));
+        player.Run("key escape");
+        Assert.DoesNotContain("BackToMenuButton", player.RunUntil(o => !o.Contains("BackToMenuButton"), 10, "show"));
+        string menu = player.Run("key escape", "until EscapeMenu.backToMenuButton Back 10", "click EscapeMenu.backToMenuButton",
+            "until Dashboard.usernameText Welcome 30", "show Dashboard.usernameText");
         Assert.DoesNotContain("timeout", menu);
         Assert.Contains("scene: 1", menu);
 
-        player.Run("click SimulationPrefab[0]", "until RenameSimulationName.simulationNameTMP Field Trip 30", "key escape", "wait 1");
+        Assert.DoesNotContain("timeout", player.Run("click SimulationPrefab[0]", "until RenameSimulationName.simulationNameTMP Field Trip 30",
+            "key escape", "until EscapeMenu.quitButton Quit 10"));
         int from = player.Output.Length;
         Assert.NotNull(Record.Exception(() => player.Run(30, "click EscapeMenu.quitButton")));
         Assert.DoesNotContain("> wait 0", player.Output[from..]);
@@ -168,8 +177,8 @@ public class SimulationToolsTests
         await using var servers = await Servers.Start();
         using var player = Open(servers, out _);
         Assert.Contains("ImportMenuPanel", player.Run("key space", "key i", "show MainCanvas"));
-        player.Run("key escape", "wait 1", "click EscapeMenu.backToMenuButton", "until Dashboard.usernameText Welcome 30",
-            "click SimulationPrefab[0]", "until RenameSimulationName.simulationNameTMP Field Trip 30");
+        Assert.DoesNotContain("timeout", player.Run("key escape", "until EscapeMenu.backToMenuButton Back 10", "click EscapeMenu.backToMenuButton",
+            "until Dashboard.usernameText Welcome 30", "click SimulationPrefab[0]", "until RenameSimulationName.simulationNameTMP Field Trip 30"));
         Assert.Contains("ImportMenuPanel", player.Run("key space", "key i", "show MainCanvas"));
     }
 
@@ -186,7 +195,8 @@ public class SimulationToolsTests
         Assert.Equal(File.ReadAllBytes(Path.Combine(servers.DataDir, "files", "volcano.bundle")),
             File.ReadAllBytes(Path.Combine(player.DataDir, "Modules", "volcano.bundle")));
 
-        string back = player.Run("key escape", "wait 1", "click EscapeMenu.backToMenuButton", "until Dashboard.usernameText Welcome 30", "show Dashboard.usernameText");
+        string back = player.Run("key escape", "until EscapeMenu.backToMenuButton Back 10", "click EscapeMenu.backToMenuButton",
+            "until Dashboard.usernameText Welcome 30", "show Dashboard.usernameText");
         Assert.DoesNotContain("timeout", back);
         Assert.Contains("scene: 1", back);
     }
