@@ -200,4 +200,33 @@ public class SimulationToolsTests
         Assert.DoesNotContain("timeout", back);
         Assert.Contains("scene: 1", back);
     }
+
+    [Fact]
+    public async Task ModuleDownloadRules()
+    {
+        await using var servers = await Servers.Start();
+        using var player = new PlayerProcess(servers.Url).SignIn();
+        string modules = Path.Combine(player.DataDir, "Modules");
+
+        // The inactive Rainforest has no file on the server: the failed download leaves nothing and loads
+        // nothing (a load would start darkening the screen in the same frame).
+        const string Clear = "FadeImage alpha=0\n";
+        player.RunUntil(o => o.Replace("\r", "").Contains(Clear), 30, "show FadeCanvas");
+        Assert.Contains("\"Rainforest\"", player.Show("GetModule.listParent/#1"));
+        int from = player.Output.Length;
+        player.Send("click GetModule.listParent/#1");
+        player.WaitFor("Module download failed", from);
+        Assert.Contains(Clear, player.Show("FadeCanvas").Replace("\r", ""));
+        Assert.Contains("scene: 1", player.Show());
+        Assert.False(File.Exists(Path.Combine(modules, "rainforest.bundle")));
+
+        // A bundle already on disk is loaded as it is, without asking the server (which no longer has it).
+        string bundle = Path.Combine(servers.DataDir, "files", "volcano.bundle");
+        Directory.CreateDirectory(modules);
+        File.Copy(bundle, Path.Combine(modules, "volcano.bundle"));
+        File.Delete(bundle);
+        string shown = player.Run("click GetModule.listParent/#0", "until ModuleLoadingUI.progressText 100% 60", "show");
+        Assert.DoesNotContain("timeout", shown);
+        Assert.Contains("scene: 3", shown);
+    }
 }
