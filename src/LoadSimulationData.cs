@@ -31,8 +31,8 @@ public class LoadSimulationData : MonoBehaviour
                 previousContentCount = 0;
 
     /// <summary>
-    /// Keyed by full file path. Cached sprites stay in the cache after a file is replaced or
-    /// deleted, so a new file at the same path shows the old image.
+    /// Keyed by full file path. Where this list replaces, moves or deletes files, ForgetCachedImages
+    /// drops their paths, so a new file at the same path is decoded again.
     /// </summary>
     private Dictionary<string, Sprite> spriteCache = new Dictionary<string, Sprite>();
 
@@ -204,6 +204,8 @@ public class LoadSimulationData : MonoBehaviour
 
         if (File.Exists(oldSkyboxPath)) File.Delete(oldSkyboxPath);
         File.Copy(paths[0], Path.Combine(sceneFolder, newSkyboxFile), true);
+        ForgetCachedImages(oldSkyboxPath);
+        ForgetCachedImages(Path.Combine(sceneFolder, newSkyboxFile));
 
         sceneData.skybox = newSkyboxFile;
         SimulationManager.Instance.SaveToJson();
@@ -227,6 +229,7 @@ public class LoadSimulationData : MonoBehaviour
         // The folder is removed before later folders are shifted down, so scene_{N+1} can take its
         // name.
         if (Directory.Exists(sceneFolder)) Directory.Delete(sceneFolder, true);
+        ForgetCachedImages(sceneFolder);
 
         foreach (var scene in SimulationManager.Instance.scenes)
         {
@@ -255,6 +258,7 @@ public class LoadSimulationData : MonoBehaviour
             string oldFolder = Path.Combine(SimulationManager.Instance.folderPath, $"scene_{i + 2}");
             string newFolder = Path.Combine(SimulationManager.Instance.folderPath, $"scene_{i + 1}");
             if (Directory.Exists(oldFolder)) Directory.Move(oldFolder, newFolder);
+            ForgetCachedImages(oldFolder);
         }
 
         // Clamps the selection to the new last scene. When no scenes are left this sets it to 0,
@@ -265,6 +269,8 @@ public class LoadSimulationData : MonoBehaviour
         SimulationManager.Instance.SaveToJson();
         LoadHotspot360.Instance?.ReloadHotspots();
         LoadMedia360.Instance?.ReloadContent();
+        // The selected number may now stand for another scene, so the sky is redrawn too.
+        LoadSkybox.Instance?.ReloadSkybox();
     }
 
     void ToggleHotspot(int fromSceneIndex, int toSceneIndex)
@@ -340,7 +346,11 @@ public class LoadSimulationData : MonoBehaviour
         string newPath = Path.Combine(sceneFolder, newFileName);
 
         if (File.Exists(oldPath) && contentData.name != newFileName)
+        {
             File.Move(oldPath, newPath);
+            ForgetCachedImages(oldPath);
+            ForgetCachedImages(newPath);
+        }
 
         // LoadMedia360 is told before contentData.name changes, because it needs the old name to
         // find the item.
@@ -367,10 +377,13 @@ public class LoadSimulationData : MonoBehaviour
 
         if (File.Exists(oldPath)) File.Delete(oldPath);
         File.Copy(paths[0], Path.Combine(sceneFolder, newFile), true);
+        ForgetCachedImages(oldPath);
+        ForgetCachedImages(Path.Combine(sceneFolder, newFile));
 
         contentData.name = newFile;
         SimulationManager.Instance.SaveToJson();
         LoadMedia360.Instance?.ReloadContent();
+        LoadData();
     }
 
     void DeleteContent(ContentData contentData)
@@ -385,11 +398,28 @@ public class LoadSimulationData : MonoBehaviour
 
         string filePath = Path.Combine(SimulationManager.Instance.folderPath, $"scene_{currentIndex + 1}", contentData.name);
         if (File.Exists(filePath)) File.Delete(filePath);
+        ForgetCachedImages(filePath);
 
         scene.content = scene.content.Where(c => c != contentData).ToArray();
         SimulationManager.Instance.SaveToJson();
         LoadMedia360.Instance?.ReloadContent();
     }
+
+    /// <summary>
+    /// Drops the images cached for a file, or for every file in a folder, from this list and from
+    /// the sky and image viewer, so each shows the file now on disk.
+    /// </summary>
+    void ForgetCachedImages(string path)
+    {
+        foreach (string key in spriteCache.Keys.Where(k => IsAtOrUnder(k, path)).ToList())
+            spriteCache.Remove(key);
+        LoadSkybox.Instance?.ForgetCachedImages(path);
+        MediaContentDisplayer.Instance?.ForgetCachedImages(path);
+    }
+
+    /// <summary>True when a cached path is the given file or lies in the given folder.</summary>
+    public static bool IsAtOrUnder(string cachedPath, string path) =>
+        cachedPath == path || cachedPath.StartsWith(path + Path.DirectorySeparatorChar);
 
     string GetFilterForContentType(string contentType)
     {

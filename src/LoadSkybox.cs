@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Video;
 
@@ -97,6 +98,15 @@ public class LoadSkybox : MonoBehaviour
                 sceneSkyboxPaths.Add($"Scene {i + 1} ({type}): {fullPath}");
             }
         }
+    }
+
+    /// <summary>
+    /// Drops the textures cached for a file or folder the app replaced or moved.
+    /// </summary>
+    public void ForgetCachedImages(string path)
+    {
+        foreach (string key in textureCache.Keys.Where(k => LoadSimulationData.IsAtOrUnder(k, path)).ToList())
+            textureCache.Remove(key);
     }
 
     public IEnumerator LoadInitialSkybox()

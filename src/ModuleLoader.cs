@@ -43,13 +43,9 @@ public class ModuleLoader : MonoBehaviour
 
     IEnumerator LoadCoroutine(string bundlePath, float fadeDuration)
     {
-        // Reuse already-loaded bundle if same path
-        if (loadedBundle != null)
+        // Reuse already-loaded bundle if same path: it is not loaded again below, but its scene is
+        if (loadedBundle != null && loadedBundlePath != bundlePath)
         {
-            // The same bundle is already loaded, so this returns before any fade or scene load.
-            if (loadedBundlePath == bundlePath)
-                yield break;
-
             // Different path, unload old one
             loadedBundle.Unload(true);
             loadedBundle = null;
@@ -75,10 +71,10 @@ public class ModuleLoader : MonoBehaviour
         loadingUI?.UpdateProgress(0f);
 
         // Load the bundle asynchronously
-        AssetBundleCreateRequest bundleRequest = AssetBundle.LoadFromFileAsync(bundlePath);
+        AssetBundleCreateRequest bundleRequest = loadedBundle == null ? AssetBundle.LoadFromFileAsync(bundlePath) : null;
 
         // Report bundle loading progress (0-50%)
-        while (!bundleRequest.isDone)
+        while (bundleRequest != null && !bundleRequest.isDone)
         {
             // Progress bands: bundle 0 to 0.5, then a scene 0.5 to 1.0 or an asset 0.7 to 0.95.
             // For example, bundle progress 0.6 shows as 30%.
@@ -86,7 +82,7 @@ public class ModuleLoader : MonoBehaviour
             yield return null;
         }
 
-        loadedBundle = bundleRequest.assetBundle;
+        if (bundleRequest != null) loadedBundle = bundleRequest.assetBundle;
         // A null bundle means the load failed. The path is not recorded, so the next call loads
         // afresh.
         if (loadedBundle == null)

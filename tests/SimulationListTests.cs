@@ -131,10 +131,10 @@ public class SimulationListTests
         Assert.Equal("canyon", (string)Scene(player, 2)["sceneName"]);
         foreach (int i in new[] { 0, 1, 3 }) Assert.Contains("canyon>2", Hotspots(Scene(player, i)));
 
-        Ok(player.Run($"file {Fixtures.Jpg(PlayerProcess.TempDir(), "dune.jpg")}", "click SceneItemPrefab[3].replaceButton"));
+        Ok(player.Run($"file {Fixtures.Jpg(PlayerProcess.TempDir(), "dune.jpg", 96, 48)}", "click SceneItemPrefab[3].replaceButton"));
         Assert.Equal(new[] { "dune.jpg" }, Files(player, 4));
         Assert.Equal("dune.jpg", (string)Scene(player, 3)["skybox"]);
-        Assert.Contains("sprite=64x32", player.Show("SceneItemPrefab[3]"));
+        Assert.Contains("sprite=96x48", player.Show("SceneItemPrefab[3]"));
 
         Ok(player.Run("click SceneItemPrefab[0].hotspotButton"));
         Assert.Contains("sprite=unlinkedSprite", player.Show("SceneItemPrefab[0].hotspotButton"));
@@ -145,8 +145,16 @@ public class SimulationListTests
         Assert.Equal(new[] { "canyon>2", "lake>3", "forest>0" }, Hotspots(Scene(player, 1)));
         player.RunUntil(s => s.Contains("Label \"forest\""), 20, "show Hotspots");
 
+        // The shown canyon's sky replaced by a different picture of the same name shows the new one;
+        // deleting a scene before it shows lake (dune.jpg), the scene now at its number.
+        Ok(player.Run("click SceneItemPrefab[2].itemButton"));
+        player.RunUntil(s => s.Contains("Label \"river\"") && !s.Contains("Label \"canyon\""), 20, "show Hotspots");
+        Ok(player.Run($"file {Fixtures.Png(PlayerProcess.TempDir(), "cave.png")}", "click SceneItemPrefab[2].replaceButton"));
+        player.RunUntil(s => s.Contains("skybox: 64x32"), 20, "show Hotspots");
+        Assert.Contains("sprite=64x32", player.Show("SceneItemPrefab[2]"));
         Ok(player.Run("click SceneItemPrefab[0].deleteButton"));
         player.RunUntil(s => Titles(s) == "river,canyon,lake", 20, "show ScenePanel");
+        player.RunUntil(s => s.Contains("skybox: 96x48"), 20, "show Hotspots");
         Assert.Equal(new[] { "river.png" }, Files(player, 1));
         Assert.Equal(new[] { "cave.png" }, Files(player, 2));
         Assert.Equal(new[] { "dune.jpg" }, Files(player, 3));
@@ -181,8 +189,9 @@ public class SimulationListTests
         Assert.Equal(new[] { "b.wav", "cat.png", "forest.png" }, Files(player, 1));
         Assert.Equal(new[] { "cat.png:Media", "b.wav:Audio" }, Content(Scene(player, 0)));
 
-        Ok(player.Run($"file {Fixtures.Jpg(media, "photo.jpg")}", "click ContentItemPrefab[0].replaceButton"));
+        Ok(player.Run($"file {Fixtures.Jpg(media, "photo.jpg", 80, 40)}", "click ContentItemPrefab[0].replaceButton"));
         player.RunUntil(s => s.Contains("cat.jpg"), 20, "show ContentDots");
+        player.RunUntil(s => s.Contains("sprite=80x40"), 20, "show ContentItemPrefab[0]");
         Assert.Equal(new[] { "b.wav", "cat.jpg", "forest.png" }, Files(player, 1));
         Assert.Equal(new[] { "cat.jpg:Media", "b.wav:Audio" }, Content(Scene(player, 0)));
 
@@ -191,6 +200,21 @@ public class SimulationListTests
         player.RunUntil(s => !s.Contains("b.wav"), 20, "show ContentDots");
         Assert.Equal(new[] { "cat.jpg", "forest.png" }, Files(player, 1));
         Assert.Equal(new[] { "cat.jpg:Media" }, Content(Scene(player, 0)));
+
+        // A different picture of the same name (cat.jpg) shows in the list and in the viewer.
+        void ViewerShows(string size)
+        {
+            player.Run("key space");
+            player.Run("tap cat.jpg");
+            player.RunUntil(s => s.Contains($"DisplayImage sprite={size}"), 20, "show ContentDisplayerCanvas");
+            player.Run("click MediaContentDisplayer.closeButton");
+            player.RunUntil(s => !s.Contains("ContentDisplayerPanel"), 20, "show ContentDisplayerCanvas");
+            player.Run("key space");
+        }
+        ViewerShows("80x40");
+        Ok(player.Run($"file {Fixtures.Jpg(media, "tall.jpg", 40, 80)}", "click ContentItemPrefab[0].replaceButton"));
+        player.RunUntil(s => s.Contains("sprite=40x80"), 20, "show ContentItemPrefab[0]");
+        ViewerShows("40x80");
     }
 
     [Fact]

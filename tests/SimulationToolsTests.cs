@@ -199,6 +199,11 @@ public class SimulationToolsTests
             "until Dashboard.usernameText Welcome 30", "show Dashboard.usernameText");
         Assert.DoesNotContain("timeout", back);
         Assert.Contains("scene: 1", back);
+
+        // Opening it again in the same run shows it again.
+        string again = player.Run("click GetModule.listParent/#0", "until ModuleLoadingUI.progressText 100% 30", "show").Replace("\r", "");
+        Assert.DoesNotContain("timeout", again);
+        Assert.Contains("\nVolcano\n", again);
     }
 
     [Fact]

@@ -139,8 +139,9 @@ public class StartScreenTests
         Assert.Equal(HttpStatusCode.OK, await Post(servers.Url + "/auth/web-token", new { }, token));
         Assert.Equal(HttpStatusCode.Unauthorized, await Post(servers.Url + "/auth/refresh", new { refreshToken = oldRefresh }));
 
-        player.Run("call SessionManager Logout");
+        player.Run("click LogOutButton");
         Assert.Equal("null", NextRefreshToken(player, refresh));
+        Until(player, "until Preload.loginButton Login 20");
         Assert.Equal("False", Value(player, "SessionManager", "get_IsLoggedIn"));
         Assert.Equal(HttpStatusCode.Unauthorized, await Post(servers.Url + "/auth/refresh", new { refreshToken = refresh }));
     }

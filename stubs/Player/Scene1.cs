@@ -63,12 +63,13 @@ static class Scene1
         Kit.Set(menu, "tabs", tabs);
         Kit.Set(menu, "checkListActiveImage", true);
 
-        // Header (all tabs): welcome text, portal and help buttons; the sidebar's log-out button goes to scene 0.
+        // Header (all tabs): welcome text, portal and help buttons; the sidebar's log-out button ends the session and goes to scene 0.
         var welcome = At(Kit.Text("UsernameText", canvas, "Welcome"), 0, 480, 900, 70);
         var manage = Btn("ManagementButton", canvas, "Management", 600, 480, 260, 70);
         var help = Btn("HelpButton", canvas, "Help", 850, 480, 160, 70);
         var logout = Btn("LogOutButton", side.transform, "Log Out", 0, -460, 260, 70);
         Kit.Set(trans, "sceneButtons", new List<SceneButton> { new SceneButton { button = logout, sceneNumber = 0 } });
+        logout.onClick.AddListener(() => SessionManager.Instance.Logout());
 
         // Library: simulations (GetSimulation) and modules (GetModule).
         var lib = content[0];
