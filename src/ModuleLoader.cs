@@ -43,7 +43,7 @@ public class ModuleLoader : MonoBehaviour
 
     IEnumerator LoadCoroutine(string bundlePath, float fadeDuration)
     {
-        // Reuse already-loaded bundle if same path: it is not loaded again below, but its scene is
+        // Reuse already-loaded bundle if same path; only the bundle load below is skipped
         if (loadedBundle != null && loadedBundlePath != bundlePath)
         {
             // Different path, unload old one
