@@ -411,15 +411,17 @@ public class LoadSimulationData : MonoBehaviour
     /// </summary>
     void ForgetCachedImages(string path)
     {
-        foreach (string key in spriteCache.Keys.Where(k => IsAtOrUnder(k, path)).ToList())
-            spriteCache.Remove(key);
+        ForgetPaths(spriteCache, path);
         LoadSkybox.Instance?.ForgetCachedImages(path);
         MediaContentDisplayer.Instance?.ForgetCachedImages(path);
     }
 
-    /// <summary>True when a cached path is the given file or lies in the given folder.</summary>
-    public static bool IsAtOrUnder(string cachedPath, string path) =>
-        cachedPath == path || cachedPath.StartsWith(path + Path.DirectorySeparatorChar);
+    /// <summary>Removes from a cache keyed by full path the given file, or every file in the given folder.</summary>
+    public static void ForgetPaths<T>(Dictionary<string, T> cache, string path)
+    {
+        foreach (string key in cache.Keys.Where(k => k == path || k.StartsWith(path + Path.DirectorySeparatorChar)).ToList())
+            cache.Remove(key);
+    }
 
     string GetFilterForContentType(string contentType)
     {

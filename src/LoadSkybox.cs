@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.Video;
 
@@ -103,11 +102,7 @@ public class LoadSkybox : MonoBehaviour
     /// <summary>
     /// Drops the textures cached for a file or folder the app replaced or moved.
     /// </summary>
-    public void ForgetCachedImages(string path)
-    {
-        foreach (string key in textureCache.Keys.Where(k => LoadSimulationData.IsAtOrUnder(k, path)).ToList())
-            textureCache.Remove(key);
-    }
+    public void ForgetCachedImages(string path) => LoadSimulationData.ForgetPaths(textureCache, path);
 
     public IEnumerator LoadInitialSkybox()
     {

@@ -4,7 +4,6 @@ using TMPro;
 using System.IO;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 /// <summary>
 /// Shows an image file from a scene folder with its description, and keeps one sprite per file path
@@ -127,11 +126,7 @@ public class MediaContentDisplayer : ContentDisplayerBase
     /// <summary>
     /// Drops the sprites cached for a file or folder the app replaced or moved.
     /// </summary>
-    public void ForgetCachedImages(string path)
-    {
-        foreach (string key in spriteCache.Keys.Where(k => LoadSimulationData.IsAtOrUnder(k, path)).ToList())
-            spriteCache.Remove(key);
-    }
+    public void ForgetCachedImages(string path) => LoadSimulationData.ForgetPaths(spriteCache, path);
 
     string GetContentDescription(string contentName, int sceneIndex)
     {
