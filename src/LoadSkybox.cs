@@ -153,16 +153,19 @@ public class LoadSkybox : MonoBehaviour
 
     void LoadImage(string path)
     {
-        if (videoPlayer.isPlaying) videoPlayer.Stop();
-        // A file that fails to decode is not cached. It is still applied as the 2x2 placeholder,
-        // because tex is not null.
+        // A video paused by the blocker is stopped too, so unblocking does not play it behind the
+        // image.
+        if (videoPlayer.isPlaying || wasPausedByBlocker) videoPlayer.Stop();
+        wasPausedByBlocker = false;
+        // A file that fails to decode is cached and applied as the 2x2 placeholder all the same, so
+        // reloading it does not create another texture.
         if (!textureCache.TryGetValue(path, out var tex))
         {
             tex = new Texture2D(2, 2, TextureFormat.RGB24, false);
             tex.wrapMode = TextureWrapMode.Clamp;
             tex.filterMode = FilterMode.Trilinear;
-            if (tex.LoadImage(File.ReadAllBytes(path)))
-                textureCache[path] = tex;
+            tex.LoadImage(File.ReadAllBytes(path));
+            textureCache[path] = tex;
         }
         if (tex != null) ApplyTexture(tex);
     }
@@ -181,8 +184,8 @@ public class LoadSkybox : MonoBehaviour
                 Texture2D tex = new Texture2D(2, 2, TextureFormat.RGB24, false);
                 tex.wrapMode = TextureWrapMode.Clamp;
                 tex.filterMode = FilterMode.Trilinear;
-                if (tex.LoadImage(File.ReadAllBytes(path)))
-                    textureCache[path] = tex;
+                tex.LoadImage(File.ReadAllBytes(path));
+                textureCache[path] = tex;
                 // Yields after each decode to spread the work across frames. Paths already cached
                 // or missing cost no frame.
                 yield return null;
@@ -196,10 +199,11 @@ public class LoadSkybox : MonoBehaviour
         videoReady = false;
 
         videoPlayer.sendFrameReadyEvents = true;
-        // Both handlers remove themselves after firing once, so calling this again does not stack
-        // them.
+        // The handlers remove themselves once the first frame comes or the video fails, so calling
+        // this again does not stack them.
         videoPlayer.frameReady += OnFirstFrameReady;
         videoPlayer.prepareCompleted += OnVideoPrepared;
+        videoPlayer.errorReceived += OnVideoError;
 
         videoPlayer.url = path;
         videoPlayer.Prepare();
@@ -226,6 +230,18 @@ public class LoadSkybox : MonoBehaviour
     void OnFirstFrameReady(VideoPlayer vp, long frameIdx)
     {
         vp.frameReady -= OnFirstFrameReady;
+        vp.errorReceived -= OnVideoError;
+        vp.sendFrameReadyEvents = false;
+        videoReady = true;
+    }
+
+    void OnVideoError(VideoPlayer vp, string message)
+    {
+        // A file that cannot be prepared or decoded never gives a first frame, so the wait for it
+        // ends here.
+        vp.frameReady -= OnFirstFrameReady;
+        vp.prepareCompleted -= OnVideoPrepared;
+        vp.errorReceived -= OnVideoError;
         vp.sendFrameReadyEvents = false;
         videoReady = true;
     }
@@ -236,6 +252,7 @@ public class LoadSkybox : MonoBehaviour
         {
             videoPlayer.frameReady -= OnFirstFrameReady;
             videoPlayer.prepareCompleted -= OnVideoPrepared;
+            videoPlayer.errorReceived -= OnVideoError;
             if (videoPlayer.isPlaying) videoPlayer.Stop();
         }
         if (videoRenderTexture != null) { videoRenderTexture.Release(); Destroy(videoRenderTexture); }

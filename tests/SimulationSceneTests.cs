@@ -148,6 +148,19 @@ public class SimulationSceneTests
         var scene = Fixtures.Info(root)["scenes"].AsArray().Single();
         Assert.Equal("Clip.mp4", (string)scene["skybox"]);
         Assert.Empty(scene["hotspots"].AsArray());
+
+        // The video, paused while the import menu is open, stays stopped once an image scene has loaded meanwhile.
+        player.Run("key i", Import(Fixtures.Png(Media, "Sea.png")), "until SceneItemPrefab[1] Sea 10", "click SceneItemPrefab[0].itemButton");
+        player.RunUntil(s => s.Contains("= True"), 15, "call VideoPlayer get_isPlaying");
+        player.Run("key i", "click SceneItemPrefab[1].itemButton");
+        player.RunUntil(s => s.Contains("skybox: 64x32"), 15, "show");
+        Assert.Contains("= False", player.Run("click ImportManager.closeButton", "call VideoPlayer get_isPlaying"));
+
+        // A video that cannot be read still lets the screen clear.
+        File.WriteAllText(Path.Combine(Media, "Broken.mp4"), "");
+        player.Run("key i", Import(Path.Combine(Media, "Broken.mp4")));
+        player.RunUntil(s => !Regex.IsMatch(s, @"FadeImage alpha=0\r?\n"), 15, "show FadeCanvas");
+        player.RunUntil(s => Regex.IsMatch(s, @"FadeImage alpha=0\r?\n"), 15, "show FadeCanvas");
     }
 
     [Fact]

@@ -9,14 +9,17 @@ namespace UnityEngine.Video
 
     public sealed class VideoClip : Object { }
 
-    /// <summary>No decoding: Prepare() succeeds on a later frame when the url names an existing file (or a clip is set);
-    /// while playing with sendFrameReadyEvents, frameReady is raised once a frame.</summary>
+    /// <summary>No decoding: Prepare() succeeds on a later frame when the url names an existing file (or a clip is set),
+    /// except that an empty or removed file raises errorReceived instead; while playing with sendFrameReadyEvents, frameReady is
+    /// raised once a frame.</summary>
     public sealed class VideoPlayer : MonoBehaviour
     {
         public delegate void EventHandler(VideoPlayer source);
         public delegate void FrameReadyEventHandler(VideoPlayer source, long frameIdx);
+        public delegate void ErrorEventHandler(VideoPlayer source, string message);
         public event EventHandler prepareCompleted;
         public event FrameReadyEventHandler frameReady;
+        public event ErrorEventHandler errorReceived;
 
         string address;
         VideoClip videoClip;
@@ -36,12 +39,12 @@ namespace UnityEngine.Video
         public bool isPrepared { get; private set; }
         public bool isPlaying { get; private set; }
 
+        string FilePath => address.StartsWith("file://") ? address.Substring(7) : address;
+
         bool SourceExists()
         {
             if (source == VideoSource.VideoClip) return videoClip != null;
-            if (string.IsNullOrEmpty(address)) return false;
-            string path = address.StartsWith("file://") ? address.Substring(7) : address;
-            return File.Exists(path);
+            return !string.IsNullOrEmpty(address) && File.Exists(FilePath);
         }
 
         public void Prepare()
@@ -66,6 +69,12 @@ namespace UnityEngine.Video
             if (preparingSince >= 0 && Time.frameCount > preparingSince)
             {
                 preparingSince = -1;
+                if (source == VideoSource.Url && (!File.Exists(FilePath) || new FileInfo(FilePath).Length == 0))
+                {
+                    isPlaying = false;
+                    errorReceived?.Invoke(this, "Cannot read file " + address);
+                    return;
+                }
                 isPrepared = true;
                 prepareCompleted?.Invoke(this);
             }
