@@ -198,12 +198,14 @@ public class LoadSimulationData : MonoBehaviour
 
         string newSkyboxFile = Path.GetFileName(paths[0]);
         string sceneFolder = Path.Combine(SimulationManager.Instance.folderPath, $"scene_{sceneIndex + 1}");
-        // Deleting the old file first matters when the new file has a different name. If the names
-        // match, the overwriting copy replaces it anyway.
+        // The new file is copied before the old one is deleted, so a failed copy keeps the old sky.
+        // The old file is deleted only when the new file has a different name; picking the scene's
+        // own file copies and deletes nothing.
         string oldSkyboxPath = Path.Combine(sceneFolder, sceneData.skybox);
+        string newSkyboxPath = Path.Combine(sceneFolder, newSkyboxFile);
 
-        if (File.Exists(oldSkyboxPath)) File.Delete(oldSkyboxPath);
-        File.Copy(paths[0], Path.Combine(sceneFolder, newSkyboxFile), true);
+        if (!SamePath(paths[0], newSkyboxPath)) File.Copy(paths[0], newSkyboxPath, true);
+        if (File.Exists(oldSkyboxPath) && !SamePath(oldSkyboxPath, newSkyboxPath)) File.Delete(oldSkyboxPath);
         ForgetCachedImages(oldSkyboxPath);
         ForgetCachedImages(Path.Combine(sceneFolder, newSkyboxFile));
 
@@ -261,6 +263,10 @@ public class LoadSimulationData : MonoBehaviour
             ForgetCachedImages(oldFolder);
         }
 
+        // A scene deleted before the selected one moves the selection down with it, so the same
+        // scene stays selected.
+        if (currentSceneIndexTracker != null && sceneIndex < currentSceneIndexTracker.sceneIndex - 1)
+            currentSceneIndexTracker.sceneIndex--;
         // Clamps the selection to the new last scene. When no scenes are left this sets it to 0,
         // which every reader treats as no scene.
         if (currentSceneIndexTracker != null && currentSceneIndexTracker.sceneIndex - 1 >= SimulationManager.Instance.scenes.Length)
@@ -374,9 +380,11 @@ public class LoadSimulationData : MonoBehaviour
         string newFile = Path.GetFileNameWithoutExtension(contentData.name) + Path.GetExtension(paths[0]);
         string sceneFolder = Path.Combine(SimulationManager.Instance.folderPath, $"scene_{currentIndex + 1}");
         string oldPath = Path.Combine(sceneFolder, contentData.name);
+        string newPath = Path.Combine(sceneFolder, newFile);
 
-        if (File.Exists(oldPath)) File.Delete(oldPath);
-        File.Copy(paths[0], Path.Combine(sceneFolder, newFile), true);
+        // As for a scene's sky: copied first, and the item's own file is neither copied nor deleted.
+        if (!SamePath(paths[0], newPath)) File.Copy(paths[0], newPath, true);
+        if (File.Exists(oldPath) && !SamePath(oldPath, newPath)) File.Delete(oldPath);
         ForgetCachedImages(oldPath);
         ForgetCachedImages(Path.Combine(sceneFolder, newFile));
 
@@ -422,6 +430,13 @@ public class LoadSimulationData : MonoBehaviour
         foreach (string key in cache.Keys.Where(k => k == path || k.StartsWith(path + Path.DirectorySeparatorChar)).ToList())
             cache.Remove(key);
     }
+
+    /// <summary>
+    /// Whether two paths name the same file. Case is ignored, as on Windows, so a name that differs
+    /// only in case is never deleted after being copied over.
+    /// </summary>
+    static bool SamePath(string a, string b) =>
+        string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), System.StringComparison.OrdinalIgnoreCase);
 
     string GetFilterForContentType(string contentType)
     {

@@ -61,7 +61,8 @@ public class SceneItemPrefab : MonoBehaviour
         RightClickDetector rightClickDetector = GetComponentInChildren<RightClickDetector>();
         if (rightClickDetector != null)
         {
-            rightClickDetector.OnDelete = onDelete;
+            // The menu's delete follows canDelete, as the delete button does.
+            rightClickDetector.OnDelete = canDelete ? onDelete : null;
             rightClickDetector.OnRename = StartRename;
             rightClickDetector.OnReplace = onReplace;
             rightClickDetector.OnUnlink = onHotspotToggle;

@@ -146,7 +146,7 @@ public class SimulationListTests
         player.RunUntil(s => s.Contains("Label \"forest\""), 20, "show Hotspots");
 
         // The shown canyon's sky replaced by a different picture of the same name shows the new one;
-        // deleting a scene before it shows lake (dune.jpg), the scene now at its number.
+        // deleting a scene before it keeps canyon shown.
         Ok(player.Run("click SceneItemPrefab[2].itemButton"));
         player.RunUntil(s => s.Contains("Label \"river\"") && !s.Contains("Label \"canyon\""), 20, "show Hotspots");
         Ok(player.Run($"file {Fixtures.Png(PlayerProcess.TempDir(), "cave.png")}", "click SceneItemPrefab[2].replaceButton"));
@@ -154,7 +154,8 @@ public class SimulationListTests
         Assert.Contains("sprite=64x32", player.Show("SceneItemPrefab[2]"));
         Ok(player.Run("click SceneItemPrefab[0].deleteButton"));
         player.RunUntil(s => Titles(s) == "river,canyon,lake", 20, "show ScenePanel");
-        player.RunUntil(s => s.Contains("skybox: 96x48"), 20, "show Hotspots");
+        player.RunUntil(s => s.Contains("Label \"lake\"") && !s.Contains("Label \"forest\""), 20, "show Hotspots");
+        Assert.Contains("skybox: 64x32", player.Show("Hotspots"));
         Assert.Equal(new[] { "river.png" }, Files(player, 1));
         Assert.Equal(new[] { "cave.png" }, Files(player, 2));
         Assert.Equal(new[] { "dune.jpg" }, Files(player, 3));
@@ -162,6 +163,10 @@ public class SimulationListTests
         Assert.Equal(new[] { "canyon>1", "lake>2" }, Hotspots(Scene(player, 0)));
         Assert.Equal(new[] { "river>0", "lake>2" }, Hotspots(Scene(player, 1)));
         Assert.Equal(new[] { "river>0", "canyon>1" }, Hotspots(Scene(player, 2)));
+
+        // Picking the sky file the scene already has keeps it.
+        Ok(player.Run($"file {Sim(player, "scene_1/river.png")}", "click SceneItemPrefab[0].replaceButton"));
+        Assert.Equal(new[] { "river.png" }, Files(player, 1));
     }
 
     [Fact]
@@ -215,6 +220,10 @@ public class SimulationListTests
         Ok(player.Run($"file {Fixtures.Jpg(media, "tall.jpg", 40, 80)}", "click ContentItemPrefab[0].replaceButton"));
         player.RunUntil(s => s.Contains("sprite=40x80"), 20, "show ContentItemPrefab[0]");
         ViewerShows("40x80");
+
+        // Picking the file the item already has keeps it.
+        Ok(player.Run($"file {Sim(player, "scene_1/cat.jpg")}", "click ContentItemPrefab[0].replaceButton"));
+        Assert.Equal(new[] { "cat.jpg", "forest.png" }, Files(player, 1));
     }
 
     [Fact]
@@ -247,5 +256,11 @@ public class SimulationListTests
         Ok(player.Run("rightclick SceneItemPrefab[1]", "click RightClickMenu.unlinkButton"));
         Assert.Empty(Hotspots(Scene(player, 0)));
         Assert.Contains("sprite=unlinkedSprite", player.Show("SceneItemPrefab[1].hotspotButton"));
+
+        // The last scene cannot be deleted, from the menu either.
+        Ok(player.Run("rightclick SceneItemPrefab[1]", "click RightClickMenu.deleteButton"));
+        player.RunUntil(s => Titles(s) == "forest", 20, "show ScenePanel");
+        Ok(player.Run("rightclick SceneItemPrefab[0]", "click RightClickMenu.deleteButton"));
+        Assert.Equal("forest", (string)Assert.Single(Info(player)["scenes"].AsArray())["sceneName"]);
     }
 }
