@@ -242,13 +242,16 @@ public class IconsManager : MonoBehaviour
 		string fileName = Path.GetFileName(pngFilePath);
 		string destPath = Path.Combine(iconsFolder, fileName);
 
-		// A file with the same name is replaced, and its index entry is kept.
-		if (File.Exists(destPath))
+		// A file with the same name is replaced, and its index entry is kept. A file picked from the
+		// icons folder itself is left as it is.
+		bool sameFile = Path.GetFullPath(pngFilePath) == Path.GetFullPath(destPath);
+		if (File.Exists(destPath) && !sameFile)
 		{
 			File.Delete(destPath);
 		}
 
-		File.Copy(pngFilePath, destPath);
+		if (!sameFile) File.Copy(pngFilePath, destPath);
+		ForgetIcon(simulationFolder, fileName);
 
 		// LoadIcons syncs the index with the folder, which picks up the file just copied.
 		IconsData data = LoadIcons(simulationFolder);
@@ -279,6 +282,12 @@ public class IconsManager : MonoBehaviour
 			File.Delete(iconPath);
 		}
 
+		// The removed icon's sprite and texture are destroyed with its cache entry.
+		if (iconCache.TryGetValue(simulationFolder + "/" + fileName, out Sprite removed) && removed != null)
+		{
+			Destroy(removed.texture);
+			Destroy(removed);
+		}
 		iconCache.Remove(simulationFolder + "/" + fileName);
 
 		IconsData data = LoadIcons(simulationFolder);
@@ -290,6 +299,15 @@ public class IconsManager : MonoBehaviour
 
 		// Reloading refreshes currentIcons so later lookups see the change.
 		LoadForSimulation(simulationFolder);
+	}
+
+	/// <summary>
+	/// Drops the cached sprite of an icon file that was replaced, so the next lookup reads the new
+	/// file.
+	/// </summary>
+	public void ForgetIcon(string simulationFolder, string fileName)
+	{
+		iconCache.Remove(simulationFolder + "/" + fileName);
 	}
 
 	public List<Sprite> GetAllIconSprites(string simulationFolder)
@@ -314,9 +332,11 @@ public class IconsManager : MonoBehaviour
 	private Texture2D SpriteToTexture(Sprite sprite)
 	{
 		Rect rect = sprite.textureRect;
+		// The whole texture is drawn at its own size and only the sprite's rect is read back, so a
+		// sprite packed in an atlas gives its own pixels.
 		RenderTexture rt = RenderTexture.GetTemporary(
-			(int)rect.width,
-			(int)rect.height
+			sprite.texture.width,
+			sprite.texture.height
 		);
 
 		Graphics.Blit(sprite.texture, rt);
@@ -326,7 +346,7 @@ public class IconsManager : MonoBehaviour
 		RenderTexture.active = rt;
 
 		Texture2D result = new Texture2D((int)rect.width, (int)rect.height, TextureFormat.RGBA32, false);
-		result.ReadPixels(new Rect(0, 0, rect.width, rect.height), 0, 0);
+		result.ReadPixels(rect, 0, 0);
 		result.Apply();
 
 		RenderTexture.active = previous;
@@ -337,6 +357,14 @@ public class IconsManager : MonoBehaviour
 
 	void OnDestroy()
 	{
+		foreach (Sprite sprite in iconCache.Values)
+		{
+			if (sprite != null)
+			{
+				Destroy(sprite.texture);
+				Destroy(sprite);
+			}
+		}
 		iconCache.Clear();
 	}
 }

@@ -52,8 +52,17 @@ public class UploadIcons : MonoBehaviour
             string fileName = Path.GetFileName(sourcePath);
             string destPath = Path.Combine(iconsDir, fileName);
 
-            // Same-named files overwrite existing icons.
-            File.Copy(sourcePath, destPath, true);
+            // Same-named files overwrite existing icons, and their cached images are dropped. A file
+            // that cannot be copied, such as one already in the folder or a locked one, is skipped.
+            try
+            {
+                File.Copy(sourcePath, destPath, true);
+                IconsManager.Instance?.ForgetIcon(simFolder, fileName);
+            }
+            catch (IOException e)
+            {
+                Debug.LogWarning($"Icon {fileName} not copied: {e.Message}");
+            }
         }
 
         IconsManager.Instance?.LoadForSimulation(simFolder);

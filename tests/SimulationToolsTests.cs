@@ -72,6 +72,15 @@ public class SimulationToolsTests
         Assert.Equal(new[] { "leaf.png", "rock.png" }, Directory.GetFiles(Path.Combine(folder, "icons")).Select(Path.GetFileName).Order());
         var listed = Fixtures.Json(Path.Combine(folder, "icons.json"))["icons"].AsArray().Select(i => i["fileName"].ToString()).Order();
         Assert.Equal(new[] { "leaf.png", "rock.png" }, listed);
+
+        // Icons shown on a dot, then uploaded again under the same names, show their new pictures.
+        player.Run("click ImportManager.closeButton", "look 286 0");
+        player.RunUntil(o => o.Contains(", 57.20, "), 15, "call Look get_eulerAngles");
+        Assert.Contains("sprite=64x32", player.Run("tap Forest", "show Hotspots"));
+        string again = PlayerProcess.TempDir();
+        player.Run("key i", $"file {Fixtures.Png(again, "leaf.png", 32, 32)} {Fixtures.Png(again, "rock.png", 32, 32)}",
+            "click UploadIcons.importButton", "click ImportManager.closeButton");
+        Assert.Contains("sprite=32x32", player.Run("tap Forest", "show Hotspots"));
     }
 
     [Fact]
