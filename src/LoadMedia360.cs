@@ -144,7 +144,8 @@ public class LoadMedia360 : SphericalContentBase
             if (prefab == null)
                 continue;
 
-            GameObject dot = Instantiate(prefab, worldDir.normalized * sphereRadius, Quaternion.identity, itemParent);
+            // Saved directions are relative to the sphere's center, as SaveDotPosition stores them.
+            GameObject dot = Instantiate(prefab, sphere.transform.position + worldDir.normalized * sphereRadius, Quaternion.identity, itemParent);
 
             dot.name = content.name;
             string displayName = Path.GetFileNameWithoutExtension(content.name);

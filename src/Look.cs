@@ -36,8 +36,9 @@ public class Look : MonoBehaviour
         }
 
         // Release is checked even when the press started over the panel, so a drag always ends on
-        // release.
-        if (Mouse.current.leftButton.wasReleasedThisFrame)
+        // release. The button's state is read, not the release event, so a release made while
+        // input was blocked also ends it.
+        if (!Mouse.current.leftButton.isPressed)
             isDragging = false;
 
         if (isDragging)
