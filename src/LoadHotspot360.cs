@@ -114,7 +114,8 @@ public class LoadHotspot360 : SphericalContentBase
             if (worldDir.magnitude == 0)
                 continue;
 
-            GameObject dot = Instantiate(hotspotPrefab, worldDir.normalized * sphereRadius, Quaternion.identity, itemParent);
+            // Saved directions are relative to the sphere's center, as the drag's save stores them.
+            GameObject dot = Instantiate(hotspotPrefab, sphere.transform.position + worldDir.normalized * sphereRadius, Quaternion.identity, itemParent);
             dot.name = hotspot.name;
 
             TextMeshProUGUI textComponent = dot.GetComponentInChildren<TextMeshProUGUI>();
