@@ -72,7 +72,7 @@ public class AudioContentPlayer : MonoBehaviour
             return;
         }
 
-        if (isPlaying)
+        if (isPlaying || isPaused)
             StopAudio();
 
         currentAudioImage = image;

@@ -10,6 +10,7 @@ public abstract class ContentDisplayerBase : MonoBehaviour
 	[SerializeField] protected float animationDuration = 0.3f;
 	protected bool isAnimating = false;
 	protected bool isOpen = false;
+	int animationRun;
 
 	protected Transform currentMediaTransform;
 	protected float initialDistanceFromCenter;
@@ -115,6 +116,8 @@ public abstract class ContentDisplayerBase : MonoBehaviour
 
 	protected IEnumerator AnimatePanel(Vector3 from, Vector3 to, System.Action onComplete = null)
 	{
+		// A newer open or close takes the panel over; this one then ends without its callback.
+		int run = ++animationRun;
 		isAnimating = true;
 		float elapsed = 0f;
 
@@ -132,6 +135,7 @@ public abstract class ContentDisplayerBase : MonoBehaviour
 			}
 
 			yield return null;
+			if (run != animationRun) yield break;
 		}
 
 		if (Panel != null)

@@ -163,16 +163,19 @@ public class ModelContentDisplayer : ContentDisplayerBase
         LoadGLBModel(path);
     }
 
-    async Task LoadGLBModel(string path)
+    async void LoadGLBModel(string path)
     {
-        gltfImport = new GltfImport();
+        GltfImport import = gltfImport = new GltfImport();
 
         // glTFast loads from a URI, so the local path gets a file scheme.
-        if (!await gltfImport.Load("file://" + path))
+        if (!await import.Load("file://" + path))
         {
             Debug.LogError($"Failed to load GLB: {path}");
             return;
         }
+        // Closing the panel or opening another model while this one loads releases or replaces
+        // its importer; the load is then dropped.
+        if (import != gltfImport) return;
 
         loadedModel = new GameObject("LoadedModel");
         // Parented without keeping world position so it sits at the container's origin with its
@@ -182,7 +185,8 @@ public class ModelContentDisplayer : ContentDisplayerBase
         loadedModel.transform.localRotation = Quaternion.identity;
         loadedModel.transform.localScale = Vector3.one;
 
-        await gltfImport.InstantiateMainSceneAsync(loadedModel.transform);
+        await import.InstantiateMainSceneAsync(loadedModel.transform);
+        if (import != gltfImport) return;
         // The scale is applied after instantiation because it may have changed while loading.
         ApplyModelScale();
 

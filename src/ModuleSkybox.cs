@@ -141,5 +141,8 @@ public class ModuleSkybox : MonoBehaviour
             videoRenderTexture.Release();
             Destroy(videoRenderTexture);
         }
+
+        // The material made in Awake is a runtime object too.
+        if (skyboxMaterial != null) Destroy(skyboxMaterial);
     }
 }

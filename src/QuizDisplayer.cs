@@ -203,7 +203,8 @@ public class QuizDisplayer : MonoBehaviour
         {
             // The group makes single-choice toggles exclusive; it is reused if the body already
             // has one.
-            toggleGroup = bodyGameObject.GetComponent<ToggleGroup>() ?? bodyGameObject.AddComponent<ToggleGroup>();
+            toggleGroup = bodyGameObject.GetComponent<ToggleGroup>();
+            if (toggleGroup == null) toggleGroup = bodyGameObject.AddComponent<ToggleGroup>();
         }
 
         foreach (string option in question.options)

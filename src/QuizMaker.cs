@@ -163,9 +163,11 @@ public class QuizMaker : MonoBehaviour
     private void OnSaveClick()
     {
         // Save needs a non-empty introduction title, because the title names the quiz folder and
-        // the scene content entry.
+        // the scene content entry. Characters a file name cannot hold, path separators among them,
+        // become "_" and dots or spaces at its ends are dropped, so the folder stays one level
+        // inside the scene folder.
         if (Quiz == null || SimulationManager.Instance == null || currentSceneIndex == null) return;
-        string quizName = Quiz.introduction.title;
+        string quizName = string.Join("_", (Quiz.introduction.title ?? "").Split(Path.GetInvalidFileNameChars().Append('\\').ToArray())).Trim('.', ' ');
         if (string.IsNullOrEmpty(quizName)) return;
         // sceneIndex is 1-based here: scene 2 maps to scenes[1] and to the folder "scene_2".
         int sceneIdx = currentSceneIndex.sceneIndex - 1;
@@ -174,6 +176,8 @@ public class QuizMaker : MonoBehaviour
         // Blank questions are removed and renumbered before export so the saved JSON has no empty
         // entries.
         FilterEmptyQuestions();
+        // The closing page moves with the questions that were dropped.
+        currentIndex = ClosureIndex;
 
         string quizFolderPath = Path.Combine(SimulationManager.Instance.folderPath, $"scene_{currentSceneIndex.sceneIndex}", quizName);
         if (!Directory.Exists(quizFolderPath)) Directory.CreateDirectory(quizFolderPath);

@@ -171,14 +171,14 @@ public class QuizOptionToggle : MonoBehaviour, IPointerClickHandler
 
     public void SetLabel(string label)
     {
+        // Keep tracking in sync so this programmatic set isn't mistaken for a user edit
+        lastInputValue = label;
+
         if (labelText != null)
             labelText.text = label;
 
         if (inputField != null)
             inputField.text = label;
-
-        // Keep tracking in sync so this programmatic set isn't mistaken for a user edit
-        lastInputValue = label;
     }
 
     public string GetLabel()

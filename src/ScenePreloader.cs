@@ -17,8 +17,11 @@ public class ScenePreloader : MonoBehaviour
         // One frame's wait lets the other objects' Awake and Start run first.
         yield return null;
 
-        IconsManager.Instance?.LoadForSimulation(SimulationManager.Instance.folderPath);
-        ModelScale.Instance?.LoadForSimulation(SimulationManager.Instance.folderPath);
+        if (SimulationManager.Instance != null)
+        {
+            IconsManager.Instance?.LoadForSimulation(SimulationManager.Instance.folderPath);
+            ModelScale.Instance?.LoadForSimulation(SimulationManager.Instance.folderPath);
+        }
 
         if (SimulationManager.Instance != null && SimulationManager.Instance.scenes != null && SimulationManager.Instance.scenes.Length > 0)
         {

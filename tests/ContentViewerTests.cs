@@ -66,6 +66,12 @@ public class ContentViewerTests
         player.RunUntil(ImageOpen, 30, ShowImage);
         player.Run("key escape");
         player.RunUntil(ImageClosed, 30, ShowImage);
+
+        // Opened again while it is still closing, it stays open.
+        player.Run("tap cat.jpg");
+        player.RunUntil(ImageOpen, 30, ShowImage);
+        player.Run("click MediaContentDisplayer.closeButton", "tap cat.jpg");
+        player.RunUntil(ImageOpen, 30, ShowImage);
     }
 
     [Theory]
@@ -105,7 +111,8 @@ public class ContentViewerTests
     public async Task AudioPausesAndResumes()
     {
         await using var servers = await Servers.Start();
-        Trip(out string dir, s => Fixtures.Wav(s, "song.wav", 20), ("song.wav", "Audio", "", -0.4f, 0.2f));
+        Trip(out string dir, s => { Fixtures.Wav(s, "song.wav", 20); Fixtures.Wav(s, "bell.wav", 20); },
+            ("song.wav", "Audio", "", -0.4f, 0.2f), ("bell.wav", "Audio", "", 0.4f, 0.2f));
         using var player = Open(servers, dir, "song.wav");
 
         player.Run("tap song.wav");
@@ -116,13 +123,20 @@ public class ContentViewerTests
         Assert.Equal(Value(paused), Value(player.Run("wait 1", "show song.wav")));
         player.Run("tap song.wav");
         player.RunUntil(s => s.Contains("sprite=pauseSprite") && Value(s) > Value(paused), 30, "show song.wav");
+
+        // Another clip started while one is paused lets the paused one go: its slider is back at 0 and seeks no more.
+        player.Run("tap song.wav", "tap bell.wav");
+        player.RunUntil(s => s.Contains("sprite=pauseSprite"), 30, "show bell.wav");
+        Assert.Equal(0, Value(player.Show("song.wav")));
+        Assert.InRange(Value(player.Run("slide song.wav/Slider 0.9", "show bell.wav")), 0f, 0.5f);
     }
 
     [Fact]
     public async Task ViewModel()
     {
         await using var servers = await Servers.Start();
-        string scene = Trip(out string dir, s => Fixtures.Glb(s, "ship.glb", "Hull", "Mast"), ("ship.glb", "Model", "", -0.4f, 0));
+        string scene = Trip(out string dir, s => { Fixtures.Glb(s, "ship.glb", "Hull", "Mast"); Nodes(s, "mid.glb", 1000); Nodes(s, "big.glb", 5000); },
+            ("ship.glb", "Model", "", -0.4f, 0), ("mid.glb", "Model", "", 0.4f, 0), ("big.glb", "Model", "", 0, 0.3f));
         using var player = Open(servers, dir, "ship.glb");
 
         player.Run("tap ship.glb");
@@ -145,7 +159,14 @@ public class ContentViewerTests
         shown = player.RunUntil(s => s.Contains("LoadedModel scale=(2.5,2.5,2.5)"), 30, "show ModelDisplayerCanvas");
         Assert.Contains("Mast", shown);
         Assert.DoesNotContain("disabled", shown);
+
+        // A model opened while a smaller one still loads replaces it: only the last one opened shows.
+        player.Run("tap mid.glb", "tap big.glb");
+        shown = player.RunUntil(s => s.Contains("N4999"), 30, "show ModelContentDisplayer.modelContainer");
+        Assert.Single(Regex.Matches(shown, "LoadedModel"));
     }
+
+    static void Nodes(string dir, string name, int count) => Fixtures.Glb(dir, name, Enumerable.Range(0, count).Select(i => "N" + i).ToArray());
 
     static double Scale(string root, string name) => (double)Fixtures.Json(Path.Combine(root, "ModelScale.json"))["entries"].AsArray()
         .Single(e => (string)e["name"] == name)["scale"];
@@ -259,8 +280,8 @@ public class ContentViewerTests
         player.Run(OpenMaker().Append("click QuizMaker.finalizeButton").Append("click QuizMaker.saveButton").ToArray());
         Assert.Empty(Directory.GetDirectories(scene));
 
-        // While the maker is open, the dots and the import key do nothing.
-        string blocked = player.Run("tap cat.png", "key i", "click QuizMaker.previousButton", "type QuizMaker.titleInput Moons",
+        // While the maker is open, the dots and the import key do nothing. A "/" in the title becomes "_" in its folder's name.
+        string blocked = player.Run("tap cat.png", "key i", "click QuizMaker.previousButton", "type QuizMaker.titleInput Moons/Mars",
             "click QuizMaker.nextButton", "click QuizMaker.nextButton", "type QuizMaker.titleInput Moons of Mars?", "show");
         Assert.DoesNotContain("ContentDisplayerPanel", blocked);
         Assert.DoesNotContain("Import360SceneButton", blocked);
@@ -271,7 +292,7 @@ public class ContentViewerTests
         Assert.Single(Regex.Matches(single, @"\[on\]"));
         player.Run("click QuizMaker.nextButton", "click QuizMaker.finalizeButton", "click QuizMaker.saveButton");
 
-        var questions = Fixtures.Json(Path.Combine(scene, "Moons", "data.json"))["questions"].AsArray();
+        var questions = Fixtures.Json(Path.Combine(scene, "Moons_Mars", "data.json"))["questions"].AsArray();
         var q = Assert.Single(questions);
         Assert.Equal(1, (int)q["questionNumber"]);
         Assert.Equal("Moons of Mars?", (string)q["question"]);
