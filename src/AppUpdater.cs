@@ -50,7 +50,17 @@ public class AppUpdater : MonoBehaviour
             yield break;
         }
 
-        var response = JsonUtility.FromJson<VersionCheckResponse>(request.downloadHandler.text);
+        // A body that is not a JSON object (empty text, a proxy's page) fails the check, so the
+        // start screen does not wait on it.
+        VersionCheckResponse response;
+        try { response = JsonUtility.FromJson<VersionCheckResponse>(request.downloadHandler.text); }
+        catch (ArgumentException) { response = null; }
+        if (response == null)
+        {
+            OnCheckFailed?.Invoke("Invalid server response");
+            yield break;
+        }
+
         downloadUrl = response.download;
         fileName = response.file;
         OnVersionChecked?.Invoke(response.version != Application.version, response.version);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -64,7 +65,11 @@ public class GetContent : MonoBehaviour
         if (www.result == UnityWebRequest.Result.Success)
         {
             string json = www.downloadHandler.text;
-            var response = JsonUtility.FromJson<ServerResponse>("{\"items\":" + json + "}");
+            ServerResponse response;
+            // A body that is not a JSON list, such as empty text, fails the fetch like a failed
+            // request.
+            try { response = JsonUtility.FromJson<ServerResponse>("{\"items\":" + json + "}"); }
+            catch (ArgumentException) { OnContentFailed?.Invoke("Failed to fetch simulations"); yield break; }
             Simulations = response.items ?? new List<ServerSimulation>();
         }
         else
@@ -86,7 +91,9 @@ public class GetContent : MonoBehaviour
         if (www.result == UnityWebRequest.Result.Success)
         {
             string json = www.downloadHandler.text;
-            var response = JsonUtility.FromJson<ModuleMetadataList>("{\"items\":" + json + "}");
+            ModuleMetadataList response;
+            try { response = JsonUtility.FromJson<ModuleMetadataList>("{\"items\":" + json + "}"); }
+            catch (ArgumentException) { OnContentFailed?.Invoke("Failed to fetch modules"); yield break; }
             Modules = response.items ?? new List<ModuleMetadata>();
             for (int i = 0; i < Modules.Count; i++)
             {
@@ -101,10 +108,15 @@ public class GetContent : MonoBehaviour
 
     private string[] ExtractTopics(string json, string key)
     {
-        int keyIndex = json.IndexOf(key);
-        if (keyIndex < 0) return new string[0];
+        // Only this module's own object is searched: the one whose "key" field has exactly this
+        // value, from its opening brace to its closing one.
+        Match keyField = string.IsNullOrEmpty(key)
+            ? Match.Empty
+            : Regex.Match(json, "\"key\"\\s*:\\s*\"" + Regex.Escape(key) + "\"");
+        if (!keyField.Success) return new string[0];
 
-        string section = json.Substring(keyIndex);
+        int objectStart = json.LastIndexOf('{', keyField.Index);
+        string section = json.Substring(objectStart, json.IndexOf('}', keyField.Index) - objectStart);
         int topicsStart = section.IndexOf("\"topics\":");
         if (topicsStart < 0) return new string[0];
 

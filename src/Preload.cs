@@ -98,7 +98,8 @@ public class Preload : MonoBehaviour
 
     private void Update()
     {
-        if (!loginVisible) return;
+        // Enter is ignored, like a click, while the login button waits on a pending login.
+        if (!loginVisible || !loginButton.interactable) return;
         // Null when no keyboard device is present.
         if (Keyboard.current == null) return;
         if (Keyboard.current.enterKey.wasPressedThisFrame)

@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 
 namespace Tests;
 
@@ -8,7 +10,7 @@ namespace Tests;
 /// </summary>
 public sealed class Servers : IAsyncDisposable
 {
-    Microsoft.AspNetCore.Builder.WebApplication app;
+    WebApplication app;
     public string Url { get; private set; }
     public string DataDir { get; private set; }
 
@@ -17,6 +19,22 @@ public sealed class Servers : IAsyncDisposable
         var s = new Servers { DataDir = PlayerProcess.TempDir() };
         s.app = await global::Servers.ServerHost.StartAsync(s.DataDir);
         s.Url = global::Servers.ServerHost.Url(s.app);
+        return s;
+    }
+
+    /// <summary>
+    /// A server that answers every request with 200 and the body given for its path; else a signed-in
+    /// teacher for /auth/login, the running version for /check/pc and "[]" for the rest.
+    /// </summary>
+    public static async Task<Servers> Answering(params (string path, string body)[] answers)
+    {
+        IEnumerable<(string path, string body)> all = answers.Append(("/check/pc", """{"version":"1.0.0"}"""))
+            .Append(("/auth/login", """{"token":"t","refreshToken":"r","user":{"id":1,"username":"Ms Rivera","role":1}}"""));
+        var s = new Servers { app = WebApplication.Create() };
+        s.app.Urls.Add("http://127.0.0.1:0");
+        s.app.Run(c => c.Response.WriteAsync(all.FirstOrDefault(a => a.path == c.Request.Path).body ?? "[]"));
+        await s.app.StartAsync();
+        s.Url = s.app.Urls.First();
         return s;
     }
 

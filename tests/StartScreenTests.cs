@@ -112,6 +112,12 @@ public class StartScreenTests
         // Listed only by /modules/all, which needs the new token.
         Assert.Contains("Rainforest", menu);
         Assert.Equal("True", Value(player, "GetContent", "get_IsLoaded"));
+
+        // Answers that are not JSON fail the update check and the content fetch, and sign-in goes on.
+        await using var broken = await Servers.Answering(("/check/pc", ""), ("/contents", ""));
+        using var other = new PlayerProcess(broken.Url);
+        Until(other, "until Preload.loginButton Login 20", $"type Preload.emailInput {Teacher}", "type Preload.passwordInput password",
+            "click Preload.loginButton", "until Preload.loadingErrorText \"Failed to fetch simulations\" 20", "until Dashboard.usernameText Welcome 30");
     }
 
     [Fact]
@@ -190,6 +196,9 @@ public class StartScreenTests
         // Enter in the email field moves to the password, there it checks it, and then submits.
         Assert.DoesNotContain("empty", next.Run($"type Preload.emailInput {Teacher}", "key enter", "show Preload.loginErrorText"));
         Assert.Contains("\"Password is empty!\"", next.Run("key enter", "show Preload.loginErrorText"));
+        // Enter again while that login is pending sends no second one.
+        Until(next, "type Preload.passwordInput wrong", "key enter", "key enter", "until Preload.loginErrorText Invalid 20");
         Until(next, "type Preload.passwordInput password", "key enter", "until Dashboard.usernameText Welcome 30");
+        Assert.Single(Regex.Matches(next.Output, "Login failed:"));
     }
 }
