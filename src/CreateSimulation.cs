@@ -46,9 +46,10 @@ public class CreateSimulation : MonoBehaviour
         // 14:05:09 on the 3rd of a month gives "Physics_<yyyyMM>03_140509".
         string timestamp = System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
         
-        string sanitizedName = simulationName;
+        // Characters not allowed in a file name, path separators among them, become '_', so the
+        // folder stays one level under Content.
+        string sanitizedName = string.Join("_", simulationName.Split(Path.GetInvalidFileNameChars()));
         
-        // The name entered in the form goes into the folder path unchanged.
         string simulationFolderName = $"{sanitizedName}_{timestamp}";
         string simulationPath = Path.Combine(contentFolder, simulationFolderName);
         Directory.CreateDirectory(simulationPath);

@@ -179,8 +179,10 @@ public class Dashboard : MonoBehaviour
             MainThread.Run(() =>
             {
                 // A close after the user has already ended the session finds sessionActive false,
-                // so teardown does not run twice.
+                // so teardown does not run twice; a close by the server before the session was
+                // created (ws still set) frees the start form again, as an error does.
                 if (sessionActive) OnSessionClosed();
+                else if (ws != null) StartCoroutine(ResetStartPanelDelayed());
             });
         };
 
@@ -221,7 +223,8 @@ public class Dashboard : MonoBehaviour
                 var sessionData = JsonUtility.FromJson<SessionCreatedMessage>(message);
                 // A missing roster becomes an empty list, so the list rebuild never meets null.
                 roster = sessionData.students ?? new List<StudentRoster>();
-                joinedStudents.Clear();
+                // Students already in the session when it is created count as joined.
+                joinedStudents = sessionData.joined?.Select(s => s.username).ToList() ?? new List<string>();
                 downloadedStudents.Clear();
                 contentPushed = false;
                 sessionActive = true;
@@ -244,8 +247,8 @@ public class Dashboard : MonoBehaviour
                 // list instead of being merged with it.
                 joinedStudents = update.joined?.Select(s => s.username).ToList() ?? new List<string>();
                 RebuildStudentList();
-                // Joining or leaving does not re-check readiness, so Jump In is updated only when
-                // a download report arrives.
+                // Joining or leaving changes who must report, so readiness is checked again.
+                CheckAllDownloaded();
                 break;
 
             case "student_message":

@@ -113,10 +113,16 @@ public class MenuManager : MonoBehaviour
         if (index == currentIndex)
             return;
 
-        // Only one mark animation runs at a time.
+        // Only one mark animation runs at a time. A stopped one leaves its marks part-drawn, so
+        // every mark is set to where it was heading: full on the current tab, none elsewhere.
         if (currentAnimation != null)
         {
             StopCoroutine(currentAnimation);
+            for (int i = 0; i < tabs.Count; i++)
+            {
+                if (tabs[i].mark != null)
+                    tabs[i].mark.sizeDelta = new Vector2(i == currentIndex ? 6f : 0f, tabs[i].mark.sizeDelta.y);
+            }
         }
 
         currentAnimation = StartCoroutine(AnimateTabSwitch(currentIndex, index));

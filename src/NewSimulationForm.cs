@@ -30,6 +30,12 @@ public class NewSimulationForm : MonoBehaviour
     public static string SelectedThumbnailPath => selectedThumbnailPath;
 
     /// <summary>
+    /// The preview sprite made by LoadPreview; it and its texture are released when replaced or
+    /// cleared.
+    /// </summary>
+    private Sprite previewSprite;
+
+    /// <summary>
     /// Order must match topicToggles: toggle i selects label i.
     /// </summary>
     public static readonly string[] TopicLabels =
@@ -87,7 +93,8 @@ public class NewSimulationForm : MonoBehaviour
 
         if (texture.LoadImage(data))
         {
-            thumbnailPreview.sprite = Sprite.Create(
+            ReleasePreview();
+            thumbnailPreview.sprite = previewSprite = Sprite.Create(
                 texture,
                 new Rect(0, 0, texture.width, texture.height),
                 Vector2.one * 0.5f
@@ -158,6 +165,14 @@ public class NewSimulationForm : MonoBehaviour
 
         if (thumbnailPreviewObject != null)
             thumbnailPreviewObject.SetActive(false);
+        ReleasePreview();
+    }
+
+    private void ReleasePreview()
+    {
+        if (previewSprite == null) return;
+        Destroy(previewSprite.texture);
+        Destroy(previewSprite);
     }
 
     private void OnDestroy()

@@ -27,6 +27,7 @@ public class WebSocketConnection
     ClientWebSocket socket;
     string url;
     CancellationTokenSource cts;
+    readonly SemaphoreSlim sending = new SemaphoreSlim(1, 1);
 
     public Action OnOpen, OnClose;
     public Action<string> OnMessage;
@@ -40,6 +41,8 @@ public class WebSocketConnection
     /// </summary>
     public async void Connect()
     {
+        // A connection made earlier by this object is cancelled and released before the new one.
+        cts?.Cancel(); cts?.Dispose(); socket?.Dispose();
         socket = new ClientWebSocket();
         cts = new CancellationTokenSource();
         try
@@ -50,17 +53,32 @@ public class WebSocketConnection
             // time messages arrive.
             _ = ReceiveLoop();
         }
-        catch (Exception e) { OnError?.Invoke(e.Message); }
+        catch (Exception e)
+        {
+            // A failed attempt releases its socket and token source; Send and Close then find none.
+            socket?.Dispose(); socket = null;
+            cts?.Dispose(); cts = null;
+            OnError?.Invoke(e.Message);
+        }
     }
 
     /// <summary>
-    /// Messages sent before the socket is open, or after Close, are dropped silently.
+    /// Messages sent before the socket is open, or after Close, are dropped silently. Sends go out
+    /// one at a time; one that fails is reported through OnError.
     /// </summary>
     public async void Send(string message)
     {
         if (socket == null || socket.State != WebSocketState.Open) return;
         var bytes = Encoding.UTF8.GetBytes(message);
-        await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, cts.Token);
+        await sending.WaitAsync();
+        try
+        {
+            // A send that had to wait may find the socket closed meanwhile.
+            if (socket?.State == WebSocketState.Open)
+                await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, cts.Token);
+        }
+        catch (Exception e) { OnError?.Invoke(e.Message); }
+        finally { sending.Release(); }
     }
 
     public async void Close()
@@ -75,6 +93,8 @@ public class WebSocketConnection
         // Cancelling after the close handshake stops a ReceiveAsync that is still pending, and the
         // loop swallows the resulting OperationCanceledException.
         cts?.Cancel();
+        cts?.Dispose();
+        cts = null;
         socket?.Dispose();
         socket = null;
     }
@@ -82,6 +102,7 @@ public class WebSocketConnection
     async Task ReceiveLoop()
     {
         var buffer = new byte[8192];
+        var chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
         try
         {
             while (socket != null && socket.State == WebSocketState.Open)
@@ -89,13 +110,14 @@ public class WebSocketConnection
                 // A message can arrive in several frames; they are gathered until EndOfMessage so
                 // that OnMessage gets whole text.
                 var sb = new StringBuilder();
+                var decoder = Encoding.UTF8.GetDecoder();
                 WebSocketReceiveResult result;
                 do
                 {
                     result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), cts.Token);
-                    // Each chunk is decoded separately, so a multi-byte UTF-8 character split
-                    // across two 8192-byte reads decodes incorrectly.
-                    sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    // The decoder keeps the first bytes of a character split across two reads
+                    // until the rest arrives.
+                    sb.Append(chars, 0, decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage));
                 } while (!result.EndOfMessage);
 
                 if (result.MessageType == WebSocketMessageType.Close) { OnClose?.Invoke(); break; }

@@ -28,6 +28,10 @@ public class SimulationPrefab : MonoBehaviour
     private bool isServerOnly;
     private string localFolderPath;
     private Action onDeleteRefresh;
+    /// <summary>
+    /// The thumbnail sprite this item made; it and its texture are destroyed with the item.
+    /// </summary>
+    private Sprite loadedThumbnail;
 
     public void Initialize(SimulationData local, string thumbnailPath, string folderPath,
                           ServerSimulation server, GetSimulation manager, Action onDelete = null)
@@ -176,7 +180,7 @@ public class SimulationPrefab : MonoBehaviour
         Texture2D texture = new Texture2D(2, 2);
         if (texture.LoadImage(File.ReadAllBytes(path)))
         {
-            thumbnailImage.sprite = Sprite.Create(texture,
+            thumbnailImage.sprite = loadedThumbnail = Sprite.Create(texture,
                 new Rect(0, 0, texture.width, texture.height), Vector2.one * 0.5f);
         }
     }
@@ -190,7 +194,7 @@ public class SimulationPrefab : MonoBehaviour
             Texture2D texture = new Texture2D(2, 2);
             if (texture.LoadImage(bytes))
             {
-                thumbnailImage.sprite = Sprite.Create(texture,
+                thumbnailImage.sprite = loadedThumbnail = Sprite.Create(texture,
                     new Rect(0, 0, texture.width, texture.height), Vector2.one * 0.5f);
             }
         }
@@ -216,5 +220,10 @@ public class SimulationPrefab : MonoBehaviour
     {
         if (updateButton != null) updateButton.onClick.RemoveListener(OnUpdateClicked);
         if (deleteButton != null) deleteButton.onClick.RemoveListener(OnDeleteClicked);
+        if (loadedThumbnail != null)
+        {
+            Destroy(loadedThumbnail.texture);
+            Destroy(loadedThumbnail);
+        }
     }
 }

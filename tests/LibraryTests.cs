@@ -161,7 +161,7 @@ public class LibraryTests
         string pic = Fixtures.Jpg(PlayerProcess.TempDir(), "Pic.JPG", 80, 40);
         player.SignIn();
 
-        string printed = player.Run("click MenuManager.tabs[1].button", "type NewSimulationForm.nameInput Rocks",
+        string printed = player.Run("click MenuManager.tabs[1].button", "type NewSimulationForm.nameInput Rocks/Soil",
             "select NewSimulationForm.subjectInput 2", "select NewSimulationForm.yearInput 3", "click NewSimulationForm.topicToggles[4]",
             "file " + pic, "click NewSimulationForm.thumbnailButton", "show NewSimulationForm.thumbnailPreview");
         Assert.Contains("sprite=80x40", printed);
@@ -171,9 +171,9 @@ public class LibraryTests
         Assert.Contains("scene: 2", opened);
 
         string folder = Assert.Single(Directory.GetDirectories(Path.Combine(player.DataDir, "Content")));
-        Assert.Matches(@"Rocks_\d{8}_\d{6}$", folder);
+        Assert.Matches(@"Rocks_Soil_\d{8}_\d{6}$", folder);
         var info = Fixtures.Info(folder);
-        Assert.Equal(("Rocks", "Science", 10, "default.jpg", ""), ((string)info["name"], (string)info["subject"], (int)info["year"], (string)info["thumbnail"], (string)info["key"]));
+        Assert.Equal(("Rocks/Soil", "Science", 10, "default.jpg", ""), ((string)info["name"], (string)info["subject"], (int)info["year"], (string)info["thumbnail"], (string)info["key"]));
         Assert.Equal("Science, Systems & Nature", (string)info["topics"].AsArray().Single());
         Assert.Equal(File.ReadAllBytes(pic), File.ReadAllBytes(Path.Combine(folder, "default.jpg")));
         Assert.True(File.Exists(Path.Combine(folder, "icons.json")) && Directory.Exists(Path.Combine(folder, "icons")));

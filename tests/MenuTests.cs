@@ -53,6 +53,11 @@ public class MenuTests
         string all = player.Run("until Dashboard.studentContent/#1 Ben (Joined) (Downloaded) 30", "show Dashboard.jumpInButton");
         Assert.DoesNotContain("timeout", all);
         Assert.DoesNotContain("interactable=false", all);
+        // A student joining after the reports holds Jump In back until they leave again.
+        var cleo = await Socket.Headset(servers.Url, "7_3", "cleo");
+        Assert.Contains("JumpInButton interactable=false", player.Run("until Dashboard.studentContent/#2 Cleo (Joined) 30", "show Dashboard.jumpInButton"));
+        await cleo.DisposeAsync();
+        player.RunUntil(o => !o.Contains("interactable=false"), 30, "show Dashboard.jumpInButton");
 
         player.Run("click Dashboard.jumpInButton");
         Assert.Contains("\"action\":\"start\"", await ada.WaitFor("\"start\""));
