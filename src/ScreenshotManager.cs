@@ -49,8 +49,8 @@ public class ScreenshotManager : MonoBehaviour
     bool wasImportMenuActive;
     
     /// <summary>
-    /// Runs after every scene load, so each scene gets its own manager without being placed in the
-    /// scene.
+    /// Runs once, after the first scene loads, giving the start scene a manager; the simulation
+    /// scene holds its own, which serves a request made before that scene loaded.
     /// </summary>
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
     static void Initialize()
@@ -66,9 +66,8 @@ public class ScreenshotManager : MonoBehaviour
         shouldCapture = false;
         
         // Check for custom thumbnail first
-        if (HasCustomThumbnail())
+        if (HasCustomThumbnail() && LoadCustomThumbnailCache())
         {
-            LoadCustomThumbnailCache();
             isReady = true;
         }
         else
@@ -83,9 +82,8 @@ public class ScreenshotManager : MonoBehaviour
         shouldCapture = false;
         
         // Check for custom thumbnail first
-        if (HasCustomThumbnail())
+        if (HasCustomThumbnail() && LoadCustomThumbnailCache())
         {
-            LoadCustomThumbnailCache();
             isReady = true;
         }
         else
@@ -109,10 +107,13 @@ public class ScreenshotManager : MonoBehaviour
         return false;
     }
 
-    void LoadCustomThumbnailCache()
+    /// <summary>
+    /// False when no default image could be cached, so the caller captures the scene instead.
+    /// </summary>
+    bool LoadCustomThumbnailCache()
     {
         string folderPath = SimulationManager.Instance?.folderPath;
-        if (string.IsNullOrEmpty(folderPath)) return;
+        if (string.IsNullOrEmpty(folderPath)) return false;
         
         string[] extensions = { ".png", ".jpg", ".jpeg" };
         foreach (var ext in extensions)
@@ -121,20 +122,20 @@ public class ScreenshotManager : MonoBehaviour
             if (File.Exists(path))
             {
                 Texture2D tex = new Texture2D(2, 2);
-                // An undecodable image returns with no cache, yet the caller still marks the
-                // thumbnail ready, so upload proceeds with an empty thumbnail.
+                // An undecodable image leaves no cache, and a capture is made in its place.
                 if (!tex.LoadImage(File.ReadAllBytes(path)))
                 {
                     Destroy(tex);
-                    return;
+                    return false;
                 }
                 var resized = ResizeTexture(tex, thumbnailWidth, thumbnailHeight);
                 Destroy(tex);
                 thumbnailCache = resized.EncodeToJPG(75);
                 Destroy(resized);
-                return;
+                return true;
             }
         }
+        return false;
     }
 
     void SetImportMenuActive(bool active)

@@ -96,6 +96,10 @@ public class UploadManager : MonoBehaviour
             yield break;
         }
 
+        // Off until this upload has finished, so a second click cannot start another one over the
+        // same temp zip.
+        if (uploadButton != null) uploadButton.interactable = false;
+
         // The bar is hidden while the thumbnail is captured so it does not appear in the
         // screenshot.
         progressBarObject?.SetActive(false);
@@ -170,6 +174,7 @@ public class UploadManager : MonoBehaviour
     IEnumerator FinishWithNotification(string message)
     {
         ResetProgressBar();
+        if (uploadButton != null) uploadButton.interactable = true;
         // A short pause after hiding the bar before showing the message.
         yield return new WaitForSeconds(0.3f);
         ShowNotification(message);
@@ -273,9 +278,10 @@ public class UploadManager : MonoBehaviour
                 {
                     UploadResponse response = JsonUtility.FromJson<UploadResponse>(www.downloadHandler.text);
                     UpdateProgress(1f, "Complete!");
+                    // A 200 answer can still report failure through its success flag.
                     callback?.Invoke(new UploadResult
                     {
-                        success = true,
+                        success = response.success,
                         key = response.key,
                         version = response.version
                     });

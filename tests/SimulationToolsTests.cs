@@ -92,7 +92,11 @@ public class SimulationToolsTests
     {
         await using var servers = await Servers.Start();
         using var player = Open(servers, out string folder);
-        Assert.DoesNotContain("timeout", player.Run("click UploadManager.uploadButton", $"until {Note} Upload successfully 60"));
+        // A second click while the upload runs starts nothing.
+        string done = player.Run("click UploadManager.uploadButton", "click UploadManager.uploadButton",
+            $"until {Note} Upload successfully 60", "show UploadManager.uploadButton");
+        Assert.DoesNotContain("timeout", done);
+        Assert.DoesNotContain("interactable=false", done);
 
         var sim = Assert.Single(await Contents(servers));
         var info = Fixtures.Info(folder);
@@ -146,6 +150,11 @@ public class SimulationToolsTests
         Assert.DoesNotContain("timeout", player.Run("click UploadManager.uploadButton", $"until {Note} Upload init failed! 60"));
         Assert.Equal("1", Assert.Single(await Contents(servers))["metadata"]["version"].ToString());
         Assert.Equal("", Fixtures.Info(folder)["version"].ToString());
+
+        // A package answer of 200 whose success flag is false fails the upload too.
+        await using var refusing = await Servers.Answering(("/upload/init", """{"success":true,"token":"t"}"""), ("/upload/package", """{"success":false}"""));
+        using var other = Open(refusing, out _);
+        Assert.DoesNotContain("timeout", other.Run("click UploadManager.uploadButton", $"until {Note} Upload failed 60"));
     }
 
     [Fact]
