@@ -26,6 +26,9 @@ public class CreateSimulation : MonoBehaviour
 
     void OnCreateButtonClicked()
     {
+        // Clicks pass through the fade, so the button is off until the scene changes; a second
+        // click would create another simulation from the cleared form and open that one.
+        createButton.interactable = false;
         CreateNewSimulation();
     }
 

@@ -165,7 +165,8 @@ public class LibraryTests
             "select NewSimulationForm.subjectInput 2", "select NewSimulationForm.yearInput 3", "click NewSimulationForm.topicToggles[4]",
             "file " + pic, "click NewSimulationForm.thumbnailButton", "show NewSimulationForm.thumbnailPreview");
         Assert.Contains("sprite=80x40", printed);
-        string opened = player.Run("click CreateSimulation.createButton", "until RenameSimulationName.simulationNameTMP Rocks 30", "show LoadSimulationData.sceneContentParent");
+        // A second click while the scene fades creates nothing more.
+        string opened = player.Run("click CreateSimulation.createButton", "click CreateSimulation.createButton", "until RenameSimulationName.simulationNameTMP Rocks 30", "show LoadSimulationData.sceneContentParent");
         Assert.DoesNotContain("timeout", opened);
         Assert.DoesNotContain("SceneItem", opened);
         Assert.Contains("scene: 2", opened);
