@@ -244,7 +244,7 @@ public class IconsManager : MonoBehaviour
 
 		// A file with the same name is replaced, and its index entry is kept. A file picked from the
 		// icons folder itself is left as it is.
-		bool sameFile = Path.GetFullPath(pngFilePath) == Path.GetFullPath(destPath);
+		bool sameFile = LoadSimulationData.SamePath(pngFilePath, destPath);
 		if (File.Exists(destPath) && !sameFile)
 		{
 			File.Delete(destPath);

@@ -207,7 +207,7 @@ public class LoadSimulationData : MonoBehaviour
         if (!SamePath(paths[0], newSkyboxPath)) File.Copy(paths[0], newSkyboxPath, true);
         if (File.Exists(oldSkyboxPath) && !SamePath(oldSkyboxPath, newSkyboxPath)) File.Delete(oldSkyboxPath);
         ForgetCachedImages(oldSkyboxPath);
-        ForgetCachedImages(Path.Combine(sceneFolder, newSkyboxFile));
+        ForgetCachedImages(newSkyboxPath);
 
         sceneData.skybox = newSkyboxFile;
         SimulationManager.Instance.SaveToJson();
@@ -386,7 +386,7 @@ public class LoadSimulationData : MonoBehaviour
         if (!SamePath(paths[0], newPath)) File.Copy(paths[0], newPath, true);
         if (File.Exists(oldPath) && !SamePath(oldPath, newPath)) File.Delete(oldPath);
         ForgetCachedImages(oldPath);
-        ForgetCachedImages(Path.Combine(sceneFolder, newFile));
+        ForgetCachedImages(newPath);
 
         contentData.name = newFile;
         SimulationManager.Instance.SaveToJson();
@@ -435,7 +435,7 @@ public class LoadSimulationData : MonoBehaviour
     /// Whether two paths name the same file. Case is ignored, as on Windows, so a name that differs
     /// only in case is never deleted after being copied over.
     /// </summary>
-    static bool SamePath(string a, string b) =>
+    public static bool SamePath(string a, string b) =>
         string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), System.StringComparison.OrdinalIgnoreCase);
 
     string GetFilterForContentType(string contentType)
