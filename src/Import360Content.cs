@@ -1,5 +1,4 @@
 using System.IO;
-using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -22,7 +21,7 @@ public class Import360Content : MonoBehaviour
     {
         if (importButton != null)
         {
-            importButton.onClick.AddListener((UnityEngine.Events.UnityAction) OpenFileDialog);
+            importButton.onClick.AddListener(OpenFileDialog);
         }
         
         if (notificationPanel != null)
