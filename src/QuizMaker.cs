@@ -24,10 +24,10 @@ public class QuizMaker : MonoBehaviour
 
     [Header("Objects")]
     [SerializeField] private GameObject introductionObject;
-    [Header("Objects")] [SerializeField] private GameObject questionObject;
-    [Header("Objects")] [SerializeField] private GameObject closureObject;
-    [Header("Objects")] [SerializeField] private GameObject quizUniqueOptionsObject;
-    [Header("Objects")] [SerializeField] private GameObject saveObject;
+    [SerializeField] private GameObject questionObject;
+    [SerializeField] private GameObject closureObject;
+    [SerializeField] private GameObject quizUniqueOptionsObject;
+    [SerializeField] private GameObject saveObject;
 
     [SerializeField] private TMP_InputField titleInput;
     
@@ -38,7 +38,7 @@ public class QuizMaker : MonoBehaviour
     [SerializeField] private TMP_InputField closureBodyInput;
 
     [Header("Quiz Maker")] [SerializeField] private Button singleChoiceButton;
-    [Header("Quiz Maker")] [SerializeField] private Button multiChoiceButton;
+    [SerializeField] private Button multiChoiceButton;
     
     [SerializeField] private GameObject singleOptionPrefab;
     [SerializeField] private GameObject multiOptionPrefab;
@@ -117,7 +117,7 @@ public class QuizMaker : MonoBehaviour
         // Leaving the introduction creates the first question if there are none. Otherwise, moving
         // past the last question appends a blank one, so Next from the last question never reaches
         // the closure; Finalize is the way there.
-        if (currentIndex + 1 == 1)
+        if (currentIndex == 0)
         {
             EnsureQuestionsExist();
         }
