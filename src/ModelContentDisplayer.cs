@@ -72,9 +72,9 @@ public class ModelContentDisplayer : ContentDisplayerBase
 
     void UpdateEditorControls()
     {
-        bool isDevMode = EditorManager.Instance != null && EditorManager.Instance.IsEditorMode;
-        scaleInput?.gameObject.SetActive(isDevMode);
-        backgroundToggle?.gameObject.SetActive(isDevMode);
+        bool isEditorMode = EditorManager.Instance != null && EditorManager.Instance.IsEditorMode;
+        scaleInput?.gameObject.SetActive(isEditorMode);
+        backgroundToggle?.gameObject.SetActive(isEditorMode);
     }
 
     void OnScaleSubmit(string value)
