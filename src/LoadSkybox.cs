@@ -121,14 +121,14 @@ public class LoadSkybox : MonoBehaviour
     {
         // Fades to cover the screen and waits out the fade, so the switch of sky, hotspots and
         // media is hidden, then fades back.
-        FadeCanvas.Instance.FadeIn(transitionDuration, null);
+        FadeCanvas.Instance.FadeIn(transitionDuration);
         yield return new WaitForSeconds(transitionDuration);
         yield return StartCoroutine(LoadCurrentScene());
         if (LoadHotspot360.Instance != null)
             yield return StartCoroutine(LoadHotspot360.Instance.DoReload());
         if (LoadMedia360.Instance != null)
             yield return StartCoroutine(LoadMedia360.Instance.DoReload());
-        FadeCanvas.Instance.FadeOut(transitionDuration, null);
+        FadeCanvas.Instance.FadeOut(transitionDuration);
     }
 
     IEnumerator LoadCurrentScene()
