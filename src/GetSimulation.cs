@@ -71,8 +71,7 @@ public class GetSimulation : MonoBehaviour
 
                 SimulationPrefab item = CreateItem();
                 item.Initialize(data, thumbnailPath, folder, server, this);
-                string folderPath = folder;
-                item.GetComponent<Button>().onClick.AddListener(() => OpenSimulation(folderPath));
+                item.GetComponent<Button>().onClick.AddListener(() => OpenSimulation(folder));
             }
         }
 

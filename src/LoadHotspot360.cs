@@ -122,10 +122,9 @@ public class LoadHotspot360 : SphericalContentBase
             if (textComponent != null)
                 textComponent.text = hotspot.name;
 
-            HotspotData capturedHotspot = hotspot;
-            dot.GetComponentInChildren<IconCycler>()?.Initialize(capturedHotspot.icon, iconName =>
+            dot.GetComponentInChildren<IconCycler>()?.Initialize(hotspot.icon, iconName =>
             {
-                capturedHotspot.icon = iconName;
+                hotspot.icon = iconName;
                 SimulationManager.Instance.SaveToJson();
             });
         }

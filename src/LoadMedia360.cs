@@ -153,10 +153,9 @@ public class LoadMedia360 : SphericalContentBase
             if (textComponent != null)
                 textComponent.text = displayName;
 
-            ContentData capturedContent = content;
-            dot.GetComponentInChildren<IconCycler>()?.Initialize(capturedContent.icon, iconName =>
+            dot.GetComponentInChildren<IconCycler>()?.Initialize(content.icon, iconName =>
             {
-                capturedContent.icon = iconName;
+                content.icon = iconName;
                 SimulationManager.Instance.SaveToJson();
             });
         }
