@@ -47,9 +47,7 @@ public class ModuleSkybox : MonoBehaviour
     private void CreateSkyboxMaterial()
     {
         // Unity's panoramic skybox shader renders equirectangular 360 content
-
-            skyboxMaterial = new Material(Shader.Find("Skybox/Panoramic"));
-        
+        skyboxMaterial = new Material(Shader.Find("Skybox/Panoramic"));
 
         // Always set core skybox properties
         skyboxMaterial.SetFloat("_Mapping", 1f); // 360 sphere mapping

@@ -61,7 +61,7 @@ public class UploadManager : MonoBehaviour
         uploadButton?.onClick.AddListener(OnUploadClicked);
         progressBarObject?.SetActive(false);
         if (SessionState.Instance != null && SessionState.Instance.IsOffline)
-        uploadButton.interactable = false;
+            uploadButton.interactable = false;
     }
 
     void OnUploadClicked()
