@@ -343,7 +343,7 @@ public class Dashboard : MonoBehaviour
     void OnJumpIn()
     {
         // Sends the shared start command to all headsets at once.
-        ws?.Send($"{{\"type\":\"command\",\"action\":\"start\",\"data\":{{}}}}");
+        ws?.Send("{\"type\":\"command\",\"action\":\"start\",\"data\":{}}");
     }
 
     void CheckAllDownloaded()
@@ -388,7 +388,7 @@ public class Dashboard : MonoBehaviour
 
     void OnEndSession()
     {
-        ws?.Send($"{{\"type\":\"end_session\"}}");
+        ws?.Send("{\"type\":\"end_session\"}");
         // The UI is torn down immediately, without waiting for the server to confirm.
         OnSessionClosed();
     }
