@@ -66,7 +66,7 @@ public class ScreenshotManager : MonoBehaviour
         shouldCapture = false;
         
         // Check for custom thumbnail first
-        if (HasCustomThumbnail() && LoadCustomThumbnailCache())
+        if (LoadCustomThumbnailCache())
         {
             isReady = true;
         }
@@ -82,7 +82,7 @@ public class ScreenshotManager : MonoBehaviour
         shouldCapture = false;
         
         // Check for custom thumbnail first
-        if (HasCustomThumbnail() && LoadCustomThumbnailCache())
+        if (LoadCustomThumbnailCache())
         {
             isReady = true;
         }
@@ -90,21 +90,6 @@ public class ScreenshotManager : MonoBehaviour
         {
             StartCoroutine(CaptureThumbnail());
         }
-    }
-
-    bool HasCustomThumbnail()
-    {
-        string folderPath = SimulationManager.Instance?.folderPath;
-        if (string.IsNullOrEmpty(folderPath)) return false;
-        
-        // Checked in this order; the first match among png, jpg and jpeg wins.
-        string[] extensions = { ".png", ".jpg", ".jpeg" };
-        foreach (var ext in extensions)
-        {
-            if (File.Exists(Path.Combine(folderPath, $"default{ext}")))
-                return true;
-        }
-        return false;
     }
 
     /// <summary>
@@ -115,6 +100,7 @@ public class ScreenshotManager : MonoBehaviour
         string folderPath = SimulationManager.Instance?.folderPath;
         if (string.IsNullOrEmpty(folderPath)) return false;
         
+        // Checked in this order; the first match among png, jpg and jpeg wins.
         string[] extensions = { ".png", ".jpg", ".jpeg" };
         foreach (var ext in extensions)
         {
