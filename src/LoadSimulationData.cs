@@ -263,6 +263,7 @@ public class LoadSimulationData : MonoBehaviour
             ForgetCachedImages(oldFolder);
         }
 
+        int selectedBefore = currentSceneIndexTracker != null ? currentSceneIndexTracker.sceneIndex : 0;
         // A scene deleted before the selected one moves the selection down with it, so the same
         // scene stays selected.
         if (currentSceneIndexTracker != null && sceneIndex < currentSceneIndexTracker.sceneIndex - 1)
@@ -275,8 +276,10 @@ public class LoadSimulationData : MonoBehaviour
         SimulationManager.Instance.SaveToJson();
         LoadHotspot360.Instance?.ReloadHotspots();
         LoadMedia360.Instance?.ReloadContent();
-        // The selected number may now stand for another scene, so the sky is redrawn too.
-        LoadSkybox.Instance?.ReloadSkybox();
+        // The selected number may now stand for another scene, so the sky is redrawn too. A number
+        // that changed above has already redrawn it through the tracker.
+        if (currentSceneIndexTracker == null || currentSceneIndexTracker.sceneIndex == selectedBefore)
+            LoadSkybox.Instance?.ReloadSkybox();
     }
 
     void ToggleHotspot(int fromSceneIndex, int toSceneIndex)
