@@ -13,16 +13,19 @@ sealed class Conn(WebSocket ws)
     public User User;
     /// <summary>The session this teacher runs, or that this headset joined.</summary>
     public Session Session;
-    readonly SemaphoreSlim sending = new(1, 1);
+    /// <summary>The last send queued; each send waits for the one queued before it.</summary>
+    Task sent = Task.CompletedTask;
 
-    /// <summary>Sends a string as it is, anything else as JSON; a closed socket drops it.</summary>
-    public async Task Send(object msg)
+    /// <summary>Queues a string as it is, anything else as JSON, behind the sends queued before it, so the
+    /// socket gets them in the order queued; a closed socket drops it. Call under the sessions lock.</summary>
+    public Task Send(object msg) =>
+        sent = SendAfter(sent, msg is string s ? Encoding.UTF8.GetBytes(s) : JsonSerializer.SerializeToUtf8Bytes(msg));
+
+    async Task SendAfter(Task before, byte[] bytes)
     {
-        byte[] bytes = msg is string s ? Encoding.UTF8.GetBytes(s) : JsonSerializer.SerializeToUtf8Bytes(msg);
-        await sending.WaitAsync();
+        await before;
         try { if (Ws.State == WebSocketState.Open) await Ws.SendAsync(bytes, WebSocketMessageType.Text, true, default); }
         catch (WebSocketException) { }
-        finally { sending.Release(); }
     }
 }
 
@@ -53,20 +56,25 @@ static class Sessions
                     if (got.MessageType == WebSocketMessageType.Close) break;
                     text.Write(buffer, 0, got.Count);
                     if (!got.EndOfMessage) continue;
-                    await Deliver(Handle(c, Encoding.UTF8.GetString(text.ToArray()), s, sessions));
+                    Task sent;
+                    lock (sessions) sent = Deliver(Handle(c, Encoding.UTF8.GetString(text.ToArray()), s, sessions));
+                    await sent;
                     text.SetLength(0);
                 }
             }
             catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
             var outbox = new List<(Conn, object)>();
-            lock (sessions) Leave(c, sessions, outbox);
-            await Deliver(outbox);
+            Task left;
+            lock (sessions) { Leave(c, sessions, outbox); left = Deliver(outbox); }
+            await left;
             if (c.Ws.State is WebSocketState.Open or WebSocketState.CloseReceived)
                 try { await c.Ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", default); } catch (WebSocketException) { }
             return Results.Empty;
         });
     }
 
+    /// <summary>Queues each message on its socket; called under the sessions lock, so every socket gets
+    /// the messages in the order the lock let them be made.</summary>
     static Task Deliver(List<(Conn to, object msg)> outbox) => Task.WhenAll(outbox.Select(o => o.to.Send(o.msg)));
 
     static string Str(JsonObject m, string key) => m?[key] is JsonValue v && v.TryGetValue(out string x) ? x : null;
