@@ -79,7 +79,7 @@ static class Sessions
 
     static string Str(JsonObject m, string key) => m?[key] is JsonValue v && v.TryGetValue(out string x) ? x : null;
 
-    /// <summary>Applies one message and returns what to send to whom.</summary>
+    /// <summary>Applies one message and returns what to send to whom. Call under the sessions lock.</summary>
     static List<(Conn, object)> Handle(Conn c, string text, Store s, Dictionary<string, Session> sessions)
     {
         var outbox = new List<(Conn, object)>();
@@ -94,46 +94,43 @@ static class Sessions
             return outbox;
         }
         if (c.User == null) { Error("Not authenticated"); return outbox; }
-        lock (sessions)
+        var own = c.Session?.Teacher == c ? c.Session : null;
+        switch (type)
         {
-            var own = c.Session?.Teacher == c ? c.Session : null;
-            switch (type)
-            {
-                case "start_session":
-                    if (c.User.IsStudent) { Error("Only teachers can start a session"); break; }
-                    if (string.IsNullOrEmpty(classroom)) { Error("Classroom is required"); break; }
-                    if (sessions.TryGetValue(classroom, out var other) && other != own) { Error($"A session is already running for classroom {classroom}"); break; }
-                    Leave(c, sessions, outbox);
-                    sessions[classroom] = c.Session = new Session(c, classroom);
-                    var students = s.Users.Where(u => u.IsStudent && u.classroom == classroom).Select(u => new { u.id, u.username });
-                    outbox.Add((c, new { type = "session_created", school = c.User.school_id.ToString(), classroom, students, joined = Array.Empty<object>() }));
-                    break;
-                case "command":
-                    if (own == null) { Error("No session started"); break; }
-                    outbox.AddRange(own.Joined.Select(h => (h, (object)text)));
-                    break;
-                case "end_session":
-                    if (own == null) { Error("No session started"); break; }
-                    Leave(c, sessions, outbox);
-                    break;
-                case "join":
-                    if (!c.User.IsStudent) { Error("Only students can join a session"); break; }
-                    if (classroom == null || !sessions.TryGetValue(classroom, out var session)) { Error($"No session for classroom {classroom}"); break; }
-                    if (c.User.classroom != classroom) { Error($"You are not in classroom {classroom}"); break; }
-                    if (c.Session != session) Leave(c, sessions, outbox);
-                    if (!session.Joined.Contains(c)) session.Joined.Add(c);
-                    c.Session = session;
-                    outbox.Add((session.Teacher, Update("student_joined", c, session)));
-                    outbox.Add((c, new { type = "joined", classroom }));
-                    break;
-                case "message":
-                    if (c.Session == null || own != null) { Error("Not in a session"); break; }
-                    outbox.Add((c.Session.Teacher, new { type = "student_message", c.User.id, c.User.username, data = m["data"]?.DeepClone() }));
-                    break;
-                default:
-                    Error(m == null ? "Invalid message" : $"Unknown message type: {type}");
-                    break;
-            }
+            case "start_session":
+                if (c.User.IsStudent) { Error("Only teachers can start a session"); break; }
+                if (string.IsNullOrEmpty(classroom)) { Error("Classroom is required"); break; }
+                if (sessions.TryGetValue(classroom, out var other) && other != own) { Error($"A session is already running for classroom {classroom}"); break; }
+                Leave(c, sessions, outbox);
+                sessions[classroom] = c.Session = new Session(c, classroom);
+                var students = s.Users.Where(u => u.IsStudent && u.classroom == classroom).Select(u => new { u.id, u.username });
+                outbox.Add((c, new { type = "session_created", school = c.User.school_id.ToString(), classroom, students, joined = Array.Empty<object>() }));
+                break;
+            case "command":
+                if (own == null) { Error("No session started"); break; }
+                outbox.AddRange(own.Joined.Select(h => (h, (object)text)));
+                break;
+            case "end_session":
+                if (own == null) { Error("No session started"); break; }
+                Leave(c, sessions, outbox);
+                break;
+            case "join":
+                if (!c.User.IsStudent) { Error("Only students can join a session"); break; }
+                if (classroom == null || !sessions.TryGetValue(classroom, out var session)) { Error($"No session for classroom {classroom}"); break; }
+                if (c.User.classroom != classroom) { Error($"You are not in classroom {classroom}"); break; }
+                if (c.Session != session) Leave(c, sessions, outbox);
+                if (!session.Joined.Contains(c)) session.Joined.Add(c);
+                c.Session = session;
+                outbox.Add((session.Teacher, Update("student_joined", c, session)));
+                outbox.Add((c, new { type = "joined", classroom }));
+                break;
+            case "message":
+                if (c.Session == null || own != null) { Error("Not in a session"); break; }
+                outbox.Add((c.Session.Teacher, new { type = "student_message", c.User.id, c.User.username, data = m["data"]?.DeepClone() }));
+                break;
+            default:
+                Error(m == null ? "Invalid message" : $"Unknown message type: {type}");
+                break;
         }
         return outbox;
     }
